@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Norrimex.Manifest;
+
 using Newtonsoft.Json;
 
 namespace Norrimex.Updater
@@ -711,7 +711,7 @@ namespace Norrimex.Updater
 
                 string failed;
                 // The same game check is passed along to the replace itself.
-                if (UpdateTransaction.Replace(staged, target, false, record.Sha256, cancel, stillClosed, out failed) != TransactionResult.Succeeded)
+                if (UpdateTransaction.Replace(staged, target, false, record.Sha256, cancel, stillClosed, out failed) != UpdateTransaction.ReplaceOutcome.Replaced)
                 {
                     TryDeleteFile(staged);
                     return Stop(messages, record.Path + ": " + (failed ?? "the file could not be put back"));

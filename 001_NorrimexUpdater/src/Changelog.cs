@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Norrimex.Manifest;
+
 using Newtonsoft.Json;
 
 namespace Norrimex.Updater

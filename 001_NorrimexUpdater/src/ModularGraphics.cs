@@ -710,7 +710,7 @@ namespace Norrimex.Updater
             bool installed = currentWorld == true || WorldGraphics.IdentifyInstalledSet(root, world, older, preserve, cancel, matchedGeneration, patch, pinnedWorldHash);
             // When preserving, found world archives with an unknown patch need a user choice
             // rather than a guess.
-            if (patch == null && installed && preserve) throw new VisualChoiceRequired("The installed Better world archives were found, but the patch's other visual options could not be verified.");
+            if (patch == null && installed && preserve) throw new VisualChoiceRequired("The installed Better world archives were found, but the patch's other visual options could not be verified.", null);
             return WithWorldChoice(patch, world.Id, installed);
         }
         public static string WithWorldChoice(string patch, string world, bool installed)

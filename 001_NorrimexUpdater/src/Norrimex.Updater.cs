@@ -430,7 +430,7 @@ public sealed class TransactionIntent
                 return false;
             }
             // The kind comes from the JSON, so it can hold a value outside the four handled here.
-            if (action.Kind != PlannedActionKind.Fetch && action.Kind != PlannedActionKind.Replace
+            if (action.Kind != PlannedActionKind.Fetch && action.Kind != PlannedActionKind.AlreadyCorrect
                 && action.Kind != PlannedActionKind.LeftAlone && action.Kind != PlannedActionKind.Remove)
             {
                 problem = "the update record has an unknown action for " + action.Path;

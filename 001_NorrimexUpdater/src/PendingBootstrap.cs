@@ -148,7 +148,7 @@ namespace Norrimex.Updater
             {
                 // Deciding this requires both Started and a launcher on disk that hashes to the
                 // recorded previous build.
-                if (record.Phase == BootstrapPhase.Started
+                if (record.Phase == BootstrapPhase.Starting
                     && TargetIsPrevious(record, out problem))
                 {
                     // The record is retired before residue is removed. If that write fails,
@@ -162,7 +162,7 @@ namespace Norrimex.Updater
                     Messages.Add("a launcher update was cut off before it began");
                     return PendingVerdict.RolledBack;
                 }
-                Reason = record.Phase == BootstrapPhase.Started
+                Reason = record.Phase == BootstrapPhase.Starting
                     ? "a launcher update was cut off before it began and what it left cannot be confirmed: " + problem
                     : "an unfinished launcher update has lost the handoff that describes it";
                 Messages.Add("an unfinished launcher update could not be confirmed, so nothing was changed");
@@ -174,7 +174,7 @@ namespace Norrimex.Updater
             {
                 // A started record whose handoff belongs to another attempt
                 // is a crash before the new handoff was written.
-                if (record.Phase == BootstrapPhase.Started)
+                if (record.Phase == BootstrapPhase.Starting)
                 {
                     if (!TargetIsPrevious(record, out problem))
                     {

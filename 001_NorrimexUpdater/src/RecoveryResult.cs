@@ -42,7 +42,7 @@ namespace Norrimex.Updater
         public bool Launchable
         {
             // NeedsDownload and Blocked are not launchable. Only Nothing and Completed are.
-            get { return Outcome == RecoveryOutcome.Nothing || Outcome == RecoveryOutcome.Completed; }
+            get { return Outcome == RecoveryOutcome.NothingToDo || Outcome == RecoveryOutcome.Completed; }
         }
     }
 }

@@ -367,7 +367,7 @@ namespace Norrimex.Updater
                 // Withdrawn world graphics are retired only when this release advances on a valid
                 // accepted one. The previous release is needed to know what was withdrawn, so
                 // failing to verify it blocks before anything is accepted.
-                if (hub && check == GenerationVerdict.Advances
+                if (hub && check == GenerationVerdict.Accept
                     && accepted.State == HighWaterState.Valid
                     && WorldGraphics.MayHaveWithdrawnSet(root, fetched.Manifest))
                 {
@@ -387,7 +387,7 @@ namespace Norrimex.Updater
                 }
 
                 // No other verdict stores the fetched manifest in the cache.
-                if (check == GenerationVerdict.Advances
+                if (check == GenerationVerdict.Accept
                     || check == GenerationVerdict.AlreadyAccepted)
                 {
                     // Before promotion: the cached copy still belongs to the accepted
@@ -437,7 +437,7 @@ namespace Norrimex.Updater
                         details, ex.Message, null, committed);
                 }
 
-                if (check == GenerationVerdict.Advances)
+                if (check == GenerationVerdict.Accept)
                 {
                     // This is the promotion point: every block before it leaves the previous
                     // release accepted.
@@ -445,7 +445,7 @@ namespace Norrimex.Updater
                         DateTime.UtcNow);
                 }
 
-                if (check == GenerationVerdict.Advances
+                if (check == GenerationVerdict.Accept
                     || check == GenerationVerdict.AlreadyAccepted)
                 {
                     // Pruning happens after promotion, with the generations in previousVisuals

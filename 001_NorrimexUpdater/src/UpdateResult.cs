@@ -32,7 +32,7 @@ namespace Norrimex.Updater
             get {
                 // Only these three outcomes allow the game to start. Every other outcome,
                 // including one whose files may be fine, does not.
-                return Outcome == UpdateOutcome.UpToDate
+                return Outcome == UpdateOutcome.NoChange
                     || Outcome == UpdateOutcome.Applied
                     || Outcome == UpdateOutcome.AppliedWithLocalOverrides;
             }

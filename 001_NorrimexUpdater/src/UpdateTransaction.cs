@@ -91,7 +91,7 @@ namespace Norrimex.Updater
 
             // ---------------------------------------------------------- plan
             if (plan.IsEmpty)
-                return Result(HasOverrides() ? UpdateOutcome.Tampered : UpdateOutcome.NothingToDo,
+                return Result(HasOverrides() ? UpdateOutcome.AppliedWithLocalOverrides : UpdateOutcome.NoChange,
                               "Everything is up to date.");
 
             // The "N" format gives 32 hex digits with no hyphens. This folder name becomes the
@@ -386,8 +386,7 @@ namespace Norrimex.Updater
                             intent.Directory,
                             action,
                             intent.Generation,
-                            keepStoredBackup: _vault == null,
-                            mayInferLegacyVisual: false))
+                            captureBackup: _vault == null))
                     {
                         _perPath[action.Path] = PlannedActionKind.LeftAlone;
                         _messages.Add(action.Path + ": local changes were preserved.");
@@ -544,7 +543,7 @@ namespace Norrimex.Updater
             intent.MarkComplete();
 
             // Computed after commit and verify, which may both have added LeftAlone entries.
-            var outcome = HasOverrides() ? UpdateOutcome.Tampered : UpdateOutcome.Updated;
+            var outcome = HasOverrides() ? UpdateOutcome.AppliedWithLocalOverrides : UpdateOutcome.Applied;
 
             // Housekeeping after a successful install must NEVER turn it into a
             // failure. Whatever cannot be removed now is picked up on the next run.

@@ -154,7 +154,7 @@ namespace GarveNia {
         }
 
         private static string Root(string root) {
-            if (string.IsNullOrWhiteSpace(root) || !Path.IsPathRooted(root) || Path.GetPathRoot(root).Length < 3)
+            if (string.IsNullOrWhiteSpace(root) || !Path.IsPathRooted(root) || (Path.GetPathRoot(root).Length < 3 && Path.DirectorySeparatorChar == '\\'))
                 throw new ArgumentException("An absolute Windows profile folder is required.");
             return Path.GetFullPath(root);
         }

@@ -39,6 +39,7 @@ namespace GarveNia
                 {
                     var access = new PipeSecurity();
                     // Only the current user's account may open the pipe.
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                     access.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,
                         PipeAccessRights.ReadWrite, AccessControlType.Allow));
                     using (var server = new NamedPipeServerStream(name, PipeDirection.In, 1,

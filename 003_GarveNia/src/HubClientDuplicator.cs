@@ -91,7 +91,7 @@ namespace GarveNia
                 using (var attempt = new HubCopyRecovery(recoveryDirectory, source, root, destination))
                 {
                     attempt.PlaceName = name;
-                    progress(new HubCopyProgress("Scanning client files…"));
+                    progress(new HubCopyProgress("Scanning client files…", null));
                     var directories = new List<string>();
                     List<CopyFile> files = Scan(root, directories, cancel);
                     // Keys ignore case, so two source entries that differ only in case make
@@ -108,7 +108,7 @@ namespace GarveNia
                         if (resuming)
                         {
                             // Hashing the recovered stage may run for a long time; keep the phase-specific label even though the copy is resuming.
-                            progress(new HubCopyProgress("Checking the interrupted copy…"));
+                            progress(new HubCopyProgress("Checking the interrupted copy…", null));
                             // InspectStage sets Reuse and ExistingLength on the same CopyFile
                             // objects held in files, and may do so before it returns false.
                             resuming = InspectStage(attempt, root, expected, expectedFolders, buffer, cancel);
@@ -421,7 +421,7 @@ namespace GarveNia
                 }
                 // The entry is recorded first without a hash. If the copy stops before the second
                 // record, recovery treats the file as an unfinished prefix, not a complete file.
-                attempt.Record(key, target);
+                attempt.Record(key, target, null);
                 file.Hash = ReadHash(source, buffer, cancel, advance, target, null, target.Position);
                 target.Flush(); attempt.Record(key, target, file.Hash);
             }

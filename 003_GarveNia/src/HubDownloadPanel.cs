@@ -25,7 +25,7 @@ namespace GarveNia
         internal string Folder { get; }
     }
     // The live copy phase for the panel.
-    sealed class HubCopyProgress
+    sealed record HubCopyProgress
     {
         internal HubCopyProgress(string phase, int? percent, string installStage = null,
             bool isRangeRetry = false, string installStep = null)
@@ -36,13 +36,21 @@ namespace GarveNia
             IsRangeRetry = isRangeRetry;
             InstallStep = installStep;
         }
-        internal string Phase { get; private set; }
+        internal string Phase { get; set; }
         internal int? Percent { get; private set; }
         internal string InstallStage { get; }
         internal bool IsRangeRetry { get; }
         internal string InstallStep { get; }
         internal string CounterScope { get; set; }
         internal long? ObservedBytes { get; set; }
+        // The install and setup-copy handlers read the same progress under their own names.
+        internal string Step => InstallStage;
+        internal bool Retrying => IsRangeRetry;
+        internal string Text => Phase;
+        internal int? PercentComplete => Percent;
+        internal int Completed { get; set; }
+        internal int Total { get; set; }
+        internal int CurrentItem { get; set; }
     }
     static class HubClientDownloadIntent
     {

@@ -1039,7 +1039,7 @@ namespace GarveNia
                     }
                     return null;
                 case "observeLaunchBlock":
-                    await ObserveVisibleLaunchBlock(args);
+                    await RecordLaunchBlock(args);
                     return null;
                 case "ready":
                     // The ready time is recorded only on the first ready, so a screen reload does

@@ -615,7 +615,7 @@ namespace GarveNia
                 {
                     try
                     {
-                        await ExecuteCore(command, args);
+                        await HandleBridgeCommand(args, command);
                     }
                     catch
                     {

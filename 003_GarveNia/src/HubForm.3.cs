@@ -17,7 +17,7 @@ namespace GarveNia
     {
         private async Task<object> Execute(string command, JObject args)
         {
-            if (this.incidents == null) return await this.ExecuteCore(command, args);
+            if (this.incidents == null) return await this.HandleBridgeCommand(args, command);
             string connection = this.accounts.ReportConnectionKey;
             // A non-string or missing "expansion" argument falls back to the current expansion.
             string expansion = args["expansion"]?.Type == JTokenType.String ? (string)args["expansion"] : this.currentExpansion;
@@ -28,7 +28,7 @@ namespace GarveNia
                 try { id = this.incidents?.Begin(connection, expansion, command, args); }
                 catch { }
             }
-            if (id == null) return await this.ExecuteCore(command, args);
+            if (id == null) return await this.HandleBridgeCommand(args, command);
             // The grant is read before the command runs, so a failure is reported only if the
             // automatic grant is still the same afterwards.
             long? automaticGrant = this.actionStats?.Enabled == true ? this.reports?.AutomaticGrant : null;
@@ -37,7 +37,7 @@ namespace GarveNia
             string prior = this.currentIncident.Value;
             this.currentIncident.Value = id;
             try {
-                object result = await this.ExecuteCore(command, args);
+                object result = await this.HandleBridgeCommand(args, command);
                 this.incidents.Step(id, "completed", "none", true);
                 return result;
             } catch (Exception exception) {
@@ -445,7 +445,7 @@ namespace GarveNia
                 bool smoke = this.smokeDirectory != null;
                 // This first pass assumes no clients are running and nothing was tried yet. It is
                 // a cheap early exit before scanning game processes.
-                if (HubAutoUpdate.Decide(this.hubUpdate.View, this.library.Preferences.CheckOnOpen, false, this.WindowShown(), false, false, smoke) == HubAutoUpdate.Decision.None)
+                if (HubAutoUpdate.Decide(this.hubUpdate.View, this.library.Preferences.CheckOnOpen, false, this.ActionsAvailable(), false, false, smoke) == HubAutoUpdate.Decision.None)
                 {
                     this.autoUpdateWaitingForWindow = false;
                     return;
@@ -458,7 +458,7 @@ namespace GarveNia
                     try { return GameProcess.IsRunningFrom(folder); }
                     catch { return true; }
                 }));
-                HubAutoUpdate.Decision decision = HubAutoUpdate.Decide(this.hubUpdate.View, this.library.Preferences.CheckOnOpen, this.autoUpdateTried, this.WindowShown(),
+                HubAutoUpdate.Decision decision = HubAutoUpdate.Decide(this.hubUpdate.View, this.library.Preferences.CheckOnOpen, this.autoUpdateTried, this.ActionsAvailable(),
                     clientsRunning || this.processes.Count > 0, this.startupHiddenToTray, smoke);
                 this.autoUpdateWaitingForWindow = decision == HubAutoUpdate.Decision.WaitForWindow;
                 if (decision != HubAutoUpdate.Decision.Install || this.exiting) return;

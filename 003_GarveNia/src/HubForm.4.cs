@@ -15,7 +15,6 @@ namespace GarveNia
 {
     internal sealed partial class HubForm : Form
     {
-        private HubActionStats actionStats;
 
         /// <summary>
         /// Read-only preview: plans are prepared to produce each client's detail text, but they are
@@ -324,7 +323,6 @@ namespace GarveNia
             return true;
         }
 
-        private enum ClientAction { Check, Launch, Update }
         /// <summary>
         /// With a diagnostic error, the refusal becomes an IOException that carries it as the inner
         /// exception. Without one, including a null result, it is an InvalidOperationException.

@@ -353,7 +353,7 @@ namespace GarveNia
 
         /// <summary>
         /// The busy and pending checks throw to the caller synchronously. Failures inside
-        /// ConnectWebsite surface only in the posted continuation.
+        /// TrySignInAsync surface only in the posted continuation.
         /// </summary>
         private void StartConnection(string embeddedMode)
         {
@@ -392,7 +392,7 @@ namespace GarveNia
             // state has been handled.
             BeginInvoke(new Action(async () =>
             {
-                await ConnectWebsite(embeddedMode);
+                await TrySignInAsync(embeddedMode);
             }));
         }
 
@@ -725,9 +725,9 @@ namespace GarveNia
                 {
                     downloadSize = HubAccounts.FormatBytes(package.Size),
                     installedSize = HubAccounts.FormatBytes(package.InstalledSize),
-                    savedSize = saved > 0 ? LauncherStatus.Size(saved) : null,
+                    savedSize = saved > 0 ? HubAccounts.FormatBytes(saved) : null,
                     remainingSize = saved > 0
-                        ? LauncherStatus.Size(package.Size - saved) : null,
+                        ? HubAccounts.FormatBytes(package.Size - saved) : null,
                     folder = cacheOnly ? null
                         : HubClientDownloadIntent.SuggestedFolder(
                             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
@@ -863,7 +863,7 @@ namespace GarveNia
                     // Steps go to the incident captured when the install started, if there was
                     // one.
                     if (installingIncident != null) IncidentStepFor(installingIncident, i.Step);
-                    else IncidentStep(i.Step, i.Retrying);
+                    else IncidentStep(i.Step);
                 }
             };
             try

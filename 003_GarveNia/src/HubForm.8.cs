@@ -16,7 +16,6 @@ using Microsoft.Web.WebView2.WinForms;
 using Norrimex.Updater;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using GarveNia.Properties;
 
 namespace GarveNia
 {

@@ -226,7 +226,7 @@ namespace GarveNia
                     }
                 }
 
-                string userSid = WindowsIdentity.GetCurrent().User.Value;
+                string userSid = Environment.OSVersion.Platform == PlatformID.Win32NT ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName;
                 // One name per Windows user in the session namespace. A smoke run adds a fresh
                 // GUID, so it never meets a real window or another smoke run.
                 string mutexName = "Local\\GarveNia.Hub." + userSid +
