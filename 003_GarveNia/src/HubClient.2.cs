@@ -107,5 +107,29 @@ namespace GarveNia {
         internal ValidatedProfileLogin ProfileLogin { get; set; }
         internal List<HubFileIdentity> DiagnosticFiles { get; set; } =
             new List<HubFileIdentity>();
+        // Desktop preview settings, stored with the client.
+        public string Variant { get; set; }
+        public string Resolution { get; set; }
+        public string Performance { get; set; }
+        public bool FullscreenMain { get; set; }
+        public bool LocalAccess { get; set; }
+        // The registered folder is the install folder; its journals sit beside it.
+        internal string InstallFolder { get { return Folder; } }
+        /// <summary>
+        /// Ready after its last check, and not an isolated desktop preview.
+        /// </summary>
+        internal bool Launchable { get { return CanLaunch && !DesktopPreview; } }
+        /// <summary>
+        /// Takes the client out of service before its game files change: its game must not be
+        /// running, and it cannot launch again until it is checked.
+        /// </summary>
+        internal void StopNorrimex() {
+            string reason;
+            if (GameProcess.IsRunningFrom(Folder, out reason))
+                throw new System.IO.IOException("Close " + Name + " before its game files change. " + reason);
+            State = "unchecked";
+            CanLaunch = false;
+            Detail = "Check this client before launching.";
+        }
     }
 }

@@ -100,13 +100,13 @@ namespace GarveNia
                     ? "The website did not respond in time. Choose Log in to try again."
                     : exception.Message;
                 // A timeout is wrapped, so the report keeps the original exception as its cause.
-                RecordReportFault(timedOut ? new TimeoutException(connectionDetail, exception) : exception, "accounts", retry: false, sanitize: true);
+                RecordReportFault(timedOut ? new TimeoutException(connectionDetail, exception) : exception, "accounts", fatal: false, historyOnly: true);
                 // A NotFound reply opens the website's own account page, unless the user cancelled
                 // or is disconnecting.
                 if (!authorization.IsCancellationRequested
                     && !disconnecting
                     && exception is HubAccountsException accountException
-                    && accountException.StatusCode == HttpStatusCode.NotFound)
+                    && accountException.StatusCode == (int)HttpStatusCode.NotFound)
                 {
                     try
                     {
@@ -194,8 +194,8 @@ namespace GarveNia
                             release,
                             Path.Combine(scope.form.payloadCacheDirectory, "Renderers"),
                             fetcher,
-                            repair: scope.command == "rendererUpdate",
-                            progress: rendererProgress,
+                            update: scope.command == "rendererUpdate",
+                            activity: rendererProgress,
                             cancel: scope.operation.Token);
                 }
                 else if (scope.command == "rendererRemove")

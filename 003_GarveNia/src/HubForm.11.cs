@@ -140,11 +140,11 @@ internal sealed partial class HubForm : Form
                 {
                     if (options.Executable || options.Patch)
                     {
-                        // The target is stopped before its game files are changed.
-                        await Task.Run(target.StopNorrimex, operation.Token);
+                        // The target's game must be closed before its game files are changed.
+                        if (GameProcess.IsRunningFrom(target.Folder, out string running)) throw new IOException(running ?? "Close this client's game window first.");
                         operation.Token.ThrowIfCancellationRequested();
                         if (options.Patch) await launcher.CopyVisualChoicesAsync(library, source, target,
-                            copyExecutable: options.Executable, operation.Token);
+                            executable: options.Executable, operation.Token);
                         else library.CopySetupChoices(source, target, copyExecutable: options.Executable,
                             copySettings: false, null, null);
                         // Each destination is re-checked after copying. An unusable result becomes

@@ -322,7 +322,7 @@ namespace GarveNia
                         HubClient copiedClient = null;
                         await Task.Run(() =>
                         {
-                            string copiedFolder = new ClientDuplicator(launcher).CreateCopy(copySource, (string)args["destination"], copyName, copyAttempt.Token, Norrimex.Updater.LauncherClientCopyOptions.Exact, progress =>
+                            string copiedFolder = HubClientDuplicator.Copy(copySource, (string)args["destination"], registered, cancel: copyAttempt.Token, recoveryDirectory: Path.Combine(dataDirectory, "ClientCopies"), name: copyName, progress: progress =>
                             {
                                 duplicatePercent = progress.Percent;
                                 duplicatePhase = progress.Phase;
@@ -408,7 +408,7 @@ namespace GarveNia
                     });
                 case "copySetup":
                     RequireIdle();
-                    return await CopyClientSetup(args);
+                    return await Target(args);
                 case "removalImpact":
                     RequireIdle();
                     HubClient removalClient = FindClient(args);
@@ -485,7 +485,7 @@ namespace GarveNia
                 case "select":
                     RequireIdle();
                     HubClient chosen = FindClient(args);
-                    library.Select(chosen.Id, (bool)args["selected"]);
+                    library.Update(chosen.Id, chosen.Name, chosen.Account, chosen.Character, (bool)args["selected"]);
                     PushState();
                     return null;
                 case "moveClient":
@@ -496,7 +496,7 @@ namespace GarveNia
                     PushState();
                     return null;
                 case "preferences":
-                    PersistPreferences(delegate { library.SetPreference((string)args["name"], args["value"]); });
+                    PersistPreferences(delegate { SetPreference((string)args["name"], args["value"]); });
                     if ((string)args["name"] == "sendCrashReports") { ApplyReportPreference(); }
                     if ((string)args["name"] == "windowSize") { ApplyWindowSize(); }
                     PushState();
@@ -509,7 +509,7 @@ namespace GarveNia
                     PersistPreferences(delegate
                     {
                         library.SetPreferences(false, lastRead, reportChoice);
-                        profiles.SetSafeStartup(true);
+                        if (profiles.LoadError == null) profiles.Select("");
                     });
                     ApplyWindowSize();
                     PushState();
@@ -550,7 +550,7 @@ namespace GarveNia
                     return null;
                 case "clientContent":
                     HubClient contentClient = FindClient(args);
-                    string contentRoot = await Task.Run(() => InstallLayout.ExpansionRoot(contentClient.Folder));
+                    string contentRoot = await Task.Run(() => HubLibrary.ValidateFolder(contentClient.Folder, contentClient.Expansion));
                     // TBC clients get an empty add-on list and no graphics, skin or tweak fields.
                     if (contentClient.Expansion == "tbc")
                     {
@@ -561,17 +561,17 @@ namespace GarveNia
                         return await Task.Run(() => new
                         {
                             id = contentClient.Id,
-                            skin = HubContentOptions.ReadCharacterSkinSetting(contentRoot)
+                            skin = CharacterSkinSettings.Inspect(contentRoot)
                         });
                     }
                     return await Task.Run(() => new
                     {
                         id = contentClient.Id,
-                        addons = HubContentOptions.Summary(library, contentClient),
+                        addons = this.addons.List(contentRoot),
                         graphics = HubContentOptions.GraphicsSummary(contentClient, contentRoot, library),
                         skin = HubContentOptions.CharacterSkinSummary(contentClient, contentRoot, library),
-                        tweaks = TweakCatalog.Load(contentRoot).TweaksFor(contentRoot, contentClient.Expansion),
-                        renderer = HubRenderer.Status(contentClient, contentRoot, null, library, launcher.ClientClosedForRenderer(contentClient)),
+                        tweaks = HubExecutableTweaks.Options,
+                        renderer = DxvkRenderer.Inspect(contentRoot, Renderers.Current),
                         graphicsReview = HubContentOptions.ExternalGraphicsReview(library, contentClient, contentRoot)
                     });
                 case "openApproval":
@@ -647,7 +647,7 @@ namespace GarveNia
                     }
                     HubCheckResult contentResult = await RunSingleClient(ClientAction.Update, optionClient, delegate(HubClient selected)
                     {
-                        library.SetContentOption(selected.Id, (string)args["kind"], (string)args["option"], (bool)args["install"]);
+                        HubContentOptions.Choose(library, selected, (string)args["kind"], (string)args["option"], (bool)args["install"]);
                     }, (string)args["kind"] == "graphics" || (string)args["kind"] == "restoreGraphics"
                         ? new[] { (bool)args["install"] ? "visual-install" : "visual-remove" }
                         : Array.Empty<string>());
@@ -794,7 +794,7 @@ namespace GarveNia
                     // The selection is captured before any await so later changes do not alter
                     // this launch.
                     List<HubClient> selectedClients = ExpansionClients().Where(c => c.Selected).ToList();
-                    BeginMeasuredClients(selectedClients, "launch");
+                    BeginMeasuredClients(selectedClients, new[] { "launch" });
                     busy = true;
                     PushState();
                     try

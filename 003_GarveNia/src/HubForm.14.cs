@@ -46,6 +46,15 @@ namespace GarveNia
             }
         }
 
+        /// <summary>The status line after the deferred client pass: how many need attention.</summary>
+        private static string Describe(HubClientIntegrity.Report report)
+        {
+            int missing = report.Clients.Count(entry => entry.State == "missing");
+            if (report.Clients.Count == 0) return "";
+            return missing == 0 ? "Clients checked. Check their files before the next launch."
+                : missing + (missing == 1 ? " client folder is" : " client folders are") + " missing or unusable.";
+        }
+
         private void IncidentStepFor(string incident, string stage) => incidents?.Step(incident, stage);
 
         /// <summary>

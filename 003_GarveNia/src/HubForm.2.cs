@@ -196,6 +196,7 @@ namespace GarveNia
                 }
             }
             ConfigureBrowser(browser);
+            if (!MonoForms) WatchDpiChanges();
             // The timer stops first so it fires at most once per Start. It passes true so that a
             // slow "ready" is still accepted while the reload panel is showing.
             openingDeadline.Tick += (s, e) =>

@@ -280,12 +280,24 @@ namespace GarveNia
             base.WndProc(ref message);
         }
 
-        protected override void OnDpiChanged(DpiChangedEventArgs e)
+        // Mono's WinForms has no DPI change event or DeviceDpi, so both are reached only through
+        // methods that are never compiled there.
+        private static readonly bool MonoForms = Type.GetType("Mono.Runtime") != null;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void WatchDpiChanges()
         {
-            base.OnDpiChanged(e);
-            // Deferred so the size is recomputed after the base DPI handling has finished.
-            if (this.library != null && this.IsHandleCreated) this.BeginInvoke(new Action(this.ApplyWindowSize));
+            this.DpiChanged += (sender, e) =>
+            {
+                // Deferred so the size is recomputed after the base DPI handling has finished.
+                if (this.library != null && this.IsHandleCreated) this.BeginInvoke(new Action(this.ApplyWindowSize));
+            };
         }
+
+        private new int DeviceDpi => MonoForms ? 96 : this.FormDeviceDpi();
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private int FormDeviceDpi() => base.DeviceDpi;
 
         private async Task StartupChecks()
         {
@@ -445,7 +457,7 @@ namespace GarveNia
                 bool smoke = this.smokeDirectory != null;
                 // This first pass assumes no clients are running and nothing was tried yet. It is
                 // a cheap early exit before scanning game processes.
-                if (HubAutoUpdate.Decide(this.hubUpdate.View, this.library.Preferences.CheckOnOpen, false, this.ActionsAvailable(), false, false, smoke) == HubAutoUpdate.Decision.None)
+                if (HubAutoUpdate.Decide(this.hubUpdate.View, this.library.Preferences.CheckOnOpen, false, this.ActionsAvailable(), false, false, smoke) == HubAutoUpdate.Decision.No)
                 {
                     this.autoUpdateWaitingForWindow = false;
                     return;

@@ -581,6 +581,7 @@ namespace GarveNia
             // original choice.
             string installedKey = null;
             activeInstallExpansion = downloadExpansion;
+            activeInstallAction = measurementId;
             diagnosticAction = "client-install";
             diagnosticOutcome = "working";
             try
@@ -592,9 +593,8 @@ namespace GarveNia
                     record => InstallClient(args, downloadExpansion, record,
                         client => installedKey = accounts.ReportConnectionKey),
                     lifetime.Token,
-                    (error, clientId) => actionStats?.FinishClientInstallAttempt(
-                        measurementId, "failed", HubOperationHistory.FailureCode(error),
-                        installedKey, clientId, null, null));
+                    (error, clientId) => actionStats?.FinishWithCause(
+                        measurementId, "failed", HubOperationHistory.FailureCode(error)));
                 actionStats?.Finish(measurementId, "completed", installedKey);
                 diagnosticOutcome = "completed";
                 return installedClientId;
@@ -849,7 +849,7 @@ namespace GarveNia
                     // An install is its own named operation; stepping an
                     // unrelated launch or startup incident from here would
                     // cross bundles belonging to other operation ids.
-                    actionStats.Progress(measurement.Action, i.Step, i.Retrying);
+                    actionStats?.ObserveInstall(activeInstallAction, i);
                     // Progress can arrive on worker threads, so the UI fields are set through
                     // BeginInvoke.
                     BeginInvoke((Action)(() =>
@@ -880,14 +880,10 @@ namespace GarveNia
                     throw new IOException("The download expansion changed.");
                 }
                 string archiveRoot = await Task.Run(() =>
-                    accounts.DownloadClientPayloadSafelyAsync(package,
+                    accounts.DownloadClientAsync(package,
                         payloadCacheDirectory,
-                        fraction => progress(new HubCopyProgress(
-                            "Downloading " + HubClientBackups.VerificationPhrase + "…",
-                            (int)Math.Round(fraction * 100),
-                            "download",
-                            fraction < savedBytes / (double)Math.Max(1L, package.Size))),
-                        attempt.Token),
+                        progress,
+                        attempt.Token, 0, saved => savedBytes = saved),
                     attempt.Token);
                 // Path roots are compared without case, so C:\ and c:\ count as the same drive.
                 bool sameDrive = string.Equals(
@@ -898,50 +894,25 @@ namespace GarveNia
                 HubClient added = null;
                 string folder = await Task.Run(async () =>
                 {
-                    return await HubClientInstaller.InstallPayloadAndRegisterAsync(
-                        dataDirectory, archiveRoot, requested, name, "stopped",
-                        client =>
+                    return await HubClientInstaller.InstallAsync(package,
+                        reserve => Task.FromResult(archiveRoot), requested, registered,
+                        (stage, token) => launcher.PrepareDownloadedClientAsync(new HubClient { Id = Guid.NewGuid().ToString("N"),
+                            Name = name, Folder = stage, Expansion = package.Expansion }, token, progress),
+                        accounts.RequireClientDownloadAccessAsync, progress, attempt.Token,
+                        Path.Combine(dataDirectory, "ClientInstalls"), websiteEnvironment.WebsiteUri.AbsoluteUri, null,
+                        (destination, verify) =>
                         {
-                            library.Add(client);
+                            verify();
+                            HubClient client = library.AddValidated(destination, name, null, package.Expansion);
                             // Expose the fresh record before backup planning
                             // or final persistence can fail.
                             added = client;
                             registeredClient(client);
                         },
-                        (client, description) =>
-                        {
-                            actionStats?.ClientInstallFinalized(client);
-                            // A save that returns false is turned into its exception so the
-                            // install fails instead of finishing unsaved.
-                            if (!library.Save()) throw library.SaveException();
-                        },
-                        library.Preferences.CloseBotWithGame,
-                        () => library.Preferences.IncludeSettingsInBackups,
-                        async prepared =>
-                        {
-                            if (library.BackupDestination == null) return null;
-                            actionStats?.ClientBackupStarted(added.Id, "install");
-                            BeginInvoke((Action)(() => status = "Creating a recovery backup…"));
-                            return await ClonePreparedClientAsync(
-                                added, prepared, savedBytes > 0
-                                    ? "retry-retained(" + Math.Min(999,
-                                        (int)(savedBytes / Math.Max(1L, package.Size / 100))) + ")"
-                                    : "retained");
-                        },
-                        sameDrive,
-                        attempt.Token,
-                        progress);
+                        name);
                 }, attempt.Token);
                 // The new client's file check is queued for the next idle poll.
                 pendingClientChecks.Add(added.Id);
-                try
-                {
-                    await Task.Run(() => HubAccountFiles.LogOutWriting(Path.Combine(folder, ".runelite"), folder));
-                }
-                catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
-                {
-                    // Clean-up is best effort; the client stays installed.
-                }
                 if (downloadExpansion == "vanilla")
                 {
                     string scalingProblem;

@@ -77,9 +77,9 @@ namespace GarveNia
                             if (CharacterModelSupport.CanUseStandardRendering(client.GraphicsProfile, current.AppliedGraphicsProfile, current.GraphicsVerified, out reason)) verifiedPatch = current.VerifiedPatchSha256;
                             else if (standard) throw new IOException(reason);
                         }
-                        // Recovery and rollback always use "legacy" with factor 1. Only rollback
-                        // passes a generation, and every other command passes 0.
-                        status = await Task.Run(() => CharacterTextures.Set(root, verifiedPatch, command == "skinSetting" ? "rendered" : "legacy", command == "skinSetting" ? (int)(long)args["factor"] : 1, command == "skinRollback" ? (long)args["generation"] : 0), operation.Token);
+                        // Recovery completes an interrupted change and rollback undoes the last
+                        // one; both pass the verified patch, when there is one.
+                        status = await Task.Run(() => new SkinSettingState { standard = standard, verifiedPatch = verifiedPatch, action = new RendererActionState { scope = new RendererOperationState { form = this, client = client, root = root, command = command, args = args, operation = operation } } }.ApplySkinSetting(), operation.Token);
                     }
                     else if (command == "externalGraphicsRetire" || command == "externalGraphicsRestore" || command == "externalGraphicsRecover")
                     {
@@ -89,7 +89,7 @@ namespace GarveNia
                     else
                     {
                         if (!transferring) { status = "Checking the optional renderer…"; PushState(); }
-                        status = await Task.Run(() => CharacterTextures.RunRenderer(launcher.RootDirectory, client.Expansion, root, command == "rendererRemove" ? "remove" : "refresh", rendererProgress, operation.Token), operation.Token);
+                        status = await Task.Run(() => new RendererActionState { transferring = transferring, rendererProgress = rendererProgress, scope = new RendererOperationState { form = this, client = client, root = root, command = command, args = args, operation = operation } }.RunRendererAction(), operation.Token);
                     }
                     diagnosticOutcome = "completed";
                 }

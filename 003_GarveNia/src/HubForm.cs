@@ -151,6 +151,8 @@ namespace GarveNia
         private UnhandledExceptionEventHandler reportFatalHandler;
         private bool pollingReports;
         private string activeInstallExpansion;
+        // The usage receipt of the running download, which its install progress advances.
+        private string activeInstallAction;
         private string reportOwner;
         private long? reportGeneration;
         private Newtonsoft.Json.Linq.JObject reportView;

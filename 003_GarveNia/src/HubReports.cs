@@ -98,6 +98,18 @@ internal sealed class HubReports {
  /// remove the report from the queue.
  /// </summary>
  private async Task<bool> SendAutomatic(HubReport report,long revision,Func<HubReport,CancellationToken,Task> send,CancellationToken cancel){using(var attempt=CancellationTokenSource.CreateLinkedTokenSource(cancel)){try{Task pending;lock(sync){if(!Enabled||revision!=consentRevision||!saved.Queue.Contains(report))return false;attempt.Token.ThrowIfCancellationRequested();activeAutomaticSend=attempt;pending=send(report,attempt.Token);}await pending.ConfigureAwait(false);return true;}finally{lock(sync)if(activeAutomaticSend==attempt)activeAutomaticSend=null;}}}
+ /// <summary>
+ /// Sends the reports this owner may send, oldest first, and on a manual send the player's own
+ /// reports first. A report's wire choices are fixed and saved on its first send, so a retry keeps
+ /// its shape; a receiver without a fixed choice leaves the report waiting. A refused report is
+ /// dropped so it cannot block the queue; any other failure stops the pass and keeps the rest.
+ /// </summary>
+ internal async Task FlushAsync(string owner,Func<HubReport,CancellationToken,Task> send,CancellationToken cancel,bool history,bool install,bool details,bool manual,bool timeline){await sending.WaitAsync(cancel).ConfigureAwait(false);try{List<HubReport> due;lock(sync){if(unreadable)return;due=saved.Queue.Where(r=>!r.PendingOwner&&(r.Owner==owner||r.Owner=="")).OrderBy(r=>manual&&r.Kind!="bug"?1:0).ToList();}foreach(HubReport report in due){cancel.ThrowIfCancellationRequested();if(!PrepareWires(report,history,install,details,timeline))continue;try{if(report.Kind=="bug")await send(report,cancel).ConfigureAwait(false);else{long? grant=AutomaticGrant;if(grant==null||!await SendAutomatic(report,grant.Value,send,cancel).ConfigureAwait(false))continue;}}catch(HubReportItemRejected){Delivered(report,false);continue;}Delivered(report,true);}}finally{sending.Release();}}
+ /// <summary>
+ /// An incident timeline goes only to the connection it was recorded under.
+ /// </summary>
+ private bool PrepareWires(HubReport r,bool history,bool install,bool details,bool timeline){lock(sync){if(!saved.Queue.Contains(r)||r.HistoryWire==true&&!history||r.InstallWire==true&&!install||r.DetailsWire==true&&!details||r.TimelineWire==true&&!timeline)return false;if(r.HistoryWire!=null&&r.InstallWire!=null&&r.DetailsWire!=null&&r.TimelineWire!=null)return true;r.HistoryWire=r.HistoryWire??history;r.InstallWire=r.InstallWire??install;r.DetailsWire=r.DetailsWire??details;r.TimelineWire=r.TimelineWire??(timeline&&(r.IncidentConnection==null||r.IncidentConnection==saved.OwnerConnection));try{Save();return true;}catch{return false;}}}
+ private void Delivered(HubReport r,bool received){lock(sync){saved.Queue.Remove(r);if(received&&r==lastManual)lastManualReceived=true;UpdateStatus();try{Save();}catch{Status="Reports could not be saved. Normal launcher use is unaffected.";}}}
  internal bool IsPending(string id){lock(sync)return saved.Queue.Any(r=>r.Id==id);}
  /// <summary>
  /// Keeps the first of each matching launcher error or crash, then drops the oldest automatic

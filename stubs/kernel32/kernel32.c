@@ -160,8 +160,8 @@ static int mono_ready(void)
     void *monoio = mono_class_from_name_(mono_get_corlib_(), "System.IO", "MonoIO");
     if (!monoio) return 0;
     mono_open = mono_method_desc_search_in_class_(mono_method_desc_new_(
-        ":Open(string,System.IO.FileMode,System.IO.FileAccess,System.IO.FileShare,System.IO.FileOptions,System.IO.MonoIOError&)", 0), monoio);
-    mono_close = mono_method_desc_search_in_class_(mono_method_desc_new_(":Close(intptr,System.IO.MonoIOError&)", 0), monoio);
+        ":Open(string,FileMode,FileAccess,FileShare,FileOptions,MonoIOError&)", 0), monoio);
+    mono_close = mono_method_desc_search_in_class_(mono_method_desc_new_(":Close(intptr,MonoIOError&)", 0), monoio);
     return mono_open && mono_close;
 }
 
@@ -197,16 +197,16 @@ HANDLE CreateFileW(const WCHAR *name, uint32_t access, int share, void *security
     if (creation < 1 || creation > 5) return fail(ERROR_INVALID_PARAMETER), INVALID_HANDLE_VALUE;
     char *path = utf8(name);
     if (!path) return fail(ERROR_INVALID_PARAMETER), INVALID_HANDLE_VALUE;
-    int read = (access & (GENERIC_READ | GENERIC_ALL | 0x1)) != 0;
-    int write = (access & (GENERIC_WRITE | GENERIC_ALL | 0x2 | 0x4)) != 0;
-    int oflags = O_CLOEXEC | dispositions[creation] | (write ? (read ? O_RDWR : O_WRONLY) : O_RDONLY);
+    int reading = (access & (GENERIC_READ | GENERIC_ALL | 0x1)) != 0;
+    int writing = (access & (GENERIC_WRITE | GENERIC_ALL | 0x2 | 0x4)) != 0;
+    int oflags = O_CLOEXEC | dispositions[creation] | (writing ? (reading ? O_RDWR : O_WRONLY) : O_RDONLY);
     // Open-reparse-point opens a link itself, which Linux allows only as a path descriptor.
     if (flags & FILE_FLAG_OPEN_REPARSE_POINT) oflags |= O_NOFOLLOW;
     int fd = open(path, oflags, 0666);
     if (fd < 0 && errno == ELOOP && (flags & FILE_FLAG_OPEN_REPARSE_POINT))
         fd = open(path, O_PATH | O_NOFOLLOW | O_CLOEXEC);
     // Access 0 asks for no data, so it needs no read permission either.
-    else if (fd < 0 && errno == EACCES && !read && !write)
+    else if (fd < 0 && errno == EACCES && !reading && !writing)
         fd = open(path, O_PATH | O_CLOEXEC | (oflags & O_NOFOLLOW));
     int saved = errno;
     free(path);
@@ -226,8 +226,8 @@ HANDLE CreateFileW(const WCHAR *name, uint32_t access, int share, void *security
     }
     if (S_ISLNK(st.st_mode)) return fd;
     // FileAccess: Read 1, Write 2, ReadWrite 3; a directory is reopened for reading only.
-    int managed = S_ISDIR(st.st_mode) || !write ? 1 : read ? 3 : 2;
-    return adopt(fd, managed, share & 7, read || write);
+    int managed = S_ISDIR(st.st_mode) || !writing ? 1 : reading ? 3 : 2;
+    return adopt(fd, managed, share & 7, reading || writing);
 }
 
 int CloseHandle(HANDLE handle)

@@ -1,0 +1,11 @@
+// Stand-in for the WebView2 browser engine: it renders nothing; the page's messages are read
+// from standard input and what is sent to the page is written to standard output.
+namespace Microsoft.Web.WebView2.Core
+{
+    public class CoreWebView2WebResourceResponseView
+    {
+        internal CoreWebView2WebResourceResponseView(int statusCode) { StatusCode = statusCode; }
+
+        public int StatusCode { get; private set; }
+    }
+}

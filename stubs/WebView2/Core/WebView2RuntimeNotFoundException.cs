@@ -1,0 +1,10 @@
+// Stand-in for the WebView2 browser engine: it renders nothing; the page's messages are read
+// from standard input and what is sent to the page is written to standard output.
+namespace Microsoft.Web.WebView2.Core
+{
+    // Thrown when a browser folder is named that does not exist.
+    public class WebView2RuntimeNotFoundException : System.Exception
+    {
+        public WebView2RuntimeNotFoundException(string message) : base(message) { }
+    }
+}
