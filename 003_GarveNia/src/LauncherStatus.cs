@@ -75,8 +75,11 @@ namespace GarveNia
         {
             string detail = string.Join(Environment.NewLine, session.Details);
             if (!configured) detail = "This build has no update channel." + (detail.Length == 0 ? "" : Environment.NewLine + detail);
-            StatusTone tone = session.CanPlay ? StatusTone.Normal : StatusTone.Alert;
-            return new View(session.Summary, detail, tone, session.CanPlay, session.MustExit, null);
+            // A session that is ready without an update result started offline: the check itself
+            // did not happen, so the verb reports it as failed.
+            bool checkedAndReady = session.CanPlay && session.Update != null;
+            StatusTone tone = checkedAndReady ? StatusTone.Normal : StatusTone.Alert;
+            return new View(session.Summary, detail, tone, checkedAndReady, session.MustExit, null);
         }
     }
 }

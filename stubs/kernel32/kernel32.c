@@ -77,7 +77,8 @@ static int fail_errno(void)
     return fail(win32_error(errno));
 }
 
-/* UTF-16 from Mono to a malloc'd UTF-8 string; unpaired surrogates become U+FFFD. */
+/* UTF-16 from Mono to a malloc'd UTF-8 string; unpaired surrogates become U+FFFD. A backslash is a
+   separator on Windows, so it becomes '/', as MONO_IOMAP does for the managed file calls. */
 static char *utf8(const WCHAR *s)
 {
     size_t n = 0;
@@ -91,6 +92,7 @@ static char *utf8(const WCHAR *s)
             c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
         else if (c >= 0xD800 && c < 0xE000)
             c = 0xFFFD;
+        if (c == '\\') c = '/';
         if (c < 0x80) *p++ = (char)c;
         else if (c < 0x800) { *p++ = 0xC0 | c >> 6; *p++ = 0x80 | (c & 0x3F); }
         else if (c < 0x10000) { *p++ = 0xE0 | c >> 12; *p++ = 0x80 | (c >> 6 & 0x3F); *p++ = 0x80 | (c & 0x3F); }
