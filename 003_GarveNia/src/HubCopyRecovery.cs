@@ -141,6 +141,10 @@ namespace GarveNia {
             // delete access that UnlinkFile needs.
             var handle = CreateFileW(path, 0x80000100u | (remove ? 0x00010000u : 0), sharing, IntPtr.Zero, 3, 0x00200000, IntPtr.Zero);
             if (handle.IsInvalid) { handle.Dispose(); throw new IOException("A temporary client file is in use or inaccessible."); }
+            // Mono's FileStream leaves a handle it is given open on Dispose, so there it owns the raw handle.
+#pragma warning disable 618
+            if (Type.GetType("Mono.Runtime") != null) { IntPtr raw = handle.DangerousGetHandle(); handle.SetHandleAsInvalid(); return new FileStream(raw, FileAccess.Read, true, 1); }
+#pragma warning restore 618
             return new FileStream(handle, FileAccess.Read, 1);
         }
         internal static void SetMetadata(FileStream file, long modified, FileAttributes attributes) {
