@@ -530,7 +530,8 @@ namespace GarveNia
             // A changed generation means the account connection changed while loading, so this
             // result is thrown away.
             if (generation != this.accountGeneration) throw new InvalidOperationException("Log in or create an account before using the launcher.");
-            HubSignInGate.RequireCommand(HubSignInGate.IsSignedIn(this.accounts.IsConnected, true, this.authorization != null, this.disconnecting), "launch");
+            // The sign-in's own read (under its token) is not refused as a pending approval.
+            HubSignInGate.RequireCommand(HubSignInGate.IsSignedIn(this.accounts.IsConnected, true, this.authorization != null && operationToken != this.authorization.Token, this.disconnecting), "launch");
             if (!this.AcceptAccountDirectory(loaded, publisherRead))
             {
                 if (this.accountDirectoryStale || this.directory == null) throw new InvalidOperationException("Refresh accounts to verify this profile.");

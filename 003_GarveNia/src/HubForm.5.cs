@@ -983,9 +983,10 @@ namespace GarveNia
             {
                 throw new InvalidOperationException("Unrecognized website address.");
             }
-            // Shell execution opens the address in the default browser.
-            Process.Start(new ProcessStartInfo(uri.AbsoluteUri)
-                { UseShellExecute = true });
+            // Shell execution opens the address in the default browser; Mono's shell cannot open an
+            // address, so off Windows the desktop's opener does.
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(uri.AbsoluteUri)
+                { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + uri.AbsoluteUri + "\"") { UseShellExecute = false });
         }
     }
 }

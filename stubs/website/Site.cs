@@ -1,0 +1,525 @@
+// Stand-in for the accounts website: what it keeps (codes, tokens, sessions) and how it answers
+// each address the launcher calls. Every answer is JSON with a boolean "ok", as the launcher expects.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace WebsiteStandIn
+{
+    internal sealed class Site
+    {
+        private const string ReadScope = "accounts:read";
+        private const string WebsiteScope = "accounts:read website:session";
+        private const int PollInterval = 5;
+        private const int TokenSeconds = 30 * 24 * 3600;
+        private static readonly string[] Views = { "login", "register", "accounts", "security", "activity", "devices", "donations" };
+
+        private readonly object sync = new object();
+        private readonly string accountsFile;
+        private readonly bool browser;
+        private readonly int codeSeconds;
+        private readonly Dictionary<string, Device> devices = new Dictionary<string, Device>();
+        private readonly Dictionary<string, Grant> tokens = new Dictionary<string, Grant>();
+        private readonly Dictionary<string, Browser> browserAttempts = new Dictionary<string, Browser>();
+        private readonly Dictionary<string, Handoff> handoffs = new Dictionary<string, Handoff>();
+        private readonly Dictionary<string, string> sessions = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> reports = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> startupGrants = new Dictionary<string, string>();
+
+        internal Uri Root { get; private set; }
+
+        internal Site(Uri root, string accountsFile, bool browser, int codeSeconds)
+        {
+            Root = root;
+            this.accountsFile = accountsFile;
+            this.browser = browser;
+            this.codeSeconds = codeSeconds;
+        }
+
+        internal void Command(string line)
+        {
+            string[] words = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return;
+            lock (sync)
+            {
+                if (words[0] == "approve" && words.Length == 2)
+                {
+                    // The code is matched as the page would read it: any case, hyphen optional.
+                    string wanted = words[1].Replace("-", "").ToUpperInvariant();
+                    Device device = devices.Values.FirstOrDefault(d => d.UserCode.Replace("-", "") == wanted);
+                    if (device == null || device.Expires <= DateTime.UtcNow)
+                    {
+                        Event("refused", "user_code", words[1], "reason", "unknown or expired code");
+                        return;
+                    }
+                    device.Approved = true;
+                    Event("approved", "user_code", device.UserCode);
+                }
+                else if (words[0] == "approve-browser" && words.Length == 2)
+                {
+                    Browser attempt;
+                    if (!browserAttempts.TryGetValue(words[1], out attempt) || attempt.Expires <= DateTime.UtcNow)
+                    {
+                        Event("refused", "state", words[1], "reason", "unknown or expired sign-in");
+                        return;
+                    }
+                    attempt.Code = Hex(32);
+                    // The website sends the browser to this link, which hands the code to the launcher.
+                    Event("approved", "callback", "garvenia://authorize/?state=" + words[1] + "&code=" + attempt.Code);
+                }
+                else if (words[0] == "revoke" && words.Length == 1)
+                {
+                    tokens.Clear();
+                    sessions.Clear();
+                    Event("revoked");
+                }
+                else Event("unknown-command", "line", line);
+            }
+        }
+
+        internal void Handle(HttpListenerContext context)
+        {
+            HttpListenerRequest request = context.Request;
+            var record = new JObject { ["method"] = request.HttpMethod, ["path"] = request.Url.AbsolutePath };
+            if (request.Url.Query.Length > 0) record["query"] = request.Url.Query.Substring(1);
+            Answer answer;
+            try
+            {
+                string body = request.HasEntityBody
+                    ? new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd() : "";
+                lock (sync) answer = Route(request, body, record);
+            }
+            catch (Exception error) when (error is JsonException || error is FormatException || error is InvalidCastException)
+            {
+                answer = Fail(400, "The request is malformed.");
+            }
+            record["status"] = answer.Status;
+            Write(record);
+            try
+            {
+                HttpListenerResponse response = context.Response;
+                response.StatusCode = answer.Status;
+                foreach (KeyValuePair<string, string> header in answer.Headers) response.AddHeader(header.Key, header.Value);
+                byte[] bytes = Encoding.UTF8.GetBytes(answer.Body ?? "");
+                response.ContentType = answer.ContentType;
+                response.ContentLength64 = bytes.Length;
+                response.OutputStream.Write(bytes, 0, bytes.Length);
+                response.Close();
+            }
+            catch (HttpListenerException) { }
+            catch (IOException) { }
+        }
+
+        private Answer Route(HttpListenerRequest request, string body, JObject record)
+        {
+            string path = request.Url.AbsolutePath;
+            bool get = request.HttpMethod == "GET", post = request.HttpMethod == "POST";
+            if (get && path == "/api/launcher-environment/")
+            {
+                return Json(new JObject
+                {
+                    ["application"] = "norrimex-website", ["version"] = 1,
+                    ["environment"] = "development", ["website_url"] = Root.AbsoluteUri
+                });
+            }
+            if (post && path == "/api/launcher/")
+            {
+                Dictionary<string, string> form = Form(body);
+                string action = Field(form, "action");
+                record["action"] = action;
+                return Launcher(action, form, Bearer(request));
+            }
+            if (get && path == "/api/launcher/")
+            {
+                if (Bearer(request) == null) return Unauthorized();
+                JObject directory = Accounts();
+                directory["ok"] = true;
+                return Json(directory);
+            }
+            if (post && path == "/account/launcher-session/") return Session(request, Form(body));
+            if (get && path == "/account/launcher/") return Page(request);
+            if (get && path == "/") return Html(200, "Website", "<p>The accounts website stand-in. Approve a launcher code with <code>approve CODE</code> on its input.</p>");
+            if (path == "/api/launcher-reports/") return Reports(request, post ? JObject.Parse(body) : null, record);
+            if (post && path == "/api/launcher-startup/")
+            {
+                JObject item = JObject.Parse(body);
+                record["body"] = item;
+                return Startup(item);
+            }
+            return Fail(404, "Not found.");
+        }
+
+        private Answer Launcher(string action, Dictionary<string, string> form, Grant grant)
+        {
+            DateTime now = DateTime.UtcNow;
+            switch (action)
+            {
+                case "start":
+                {
+                    string scope = Field(form, "scope");
+                    if (scope != ReadScope && scope != WebsiteScope) return Fail(400, "Unknown scope.");
+                    var device = new Device
+                    {
+                        Code = Hex(32), Scope = scope, Expires = now.AddSeconds(codeSeconds)
+                    };
+                    // 5 random bytes give the 10 hex of the code, shown as two halves of 5.
+                    string letters = Hex(5).ToUpperInvariant();
+                    device.UserCode = letters.Substring(0, 5) + "-" + letters.Substring(5, 5);
+                    devices[device.Code] = device;
+                    Event("device", "user_code", device.UserCode, "label", Field(form, "label"));
+                    return Json(new JObject
+                    {
+                        ["device_code"] = device.Code, ["user_code"] = device.UserCode,
+                        ["verification_uri_complete"] = Root.AbsoluteUri + "#account-launcher=" + letters,
+                        ["expires_in"] = codeSeconds, ["interval"] = PollInterval
+                    });
+                }
+                case "poll":
+                {
+                    Device device;
+                    string code = Field(form, "device_code") ?? "";
+                    if (!devices.TryGetValue(code, out device)) return Fail(422, "Unknown or used device code.");
+                    if (device.Expires <= now)
+                    {
+                        devices.Remove(code);
+                        return Fail(422, "The device code expired.");
+                    }
+                    // A poll sooner than the interval after the last one is told to slow down.
+                    if (device.LastPoll.AddSeconds(PollInterval - 1) > now)
+                    {
+                        var slow = Fail(429, "Polling too fast.");
+                        slow.Headers["Retry-After"] = PollInterval.ToString();
+                        return slow;
+                    }
+                    device.LastPoll = now;
+                    if (!device.Approved)
+                        return Json(new JObject { ["status"] = "authorization_pending", ["interval"] = PollInterval });
+                    devices.Remove(code);
+                    return Issue(device.Scope);
+                }
+                case "browser-start":
+                {
+                    // Without --browser this is a website from before browser sign-in, which the
+                    // launcher answers by using a device code.
+                    if (!browser) return Fail(404, "Browser sign-in is not available.");
+                    string state = Field(form, "state") ?? "";
+                    string challenge = Field(form, "code_challenge") ?? "";
+                    if (!Regex.IsMatch(state, @"\A[a-f0-9]{64}\z") || !Regex.IsMatch(challenge, @"\A[A-Za-z0-9_-]{43}\z"))
+                        return Fail(400, "Invalid browser sign-in request.");
+                    browserAttempts[state] = new Browser { Challenge = challenge, Expires = now.AddSeconds(codeSeconds) };
+                    Event("browser", "state", state);
+                    return Json(new JObject
+                    {
+                        ["authorization_uri"] = Root.AbsoluteUri + "#account-launcher-auto=" + state,
+                        ["expires_in"] = codeSeconds
+                    });
+                }
+                case "browser-redeem":
+                {
+                    string code = Field(form, "code");
+                    KeyValuePair<string, Browser> attempt = browserAttempts.FirstOrDefault(
+                        a => a.Value.Code != null && a.Value.Code == code);
+                    if (attempt.Value == null || attempt.Value.Expires <= now) return Fail(422, "Unknown or expired sign-in code.");
+                    // The verifier must be the one whose hash started this sign-in.
+                    if (Challenge(Field(form, "code_verifier")) != attempt.Value.Challenge) return Fail(422, "The code verifier does not match.");
+                    browserAttempts.Remove(attempt.Key);
+                    return Issue(WebsiteScope);
+                }
+                case "web-session":
+                {
+                    if (grant == null) return Unauthorized();
+                    if (grant.Scope != WebsiteScope) return Fail(403, "This launcher connection cannot manage the website account.");
+                    string challenge = Field(form, "code_challenge") ?? "";
+                    if (Field(form, "code_challenge_method") != "S256" || !Regex.IsMatch(challenge, @"\A[A-Za-z0-9_-]{43}\z"))
+                        return Fail(400, "Invalid session request.");
+                    string handoff = Hex(32);
+                    handoffs[handoff] = new Handoff { Challenge = challenge, Expires = now.AddSeconds(60) };
+                    return Json(new JObject
+                    {
+                        ["method"] = "POST", ["handoff_code"] = handoff,
+                        ["session_uri"] = Root.AbsoluteUri + "account/launcher-session/", ["expires_in"] = 60
+                    });
+                }
+                case "disconnect":
+                {
+                    if (grant == null) return Unauthorized();
+                    tokens.Remove(grant.Token);
+                    Event("disconnected");
+                    return Json(new JObject { ["status"] = "disconnected" });
+                }
+                case "publisher-authorize":
+                {
+                    if (grant == null) return Unauthorized();
+                    if (Accounts()["publisher"]?.Type != JTokenType.Boolean || !(bool)Accounts()["publisher"])
+                        return Fail(403, "This website account is not a publisher.");
+                    return Json(new JObject { ["publisher"] = true, ["action"] = Field(form, "operation") });
+                }
+                default:
+                    return Fail(400, "Unknown action.");
+            }
+        }
+
+        private Answer Issue(string scope)
+        {
+            var grant = new Grant { Token = Hex(12) + "." + Hex(32), Scope = scope, Expires = DateTime.UtcNow.AddSeconds(TokenSeconds) };
+            tokens[grant.Token] = grant;
+            Event("token", "scope", scope);
+            return Json(new JObject
+            {
+                ["status"] = "authorized", ["access_token"] = grant.Token, ["token_type"] = "Bearer",
+                ["scope"] = scope, ["expires_in"] = TokenSeconds
+            });
+        }
+
+        /// <summary>The native handoff: a one-use code, its verifier, and the website's own origin.</summary>
+        private Answer Session(HttpListenerRequest request, Dictionary<string, string> form)
+        {
+            if (request.Headers["Origin"] != Root.GetLeftPart(UriPartial.Authority)) return Fail(403, "Foreign origin.");
+            Handoff handoff;
+            string code = Field(form, "handoff_code") ?? "";
+            if (!handoffs.TryGetValue(code, out handoff)) return Fail(422, "Unknown or used handoff.");
+            handoffs.Remove(code);
+            if (handoff.Expires <= DateTime.UtcNow || Challenge(Field(form, "code_verifier")) != handoff.Challenge)
+                return Fail(422, "Expired handoff or wrong verifier.");
+            string view = Views.Contains(Field(form, "view")) ? Field(form, "view") : "accounts";
+            string session = Hex(32);
+            sessions[session] = view;
+            var answer = new Answer { Status = 303, ContentType = "text/plain", Body = "" };
+            answer.Headers["Set-Cookie"] = "standin_session=" + session + "; Path=/; HttpOnly";
+            answer.Headers["Location"] = Root.AbsoluteUri + "account/launcher/?view=" + view;
+            return answer;
+        }
+
+        private Answer Page(HttpListenerRequest request)
+        {
+            string view = request.QueryString["view"];
+            if (!Views.Contains(view)) return Html(404, "Not found", "<p>No such account page.</p>");
+            Cookie cookie = request.Cookies["standin_session"];
+            bool signedIn = cookie != null && sessions.ContainsKey(cookie.Value);
+            if (view == "login" || view == "register" || !signedIn)
+            {
+                return Html(200, view == "register" ? "Create account" : "Log in",
+                    "<p>Sign in on the website, then approve the code the launcher shows. The stand-in approves a code with <code>approve CODE</code> on its input.</p>");
+            }
+            var list = new StringBuilder("<ul>");
+            foreach (JToken account in (Accounts()["accounts"] as JArray) ?? new JArray())
+                list.Append("<li>").Append(WebUtility.HtmlEncode((string)account["username"])).Append("</li>");
+            return Html(200, "Account · " + view, list.Append("</ul>").ToString());
+        }
+
+        private Answer Reports(HttpListenerRequest request, JObject body, JObject record)
+        {
+            if (Bearer(request) == null) return Unauthorized();
+            if (body == null)
+            {
+                if (request.QueryString["view"] != "context") return Fail(404, "This report view is not offered.");
+                // One website user owns every token here: the one whose accounts file is served.
+                return Json(new JObject { ["owner"] = Sha256(accountsFile) });
+            }
+            record["body"] = body;
+            string action = (string)body["action"];
+            switch (action)
+            {
+                case "submit":
+                {
+                    string id = (string)body["report"]?["id"];
+                    string text = body["report"]?.ToString(Formatting.None);
+                    string known;
+                    if (id == null) return Fail(400, "The report has no id.");
+                    if (reports.TryGetValue(id, out known) && known != text) return Fail(409, "Report identifier conflict.");
+                    reports[id] = text;
+                    return Json(new JObject { ["report_id"] = id, ["status"] = "received" });
+                }
+                case "action-stats":
+                    return Json(new JObject { ["id"] = body["event"]?["id"], ["revision"] = body["event"]?["revision"] });
+                case "journey":
+                    return Json(new JObject
+                    {
+                        ["id"] = body["event"]?["id"], ["revision"] = body["event"]?["revision"],
+                        ["proof"] = Sha256((string)body["event"]?["id"] ?? "")
+                    });
+                case "reliability":
+                    return Json(new JObject { ["bucket_id"] = body["bucket"]?["id"], ["revision"] = Revision(body["bucket"] as JObject) });
+                default:
+                    return Fail(400, "Unknown report action.");
+            }
+        }
+
+        /// <summary>A bucket's revision is the sum of its counters, as the launcher counts it.</summary>
+        private static long Revision(JObject bucket)
+        {
+            long sum = 0;
+            foreach (string name in new[] { "attempts", "completed", "failed", "cancelled" })
+                if (bucket?[name]?.Type == JTokenType.Integer) sum += (long)bucket[name];
+            return sum;
+        }
+
+        /// <summary>Startup reports need no sign-in: a grant bound to the payload's digest, then the payload.</summary>
+        private Answer Startup(JObject item)
+        {
+            switch ((string)item["action"])
+            {
+                case "grant":
+                {
+                    string digest = (string)item["digest"] ?? "";
+                    if (!Regex.IsMatch(digest, @"\A[a-f0-9]{64}\z")) return Fail(422, "Invalid digest.");
+                    string grant = DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeSeconds() + "." + Hex(32);
+                    startupGrants[grant] = digest;
+                    return Json(new JObject { ["grant"] = grant });
+                }
+                case "submit":
+                {
+                    string digest, payload = (string)item["payload"] ?? "";
+                    if (!startupGrants.TryGetValue((string)item["grant"] ?? "", out digest) || digest != Sha256(payload))
+                        return Fail(422, "The grant does not match this report.");
+                    startupGrants.Remove((string)item["grant"]);
+                    string id = (string)JObject.Parse(payload)["id"] ?? "";
+                    if (id.Length < 8) return Fail(422, "The report has no id.");
+                    return Json(new JObject { ["report_id"] = id, ["status"] = "received", ["reference"] = id.Substring(0, 8) });
+                }
+                default:
+                    return Fail(400, "Unknown startup report action.");
+            }
+        }
+
+        private Grant Bearer(HttpListenerRequest request)
+        {
+            string header = request.Headers["Authorization"] ?? "";
+            if (!header.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
+            Grant grant;
+            if (!tokens.TryGetValue(header.Substring(7), out grant)) return null;
+            if (grant.Expires > DateTime.UtcNow) return grant;
+            tokens.Remove(grant.Token);
+            return null;
+        }
+
+        private JObject Accounts()
+        {
+            return JObject.Parse(File.ReadAllText(accountsFile));
+        }
+
+        private static Dictionary<string, string> Form(string body)
+        {
+            var form = new Dictionary<string, string>();
+            foreach (string pair in body.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int equals = pair.IndexOf('=');
+                string name = Uri.UnescapeDataString((equals < 0 ? pair : pair.Substring(0, equals)).Replace('+', ' '));
+                form[name] = equals < 0 ? "" : Uri.UnescapeDataString(pair.Substring(equals + 1).Replace('+', ' '));
+            }
+            return form;
+        }
+
+        private static string Field(Dictionary<string, string> form, string name)
+        {
+            string value;
+            return form.TryGetValue(name, out value) ? value : null;
+        }
+
+        private static string Challenge(string verifier)
+        {
+            using (SHA256 sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier ?? "")))
+                    .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
+
+        private static string Sha256(string text)
+        {
+            using (SHA256 sha = SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
+        }
+
+        private static string Hex(int bytes)
+        {
+            var random = new byte[bytes];
+            using (RandomNumberGenerator generator = RandomNumberGenerator.Create()) generator.GetBytes(random);
+            return BitConverter.ToString(random).Replace("-", "").ToLowerInvariant();
+        }
+
+        private static Answer Json(JObject value)
+        {
+            value["ok"] = true;
+            return new Answer { Status = 200, ContentType = "application/json", Body = value.ToString(Formatting.None) };
+        }
+
+        private static Answer Fail(int status, string message)
+        {
+            return new Answer
+            {
+                Status = status, ContentType = "application/json",
+                Body = new JObject { ["ok"] = false, ["message"] = message }.ToString(Formatting.None)
+            };
+        }
+
+        private static Answer Unauthorized()
+        {
+            return Fail(401, "Website connection expired or was revoked.");
+        }
+
+        private static Answer Html(int status, string title, string content)
+        {
+            return new Answer
+            {
+                Status = status, ContentType = "text/html; charset=utf-8",
+                Body = "<!DOCTYPE html><html><head><title>" + WebUtility.HtmlEncode(title) + "</title></head><body><h1>"
+                    + WebUtility.HtmlEncode(title) + "</h1>" + content + "</body></html>"
+            };
+        }
+
+        internal void Event(string name, params string[] fields)
+        {
+            var record = new JObject { ["event"] = name };
+            for (int i = 0; i + 1 < fields.Length; i += 2) record[fields[i]] = fields[i + 1];
+            Write(record);
+        }
+
+        private static void Write(JObject record)
+        {
+            lock (Console.Out)
+            {
+                Console.Out.WriteLine(record.ToString(Formatting.None));
+                Console.Out.Flush();
+            }
+        }
+
+        private sealed class Answer
+        {
+            internal int Status;
+            internal string ContentType;
+            internal string Body;
+            internal readonly Dictionary<string, string> Headers = new Dictionary<string, string>();
+        }
+
+        private sealed class Device
+        {
+            internal string Code, UserCode, Scope;
+            internal DateTime Expires, LastPoll;
+            internal bool Approved;
+        }
+
+        private sealed class Grant
+        {
+            internal string Token, Scope;
+            internal DateTime Expires;
+        }
+
+        private sealed class Browser
+        {
+            internal string Challenge, Code;
+            internal DateTime Expires;
+        }
+
+        private sealed class Handoff
+        {
+            internal string Challenge;
+            internal DateTime Expires;
+        }
+    }
+}
