@@ -28,6 +28,8 @@ namespace GarveNia.Tests
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
             start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // An address the window opens goes to an opener a test put in the home, if any.
+            start.EnvironmentVariables["PATH"] = Path.Combine(home, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             return Process.Start(start);
         }
 
