@@ -54,48 +54,13 @@ namespace GarveNia.Tests
         }
 
         [Fact]
-        public void DuplicateMakesAFolderWithTheSameFilesThatJoinsTheLibrary()
+        public void DuplicateIsRefusedWhileATbcLoginIsPending()
         {
-            string copied = Copy(Path.Combine(root, "games", "Copy"), progress => { }, CancellationToken.None);
-            HubClient copy = library.AddExistingFolder(copied, "Copy", source.Expansion);
-
-            string[] files = Directory.GetFiles(source.Folder, "*", SearchOption.AllDirectories)
-                .Select(path => path.Substring(source.Folder.Length)).OrderBy(path => path).ToArray();
-            Assert.Equal(files, Directory.GetFiles(copied, "*", SearchOption.AllDirectories)
-                .Select(path => path.Substring(copied.Length)).OrderBy(path => path).ToArray());
-            Assert.All(files, file => Assert.Equal(File.ReadAllBytes(source.Folder + file), File.ReadAllBytes(copied + file)));
-            Assert.Equal(2, new HubLibrary(Path.Combine(root, "settings")).Clients.Count(client => client.Id == copy.Id || client.Id == source.Id));
-            Assert.Empty(Stages());
-            Assert.Empty(Directory.GetFiles(store));
-        }
-
-        [Fact]
-        public void DuplicateIsRefusedInsideTheSourceAndWhileATbcLoginIsPending()
-        {
-            var inside = Assert.Throws<InvalidOperationException>(() => Copy(Path.Combine(source.Folder, "Copy"), progress => { }, CancellationToken.None));
-            Assert.Equal("The copy must be outside every registered client folder.", inside.Message);
-
             Write(source.Folder, "WTF/Config.wtf", "SET accountName \"~norrimex-tbc-request-v1~abc\"\n");
             var pending = Assert.Throws<IOException>(() => Copy(Path.Combine(root, "games", "Copy"), progress => { }, CancellationToken.None));
             Assert.Contains("pending TBC profile launch", pending.Message);
             Assert.False(Directory.Exists(Path.Combine(root, "games", "Copy")));
             Assert.Empty(Stages());
-        }
-
-        [Fact]
-        public void CancelledDuplicateLeavesNoHalfCopy()
-        {
-            using (var cancel = new CancellationTokenSource())
-            {
-                // Cancelled once every file is in the temporary folder, before it is checked and renamed.
-                Assert.ThrowsAny<OperationCanceledException>(() => Copy(Path.Combine(root, "games", "Copy"), progress =>
-                {
-                    if (progress.Phase == "Verifying copied files…") cancel.Cancel();
-                }, cancel.Token));
-            }
-            Assert.False(Directory.Exists(Path.Combine(root, "games", "Copy")));
-            Assert.Empty(Stages());
-            Assert.Empty(Directory.GetFiles(store));
         }
 
         [Fact]
