@@ -103,7 +103,7 @@ namespace GarveNia
                     throw new InvalidDataException("A desktop preview needs graphics and cannot update the launcher executable.");
 
                 // Lock the exact rehearsal asset URLs and hashes; Fetch then copies only those files.
-                string prefix = "https://releases.example/files/g" + check.Manifest.Generation + "/";
+                string prefix = "https://release-host.example/files/g" + check.Manifest.Generation + "/";
                 // Files and graphics variants share one table. AddPayload throws on a repeated
                 // URL, so a duplicate makes the whole preview unavailable.
                 foreach (ValidatedFile file in check.Manifest.Files)
@@ -170,8 +170,8 @@ namespace GarveNia
         {
             // Only these two exact addresses are served. Any other address gets a failed result,
             // not an exception.
-            if (manifestUrl != "https://releases.example/files/manifest.json" ||
-                signatureUrl != "https://releases.example/files/manifest.sig")
+            if (manifestUrl != "https://release-host.example/files/manifest.json" ||
+                signatureUrl != "https://release-host.example/files/manifest.sig")
                 return new ManifestFetchResult(null, null,
                     new[] { "The desktop preview manifest address was refused." }, null, null);
             try
@@ -219,7 +219,7 @@ namespace GarveNia
                 files.ContainsKey(url)) throw new InvalidDataException("A rehearsal payload is outside its frozen local tree.");
             // The relative path keeps the generation folder, e.g. ".../files/g7/data/a.pak"
             // becomes "g7/data/a.pak" under root.
-            string relative = url.Substring("https://releases.example/files/".Length);
+            string relative = url.Substring("https://release-host.example/files/".Length);
             files.Add(url, new Payload { Path = Resolve(root, relative), Hash = hash, Size = size });
         }
 
