@@ -17,7 +17,6 @@ namespace GarveNia.Tests
     internal sealed class Rehearsal : IDisposable
     {
         internal const long Generation = 12;
-        private const string Host = "https://release-host.example/files/g12/";
         private readonly RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048);
         private readonly string previewId = Guid.NewGuid().ToString("N");
 
@@ -50,28 +49,29 @@ namespace GarveNia.Tests
         };
 
         /// <summary>The signed release document, as a JSON object the test may change before signing.</summary>
-        internal JObject Manifest()
+        internal JObject Manifest(long generation = Generation)
         {
+            string host = "https://release-host.example/files/g" + generation + "/";
             string exe = Hashing.Sha256File(Path.Combine(Client, "WoW.exe"));
             string patch = Hashing.Sha256Bytes(Files["Data/patch-3.MPQ"]);
             byte[] sharp = Archive("sharp visuals");
             var files = new JArray(new JObject
             {
                 ["path"] = "WoW.exe", ["sha256"] = exe, ["size"] = new FileInfo(Path.Combine(Client, "WoW.exe")).Length,
-                ["url"] = Host + "WoW.exe", ["policy"] = "repair"
+                ["url"] = host + "WoW.exe", ["policy"] = "repair"
             });
-            Payload("WoW.exe", File.ReadAllBytes(Path.Combine(Client, "WoW.exe")));
+            Payload(generation, "WoW.exe", File.ReadAllBytes(Path.Combine(Client, "WoW.exe")));
             foreach (KeyValuePair<string, byte[]> file in Files)
                 files.Add(new JObject
                 {
                     ["path"] = file.Key, ["sha256"] = Hashing.Sha256Bytes(file.Value), ["size"] = file.Value.Length,
-                    ["url"] = Host + file.Key, ["policy"] = "repair"
+                    ["url"] = host + file.Key, ["policy"] = "repair"
                 });
-            foreach (KeyValuePair<string, byte[]> file in Files) Payload(file.Key, file.Value);
-            Payload("Graphics/sharp.MPQ", sharp);
+            foreach (KeyValuePair<string, byte[]> file in Files) Payload(generation, file.Key, file.Value);
+            Payload(generation, "Graphics/sharp.MPQ", sharp);
             return new JObject
             {
-                ["schema"] = 1, ["expansion"] = "vanilla", ["generation"] = Generation,
+                ["schema"] = 1, ["expansion"] = "vanilla", ["generation"] = generation,
                 ["files"] = files,
                 ["profileLogin"] = new JObject
                 {
@@ -85,7 +85,7 @@ namespace GarveNia.Tests
                     {
                         ["id"] = "sharp", ["label"] = "Sharp", ["description"] = "Rehearsal visuals.", ["author"] = "Tester",
                         ["sourceUrl"] = "https://example.org/sharp",
-                        ["file"] = new JObject { ["sha256"] = Hashing.Sha256Bytes(sharp), ["size"] = sharp.Length, ["url"] = Host + "Graphics/sharp.MPQ" }
+                        ["file"] = new JObject { ["sha256"] = Hashing.Sha256Bytes(sharp), ["size"] = sharp.Length, ["url"] = host + "Graphics/sharp.MPQ" }
                     })
                 }
             };
@@ -123,9 +123,9 @@ namespace GarveNia.Tests
             return service;
         }
 
-        private void Payload(string path, byte[] bytes)
+        private void Payload(long generation, string path, byte[] bytes)
         {
-            string target = Path.Combine(Root, "g" + Generation, path.Replace('/', Path.DirectorySeparatorChar));
+            string target = Path.Combine(Root, "g" + generation, path.Replace('/', Path.DirectorySeparatorChar));
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.WriteAllBytes(target, bytes);
         }
