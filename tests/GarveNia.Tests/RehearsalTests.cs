@@ -106,6 +106,32 @@ namespace GarveNia.Tests
         }
 
         [Fact]
+        public async Task AProfileLaunchWritesTheSavedLoginAndItIsRestoredAfter()
+        {
+            HubLaunchService service = rehearsal.Service();
+            HubClient client = rehearsal.NewClient();
+            Assert.True((await Update(service, client, rehearsal.Settings)).CanLaunch);
+            string config = Path.Combine(rehearsal.Client, "WTF", "Config.wtf");
+            File.AppendAllText(config, "SET accountName \"OLDNAME\"\r\n");
+            byte[] before = File.ReadAllBytes(config);
+
+            // As LaunchProfile prepares and applies each slot before the group starts (HubForm.4.cs).
+            HubSavedLogin.Plan plan;
+            string detail;
+            Assert.True(HubSavedLogin.TryPrepare(client.Folder, "PLAYER", "Hero", "secret", client.ProfileLogin,
+                typeof(HubForm).Assembly.GetName().Version, out plan, out detail, client.Expansion, true), detail);
+            Assert.True(HubSavedLogin.Apply(plan, out detail), detail);
+            HubLaunchResult launch = await service.LaunchAsync(client, CancellationToken.None, plan);
+            Assert.True(launch.Started, launch.Summary + " " + launch.Detail);
+            Assert.Contains("SET accountName \"PLAYER secret Hero\"", File.ReadAllText(config));
+            Assert.True(GameWindow.Close("World of Warcraft", TimeSpan.FromSeconds(60)), "the game window did not open");
+            Assert.True(launch.Process.WaitForExit(60000));
+
+            Assert.True(HubSavedLogin.Restore(plan, out detail), detail);
+            Assert.Equal(before, File.ReadAllBytes(config));
+        }
+
+        [Fact]
         public async Task RehearsalsAreRefusedOutsideDevelopmentWithTheReleaseKeyOrWhenChanged()
         {
             HubLaunchService service = null;
