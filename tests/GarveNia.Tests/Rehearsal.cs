@@ -20,10 +20,10 @@ namespace GarveNia.Tests
         private readonly RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048);
         private readonly string previewId = Guid.NewGuid().ToString("N");
 
-        internal Rehearsal(string home)
+        internal Rehearsal(string home, string settings = null)
         {
             Home = home;
-            Settings = Path.Combine(home, "settings");
+            Settings = settings ?? Path.Combine(home, "settings");
             Root = Path.Combine(home, "rehearsal");
             Client = FakeClient.Create(Path.Combine(home, "clients"), "vanilla");
             Directory.CreateDirectory(Settings);
