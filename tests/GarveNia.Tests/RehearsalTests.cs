@@ -127,6 +127,8 @@ namespace GarveNia.Tests
             Assert.True(GameWindow.Close("World of Warcraft", TimeSpan.FromSeconds(60)), "the game window did not open");
             Assert.True(launch.Process.WaitForExit(60000));
 
+            // LaunchProfile restores the login of a client that did not start; one that started
+            // keeps it, as the password dialog tells the player.
             Assert.True(HubSavedLogin.Restore(plan, out detail), detail);
             Assert.Equal(before, File.ReadAllBytes(config));
         }
