@@ -3,6 +3,7 @@
 // player closed it.
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -46,6 +47,50 @@ namespace GarveNia.Tests
             }
         }
 
+        /// <summary>
+        /// Waits for a window with this title and types the text into it, then Return, as key
+        /// events; the window's focused control receives them.
+        /// </summary>
+        internal static bool Type(string title, string text, TimeSpan timeout)
+        {
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            if (display == IntPtr.Zero) return false;
+            try
+            {
+                var clock = Stopwatch.StartNew();
+                IntPtr window = IntPtr.Zero;
+                while (window == IntPtr.Zero && clock.Elapsed < timeout)
+                {
+                    Thread.Sleep(500);
+                    window = Find(display, XDefaultRootWindow(display), title);
+                }
+                if (window == IntPtr.Zero) return false;
+                foreach (string key in text.Select(letter => letter.ToString()).Concat(new[] { "Return" }))
+                {
+                    // An XKeyEvent: type, serial, send_event, display, window, root, subwindow,
+                    // time, x and y, root x and y, then state with the key code.
+                    var message = new long[24];
+                    message[3] = display.ToInt64();
+                    message[4] = window.ToInt64();
+                    message[5] = XDefaultRootWindow(display).ToInt64();
+                    message[10] = (long)XKeysymToKeycode(display, XStringToKeysym(key)) << 32;
+                    message[11] = 1;
+                    foreach (long type in new long[] { 2, 3 })
+                    {
+                        message[0] = type;
+                        XSendEvent(display, window, true, (IntPtr)3, message);
+                    }
+                    XFlush(display);
+                    Thread.Sleep(100);
+                }
+                return true;
+            }
+            finally
+            {
+                XCloseDisplay(display);
+            }
+        }
+
         private static IntPtr Find(IntPtr display, IntPtr window, string title)
         {
             IntPtr name;
@@ -82,5 +127,7 @@ namespace GarveNia.Tests
         [DllImport("libX11.so.6")] private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
         [DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] message);
         [DllImport("libX11.so.6")] private static extern int XFlush(IntPtr display);
+        [DllImport("libX11.so.6")] private static extern IntPtr XStringToKeysym(string name);
+        [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
     }
 }

@@ -16,6 +16,7 @@ namespace GarveNia.Tests
     {
         // Refused commands, told when a wait times out.
         private static readonly ConcurrentQueue<string> errors = new ConcurrentQueue<string>();
+        private static readonly ConcurrentDictionary<string, JObject> replies = new ConcurrentDictionary<string, JObject>();
 
         [Fact]
         public void TheWindowUpdatesLaunchesAndRecordsTheGameExit()
@@ -37,7 +38,13 @@ namespace GarveNia.Tests
                     using (Process window = Launcher.Start(home))
                     {
                         BlockingCollection<JObject> states = SignInTests.States(window);
-                        window.OutputDataReceived += (o, e) => { if (e.Data != null && e.Data.Contains("\"type\":\"reply\"") && !e.Data.Contains("\"error\":null")) errors.Enqueue(e.Data); };
+                        window.OutputDataReceived += (o, e) =>
+                        {
+                            if (e.Data == null || !e.Data.Contains("\"type\":\"reply\"")) return;
+                            JObject reply = JObject.Parse(e.Data);
+                            replies[(string)reply["id"]] = reply;
+                            if (reply["error"].Type != JTokenType.Null) errors.Enqueue(e.Data);
+                        };
                         SignInTests.Post(window, "1", "ready");
                         SignInTests.Post(window, "2", "connect");
                         string code = (string)SignInTests.Next(states, s => s["device"]?.Type == JTokenType.Object)["device"]["userCode"];
@@ -59,7 +66,28 @@ namespace GarveNia.Tests
                         SignInTests.Post(window, "6", "check", new JObject { ["id"] = id });
                         Client(states, c => (bool)c["canLaunch"] && (string)c["state"] == "ready");
                         string operations = Directory.GetFiles(settings, "operations.json", SearchOption.AllDirectories).Single();
-                        Assert.Equal("0x00000000", (string)JToken.Parse(File.ReadAllText(operations)).SelectTokens("$..GameExit").Single()["exit_code"]);
+                        Assert.Equal("0x00000000", (string)JToken.Parse(File.ReadAllText(operations)).SelectTokens("$..GameExit").First()["exit_code"]);
+
+                        // A profile with a saved login: the game password is typed into the
+                        // window's dialog, and the launch writes the sign-in into Config.wtf.
+                        var vanilla = new JObject { ["expansion"] = "vanilla" };
+                        SignInTests.Post(window, "10", "profilePassword", new JObject(vanilla) { ["accountId"] = 1 });
+                        Assert.True(GameWindow.Type("Game sign-in", "secret", TimeSpan.FromSeconds(60)), "the password dialog did not open");
+                        Assert.True((bool)Reply("10")["result"]["saved"]);
+                        SignInTests.Post(window, "11", "profileSave", new JObject(vanilla)
+                        {
+                            ["name"] = "Main",
+                            ["slots"] = new JArray(new JObject { ["clientId"] = id, ["accountId"] = 1, ["characterGuid"] = 7 })
+                        });
+                        string profile = (string)Reply("11")["result"];
+                        SignInTests.Post(window, "12", "profileSelect", new JObject(vanilla) { ["id"] = profile });
+                        SignInTests.Post(window, "13", "profileInspect", new JObject(vanilla) { ["id"] = profile });
+                        Assert.True((bool)Reply("13")["result"][0]["ready"], Reply("13").ToString());
+                        SignInTests.Post(window, "14", "profileLaunch", new JObject(vanilla) { ["id"] = profile });
+                        Client(states, c => (string)c["state"] == "running");
+                        Assert.Contains("SET accountName \"PLAYER secret Tester\"", File.ReadAllText(Path.Combine(rehearsal.Client, "WTF", "Config.wtf")));
+                        Assert.True(GameWindow.Close("World of Warcraft", TimeSpan.FromSeconds(60)), "the game window did not open");
+                        Client(states, c => (string)c["state"] == "unchecked", "Clients checked.");
 
                         // Signed in, closing hides to the tray; signed out, it ends the program.
                         SignInTests.Post(window, "7", "disconnect");
@@ -70,6 +98,19 @@ namespace GarveNia.Tests
                 }
             }
             Directory.Delete(home, true);
+        }
+
+        private static JObject Reply(string id)
+        {
+            JObject reply;
+            var clock = Stopwatch.StartNew();
+            while (!replies.TryGetValue(id, out reply))
+            {
+                if (clock.Elapsed > TimeSpan.FromSeconds(120)) throw new TimeoutException("No reply " + id + ": " + string.Join("\n", errors));
+                System.Threading.Thread.Sleep(200);
+            }
+            Assert.True(reply["error"].Type == JTokenType.Null, reply.ToString());
+            return reply;
         }
 
         /// <summary>The preview client from the next state where it matches; a timeout tells its last state.</summary>
