@@ -89,6 +89,26 @@ namespace GarveNia.Tests
                         Assert.True(GameWindow.Close("World of Warcraft", TimeSpan.FromSeconds(60)), "the game window did not open");
                         Client(states, c => (string)c["state"] == "unchecked", "Clients checked.");
 
+                        // A file changed by hand is found by a check and put right by the profile's
+                        // required update, and again by the update of every required client.
+                        string patch = Path.Combine(rehearsal.Client, "Data", "patch-3.MPQ");
+                        int next = 15;
+                        foreach (JObject update in new[]
+                        {
+                            new JObject { ["command"] = "profileUpdate", ["args"] = new JObject(vanilla) { ["id"] = profile, ["requiredOnly"] = true } },
+                            new JObject { ["command"] = "updateAllRequired", ["args"] = new JObject() }
+                        })
+                        {
+                            File.AppendAllText(patch, "changed by hand");
+                            SignInTests.Post(window, (next++).ToString(), "check", new JObject { ["id"] = id });
+                            Client(states, c => (bool)c["updateAvailable"] && !(bool)c["canLaunch"]);
+                            SignInTests.Post(window, (next++).ToString(), (string)update["command"], (JObject)update["args"]);
+                            Client(states, c => (bool)c["canLaunch"] && (string)c["state"] == "ready");
+                            Assert.Equal(Rehearsal.Files["Data/patch-3.MPQ"], File.ReadAllBytes(patch));
+                        }
+                        SignInTests.Post(window, "20", "profileRemove", new JObject(vanilla) { ["id"] = profile });
+                        Reply("20");
+
                         // Signed in, closing hides to the tray; signed out, it ends the program.
                         SignInTests.Post(window, "7", "disconnect");
                         SignInTests.Next(states, s => !(bool)s["signedIn"]);
