@@ -14,6 +14,8 @@ namespace GarveNia.Tests
     /// Update and launch through the development rehearsal (desktop preview), driven through
     /// HubLaunchService as the form drives it, and the rules the rehearsal rests on.
     /// </summary>
+    // Tests that start the game share its window title, so they run one at a time.
+    [Collection("Game window")]
     public class RehearsalTests : IDisposable
     {
         private readonly string home = Launcher.NewHome();

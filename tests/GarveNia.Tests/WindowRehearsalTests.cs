@@ -12,6 +12,8 @@ namespace GarveNia.Tests
     /// The rehearsal from the window's standard input: signed in through the website stand-in, a
     /// registered desktop preview client is checked, updated, launched and closed.
     /// </summary>
+    // Tests that start the game share its window title, so they run one at a time.
+    [Collection("Game window")]
     public class WindowRehearsalTests
     {
         // Refused commands, told when a wait times out.
