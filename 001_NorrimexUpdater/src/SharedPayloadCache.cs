@@ -36,9 +36,9 @@ namespace Norrimex.Updater
         public SharedPayloadCache(string directory, long maximumBytes = 17179869184L)
         {
             // The root must be at least three characters, as in "C:\". A bare "\" root names no
-            // drive.
+            // drive. Off Windows the root is "/".
             if (string.IsNullOrWhiteSpace(directory) || !Path.IsPathRooted(directory) ||
-                Path.GetPathRoot(directory).Length < 3)
+                Path.GetPathRoot(directory).Length < (Path.DirectorySeparatorChar == '\\' ? 3 : 1))
                 throw new ArgumentException("An absolute download cache folder is required.", "directory");
             if (maximumBytes <= 0 || maximumBytes > 17179869184L)
                 throw new ArgumentOutOfRangeException("maximumBytes");
