@@ -20,7 +20,7 @@ namespace Norrimex.Entry
         [STAThread]
         private static int Main(string[] args)
         {
-            StartupTrail.Start(args, runtimeBundled: true);
+            StartupTrail.Start(args, wrapper: true);
             try
             {
                 SingleFile.Install();
