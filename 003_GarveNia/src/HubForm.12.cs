@@ -252,7 +252,7 @@ namespace GarveNia
                     PushState();
                     try
                     {
-                        string folder = await Task.Run(() => ModernFolderPicker.Show(Handle, (string)args["folder"], "Choose a World of Warcraft client folder", "Select folder"));
+                        string folder = ModernFolderPicker.Show(Handle, (string)args["folder"], "Choose a World of Warcraft client folder", "Select folder");
                         HubClient client = library.AddInspectedFolder(folder, (string)args["name"], addExpansion);
                         // Smoke runs skip the follow-up check.
                         if (smokeDirectory == null) { pendingClientChecks.Add(client.Id); }

@@ -39,6 +39,8 @@ namespace GarveNia
             {
                 throw new InvalidOperationException("The folder picker must open on the launcher UI thread.");
             }
+            // Off Windows there is no shell dialog; the folder the page names is the choice.
+            if (Type.GetType("Mono.Runtime") != null) return ExistingFolder(initialFolder);
 
             IFileOpenDialog dialog = (IFileOpenDialog)new FileOpenDialog();
             IShellItem suggested = null;
