@@ -17,7 +17,7 @@ namespace GarveNia.Tests
     /// </summary>
     public class ContentTests : IDisposable
     {
-        private const string AddonUrl = "https://codeload.github.com/maker/quiet-bags/zip/0123456789abcdef0123456789abcdef01234567";
+        internal const string AddonUrl = "https://codeload.github.com/maker/quiet-bags/zip/0123456789abcdef0123456789abcdef01234567";
         private readonly string home = Launcher.NewHome();
         private readonly RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);
 
@@ -142,7 +142,7 @@ namespace GarveNia.Tests
 
         // A repository archive as the code host serves it: one top folder, with files the game
         // does not load beside the add-on's own.
-        private static byte[] AddonZip(string folder, string interfaceLine)
+        internal static byte[] AddonZip(string folder, string interfaceLine)
         {
             using (var memory = new MemoryStream())
             {
@@ -242,7 +242,7 @@ namespace GarveNia.Tests
         }
 
         // Serves the package the test made for whatever pinned address is asked for.
-        private sealed class Fetcher : IFileFetcher
+        internal sealed class Fetcher : IFileFetcher
         {
             private readonly byte[] bytes;
 
