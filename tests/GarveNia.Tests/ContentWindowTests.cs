@@ -87,10 +87,15 @@ namespace GarveNia.Tests
             Assert.StartsWith("Character resolution requires the reviewed", Error("skinSetting", new JObject { ["id"] = id, ["factor"] = 4 }));
             Assert.Equal("Choose standard or higher resolution textures.", Error("skinSetting", new JObject { ["id"] = id, ["factor"] = 2 }));
             Assert.StartsWith("Character resolution requires the reviewed", Error("skinRollback", only));
+            Assert.StartsWith("Character resolution requires the reviewed", Error("skinRecovery", only));
             Assert.False(File.Exists(Path.Combine(client, CharacterSkinSettings.RelativePath)));
 
             Assert.Equal("Check the executable to see its supported options.", Error("clientConfiguration", new JObject { ["id"] = id, ["tweaks"] = new JArray("vt-fov") }));
             Assert.Equal("Update and check this client's required files before changing these options.", Error("externalGraphicsRetire", only));
+            Assert.Equal("External visual archives require a verified signed Vanilla client.", Error("externalGraphicsRecover", only));
+            Assert.Equal("Check this client's visual options first.", Error("graphicsEstimate", new JObject { ["id"] = id, ["profile"] = "scenery", ["ticket"] = 1 }));
+            Assert.Null(Error("cancelGraphicsEstimate", new JObject { ["ticket"] = 1 }));
+            Assert.Equal("This visual change is no longer pending. Review the client again.", Error("cancelPendingVisual", new JObject { ["id"] = id, ["option"] = "original" }));
             Assert.Equal("Choose a graphics option from this client's signed release.", Error("graphicsPreview", new JObject { ["id"] = id, ["profile"] = "scenery" }));
             Assert.Equal("Check this client's visual options first.", Error("contentOption",
                 new JObject { ["id"] = id, ["kind"] = "graphics", ["option"] = "scenery", ["install"] = true }));
