@@ -73,7 +73,8 @@ namespace GarveNia
             BackColor = Color.FromArgb(14, 15, 17);
             AutoScaleMode = AutoScaleMode.None;
             var workingArea = Screen.FromControl(this).WorkingArea;
-            double scale = DeviceDpi / 96.0;
+            // Mono's WinForms has no DeviceDpi, so it is read only through a method never compiled there.
+            double scale = (Type.GetType("Mono.Runtime") != null ? 96 : FormDeviceDpi()) / 96.0;
             // The base size is 1000 by 800 at 96 DPI. At 144 DPI (scale 1.5) that is 1500 by 1200,
             // capped to the screen's working area.
             Size = new Size(Math.Min((int)(1000 * scale), workingArea.Width), Math.Min((int)(800 * scale), workingArea.Height));
@@ -81,6 +82,9 @@ namespace GarveNia
             web.DefaultBackgroundColor = BackColor;
             Controls.Add(web); Controls.Add(connectionError); Controls.Add(status);
         }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private int FormDeviceDpi() => DeviceDpi;
 
         private Task EnsureReady()
         {
