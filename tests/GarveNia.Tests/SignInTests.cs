@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -41,6 +43,24 @@ namespace GarveNia.Tests
                 }
             }
             Directory.Delete(home, true);
+        }
+
+        [Fact]
+        public async Task BrowserSignInRedeemsTheCodeTheWebsiteSendsBack()
+        {
+            string data = Launcher.NewHome();
+            using (var website = new Website(Website.OneAccount, "--browser"))
+            using (var accounts = new HubAccounts(data, HubWebsiteEnvironment.Development(website.Address)))
+            {
+                HubBrowserAuthorization started = await accounts.StartBrowserAsync(CancellationToken.None);
+                website.Send("approve-browser " + started.State);
+                HubAuthorizationCallback callback;
+                Assert.True(HubWebsiteProtocol.TryParseAuthorizationCallback(
+                    (string)website.WaitFor(line => line["callback"] != null)["callback"], out callback));
+                await accounts.CompleteBrowserAsync(callback.State, callback.Code, CancellationToken.None);
+                Assert.True(accounts.CanManageWebsite);
+            }
+            Directory.Delete(data, true);
         }
 
         /// <summary>The states the window sends to its page, in order.</summary>
