@@ -63,6 +63,15 @@ namespace GarveNia.Tests
             Directory.Delete(data, true);
         }
 
+        [Fact]
+        public void AGarveniaLinkThatIsNeitherConnectNorACallbackEndsWithOne()
+        {
+            string home = Launcher.NewHome();
+            string output;
+            Assert.Equal(1, Launcher.Run(home, out output, "garvenia://account/?view=login"));
+            Directory.Delete(home, true);
+        }
+
         /// <summary>The states the window sends to its page, in order.</summary>
         internal static BlockingCollection<JObject> States(Process window)
         {
