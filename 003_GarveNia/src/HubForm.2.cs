@@ -117,7 +117,7 @@ namespace GarveNia
                 Application.ExecutablePath,
                 releaseKey,
                 ReleaseChannel.Origins,
-                new HubPackageClient(ReleaseChannel.Origins, releaseKey, "https://updates.example/files/launcher/channel.json", "https://updates.example/files/launcher/channel.sig"),
+                new HubPackageClient(ReleaseChannel.Origins, releaseKey, "https://release-host.example/files/launcher/channel.json", "https://release-host.example/files/launcher/channel.sig"),
                 ReleaseChannel.CreateFetcher());
             // Changed may be raised off the UI thread, so PushState is marshalled with
             // BeginInvoke. It is skipped once closing or before a handle exists.

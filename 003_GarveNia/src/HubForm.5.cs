@@ -231,7 +231,7 @@ namespace GarveNia
                 // problem is written through out inside the worker. It is read only after the
                 // awaited task completes.
                 var fetched = await Task.Run(() => Changelog.Fetch(
-                    "https://patch-notes.example/files/changelog.json",
+                    ReleaseChannel.ChangelogUrl,
                     ReleaseChannel.Origins,
                     (IWebProxy)null,
                     lifetime.Token,

@@ -70,7 +70,7 @@ namespace GarveNia
             string root = Path.GetPathRoot(executablePath);
             // Rejects rooted but drive-relative forms such as "\app.exe" (root "\") or "C:app.exe"
             // (root "C:"). Drive-absolute and UNC roots are at least 3 characters.
-            if (root.Length < 3 || (root.Length == 2 && root[1] == ':'))
+            if ((root.Length < 3 && Path.DirectorySeparatorChar == '\\') || (root.Length == 2 && root[1] == ':'))
                 throw new ArgumentException("Windows startup requires the launcher's full executable path.");
             string fullPath = Path.GetFullPath(executablePath);
             if (!string.Equals(Path.GetExtension(fullPath), ".exe", StringComparison.OrdinalIgnoreCase))
