@@ -104,8 +104,9 @@ namespace GarveNia
                     return null;
                 case "openSettingsFolder":
                     Directory.CreateDirectory(dataDirectory);
-                    // The path is quoted so a folder with spaces reaches Explorer as one argument.
-                    Process.Start(new ProcessStartInfo("explorer.exe", "\"" + dataDirectory + "\"") { UseShellExecute = true });
+                    // The path is quoted so a folder with spaces reaches Explorer as one argument; off
+                    // Windows the desktop's opener shows the folder.
+                    Process.Start(new ProcessStartInfo(Environment.OSVersion.Platform == PlatformID.Win32NT ? "explorer.exe" : "xdg-open", "\"" + dataDirectory + "\"") { UseShellExecute = true });
                     return null;
                 case "publisherRetryAccess":
                     await RetryPublisherAccess();
