@@ -72,7 +72,10 @@ namespace GarveNia.Tests
                         preferences = (JObject)Next(states, s => !(bool)s["preferences"]["startWithWindows"])["preferences"];
                         Assert.Equal("standard", (string)preferences["windowSize"]);
                         Assert.DoesNotContain("--startup", File.ReadAllText(Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml")));
-                        // Closing now goes to the tray, so the run is ended here.
+                        // Signed in with the default close-to-tray, closing hides the window and the
+                        // launcher keeps running.
+                        Post(window, "4", "window", new JObject { ["action"] = "close" });
+                        Assert.False(window.WaitForExit(5000));
                         window.Kill();
                         window.WaitForExit();
                     }
