@@ -779,7 +779,7 @@ namespace GarveNia
             InstallScanResult scan = InstallScan.Scan(root, expansion, requiredLocale);
             if (!scan.LooksLikeSupportedClient)
                 throw new InvalidOperationException("This folder is not a usable " + GameExpansion.Label(expansion) +
-                    " client: " + string.Join("; ", scan.Problems) + ".");
+                    " client: " + string.Join("; ", scan.Problems).TrimEnd('.') + ".");
             if (finished) HubDiscovery.RequireFinishedFolder(root);
             return root;
         }

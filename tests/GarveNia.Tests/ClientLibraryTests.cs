@@ -31,6 +31,7 @@ namespace GarveNia.Tests
             Assert.StartsWith("This folder is not a usable Vanilla 1.12.1 client: ", notGame.Message);
             var wrongExpansion = Assert.Throws<InvalidOperationException>(() => library.AddInspectedFolder(vanilla, null, "tbc"));
             Assert.StartsWith("This folder is not a usable The Burning Crusade 2.4.3 client: ", wrongExpansion.Message);
+            Assert.EndsWith("both locale patches).", wrongExpansion.Message);
             Assert.Throws<ArgumentException>(() => library.AddInspectedFolder(vanilla, "name\nwith a break", "vanilla"));
 
             HubClient added = library.AddInspectedFolder(vanilla, null, "vanilla");
