@@ -321,7 +321,12 @@ namespace WebsiteStandIn
             {
                 if (request.QueryString["view"] != "context") return Fail(404, "This report view is not offered.");
                 // One website user owns every token here: the one whose accounts file is served.
-                return Json(new JObject { ["owner"] = Sha256(accountsFile) });
+                // It takes every report part the launcher can send, so each one is offered.
+                var context = new JObject { ["owner"] = Sha256(accountsFile) };
+                foreach (string part in new[] { "operation_history", "client_install_history", "report_details_v1", "incident_v1",
+                    "action_onboarding_v1", "onboarding_journey_v1", "action_details_v1", "action_build_v1", "action_stats_v1", "reliability_v1" })
+                    context[part] = true;
+                return Json(context);
             }
             record["body"] = body;
             string action = (string)body["action"];
