@@ -1,5 +1,5 @@
 // Stand-in for the accounts website the launcher signs in to: device and browser sign-in, the
-// account list, the account window's pages and the report uploads, served on HttpListener at
+// account list, the account window's pages, the report uploads and the publisher's views of them, served on HttpListener at
 // http://127.0.0.1:PORT/. The launcher reaches it through its development setting
 // environment.json ({"environment":"development","website_url":"http://127.0.0.1:PORT/"}).
 //

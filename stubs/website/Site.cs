@@ -31,6 +31,11 @@ namespace WebsiteStandIn
         private readonly Dictionary<string, Handoff> handoffs = new Dictionary<string, Handoff>();
         private readonly Dictionary<string, string> sessions = new Dictionary<string, string>();
         private readonly Dictionary<string, string> reports = new Dictionary<string, string>();
+        private readonly Dictionary<string, JObject> actionEvents = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, JObject> journeys = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, JObject> buckets = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, string> statuses = new Dictionary<string, string>();
+        private readonly List<Device> signIns = new List<Device>();
         private readonly Dictionary<string, string> startupGrants = new Dictionary<string, string>();
 
         internal Uri Root { get; private set; }
@@ -167,8 +172,9 @@ namespace WebsiteStandIn
                     if (scope != ReadScope && scope != WebsiteScope) return Fail(400, "Unknown scope.");
                     var device = new Device
                     {
-                        Code = Hex(32), Scope = scope, Expires = now.AddSeconds(codeSeconds)
+                        Code = Hex(32), Scope = scope, Expires = now.AddSeconds(codeSeconds), Created = now
                     };
+                    signIns.Add(device);
                     // 5 random bytes give the 10 hex of the code, shown as two halves of 5.
                     string letters = Hex(5).ToUpperInvariant();
                     device.UserCode = letters.Substring(0, 5) + "-" + letters.Substring(5, 5);
@@ -202,6 +208,7 @@ namespace WebsiteStandIn
                     if (!device.Approved)
                         return Json(new JObject { ["status"] = "authorization_pending", ["interval"] = PollInterval });
                     devices.Remove(code);
+                    device.Redeemed = true;
                     return Issue(device.Scope);
                 }
                 case "browser-start":
@@ -319,7 +326,7 @@ namespace WebsiteStandIn
             if (Bearer(request) == null) return Unauthorized();
             if (body == null)
             {
-                if (request.QueryString["view"] != "context") return Fail(404, "This report view is not offered.");
+                if (request.QueryString["view"] != "context") return View(request.QueryString);
                 // One website user owns every token here: the one whose accounts file is served.
                 // It takes every report part the launcher can send, so each one is offered.
                 var context = new JObject { ["owner"] = Sha256(accountsFile) };
@@ -343,18 +350,139 @@ namespace WebsiteStandIn
                     return Json(new JObject { ["report_id"] = id, ["status"] = "received" });
                 }
                 case "action-stats":
+                    actionEvents[(string)body["event"]?["id"] ?? ""] = (JObject)body["event"];
                     return Json(new JObject { ["id"] = body["event"]?["id"], ["revision"] = body["event"]?["revision"] });
                 case "journey":
+                    journeys[(string)body["event"]?["id"] ?? ""] = (JObject)body["event"];
                     return Json(new JObject
                     {
                         ["id"] = body["event"]?["id"], ["revision"] = body["event"]?["revision"],
                         ["proof"] = Sha256((string)body["event"]?["id"] ?? "")
                     });
                 case "reliability":
+                    buckets[(string)body["bucket"]?["id"] ?? ""] = (JObject)body["bucket"];
                     return Json(new JObject { ["bucket_id"] = body["bucket"]?["id"], ["revision"] = Revision(body["bucket"] as JObject) });
+                case "status":
+                {
+                    if (!Publisher()) return Fail(403, "Reports require a publisher account.");
+                    string status = (string)body["status"];
+                    if (string.IsNullOrEmpty(status)) return Fail(422, "The status is missing.");
+                    statuses[(string)body["group"] + "|" + (string)body["fingerprint"]] = status;
+                    return Json(new JObject { ["status"] = status });
+                }
                 default:
                     return Fail(400, "Unknown report action.");
             }
+        }
+
+        /// <summary>
+        /// The publisher's report views, each made from what the stand-in received. It serves no
+        /// client downloads or releases, so those views have no rows.
+        /// </summary>
+        private Answer View(System.Collections.Specialized.NameValueCollection query)
+        {
+            if (!Publisher()) return Fail(403, "Reports require a publisher account.");
+            // Dates stay the strings the launcher sent.
+            var settings = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
+            List<JObject> received = reports.Values.Select(text => JsonConvert.DeserializeObject<JObject>(text, settings)).ToList();
+            string today = DateTime.UtcNow.ToString("yyyy-MM-dd"), first = DateTime.UtcNow.AddDays(-6).ToString("yyyy-MM-dd");
+            switch (query["view"])
+            {
+                case "reliability":
+                    return Rows(buckets.Values);
+                case "action-stats":
+                {
+                    // Per operation: how often each stage was reached, in how many sessions, and where unfinished ones stopped.
+                    var rows = actionEvents.Values.GroupBy(e => (string)e["operation"]).Select(g => new JObject
+                    {
+                        ["operation"] = g.Key, ["events"] = g.Count(),
+                        ["stages"] = Counts(g.SelectMany(e => e["stages"].Values<string>())),
+                        ["stage_sessions"] = Counts(g.SelectMany(e => e["stages"].Values<string>().Select(stage => stage + "|" + (string)e["session"])).Distinct().Select(k => k.Split('|')[0])),
+                        ["stopped"] = Counts(g.Where(e => (string)e["outcome"] != "completed").Select(e => (string)e["last_stage"] ?? "started"))
+                    });
+                    return Rows(rows, 7);
+                }
+                case "shared":
+                {
+                    // Automatic reports that share a kind and error are one issue.
+                    var issues = new JArray(received.Where(r => (string)r["kind"] != "bug")
+                        .GroupBy(r => (string)r["kind"] + " " + (string)r["error"]["type"])
+                        .Select(g => new JObject { ["fingerprint"] = Sha256(g.Key), ["kind"] = (string)g.First()["kind"], ["type"] = (string)g.First()["error"]["type"], ["reports"] = g.Count(), ["installations"] = g.Select(r => (string)r["installation"]).Distinct().Count() }).Take(50));
+                    return Json(new JObject { ["issues"] = issues, ["partial"] = false, ["total"] = received.Count(r => (string)r["kind"] != "bug") });
+                }
+                case "delivery":
+                    return Json(new JObject { ["rows"] = new JArray(), ["partial"] = false, ["total"] = 0, ["days"] = 7, ["from"] = first, ["through"] = today, ["sources"] = 0, ["expected"] = 0, ["cache_coverage"] = "origin-only" });
+                case "releases":
+                    return Json(new JObject { ["rows"] = new JArray(), ["partial"] = false, ["total"] = 0, ["days"] = 7, ["from"] = first, ["through"] = today });
+                case "signins":
+                {
+                    DateTime now = DateTime.UtcNow;
+                    var rows = signIns.GroupBy(d => d.Created.ToString("yyyy-MM-dd")).OrderByDescending(g => g.Key).Take(7).Select(g => new JObject
+                    {
+                        ["method"] = "device", ["day"] = g.Key, ["created"] = g.Count(),
+                        ["waiting"] = g.Count(d => !d.Redeemed && d.Expires > now && !d.Approved),
+                        ["prepared"] = g.Count(d => !d.Redeemed && d.Expires > now && d.Approved),
+                        ["expired_before"] = g.Count(d => !d.Redeemed && d.Expires <= now && !d.Approved),
+                        ["expired_after"] = g.Count(d => !d.Redeemed && d.Expires <= now && d.Approved),
+                        ["redeemed"] = g.Count(d => d.Redeemed)
+                    });
+                    return Rows(rows, 7);
+                }
+                case "journey":
+                {
+                    Func<string, JArray> kind = name => new JArray(journeys.Values.Where(j => (string)j["kind"] == name).Take(500));
+                    return Json(new JObject { ["days"] = 7, ["partial"] = false, ["forms"] = kind("form"), ["blockers"] = new JArray(journeys.Values.Where(j => j["block_days"] != null).Take(500)),
+                        ["install_cohorts"] = kind("install"), ["late_firsts"] = new JArray(), ["first_minute"] = new JArray(journeys.Values.Where(j => j["minute"] != null).Take(500)) });
+                }
+                case "reference":
+                {
+                    string reference = query["ref"] ?? "";
+                    List<JObject> found = received.Where(r => ((string)r["id"]).StartsWith(reference, StringComparison.Ordinal)).ToList();
+                    var answer = new JObject { ["reference"] = reference, ["state"] = found.Count == 0 ? "not-found" : found.Count == 1 ? "found" : "ambiguous" };
+                    if (found.Count == 1) answer["report"] = found[0];
+                    return Json(answer);
+                }
+                case "users":
+                    // A report's group is its installation, as "g" and its 32 hex.
+                    return Json(new JObject { ["users"] = new JArray(received.GroupBy(r => (string)r["installation"]).Take(200)
+                        .Select(g => new JObject { ["group"] = "g" + g.Key, ["reports"] = g.Count(), ["last"] = g.Max(r => (string)r["utc"]) })) });
+                case "reports":
+                {
+                    string group = query["group"] ?? "";
+                    var issues = new JArray(received.Where(r => "g" + (string)r["installation"] == group).Take(100).Select(r =>
+                    {
+                        var issue = (JObject)r.DeepClone();
+                        string status;
+                        issue["fingerprint"] = (string)r["id"];
+                        issue["status"] = statuses.TryGetValue(group + "|" + (string)r["id"], out status) ? status : "open";
+                        return issue;
+                    }));
+                    return Json(new JObject { ["group"] = group, ["issues"] = issues });
+                }
+                default:
+                    return Fail(404, "This report view is not offered.");
+            }
+        }
+
+        private bool Publisher()
+        {
+            JToken publisher = Accounts()["publisher"];
+            return publisher?.Type == JTokenType.Boolean && (bool)publisher;
+        }
+
+        private static Answer Rows(IEnumerable<JObject> rows, int? days = null)
+        {
+            var list = new JArray(rows.Take(500));
+            var answer = new JObject { ["rows"] = list, ["partial"] = false, ["total"] = list.Count };
+            if (days != null) answer["days"] = days;
+            return Json(answer);
+        }
+
+        private static JObject Counts(IEnumerable<string> names)
+        {
+            var counts = new JObject();
+            foreach (IGrouping<string, string> name in names.GroupBy(n => n)) counts[name.Key] = name.Count();
+            return counts;
         }
 
         /// <summary>A bucket's revision is the sum of its counters, as the launcher counts it.</summary>
@@ -505,8 +633,8 @@ namespace WebsiteStandIn
         private sealed class Device
         {
             internal string Code, UserCode, Scope;
-            internal DateTime Expires, LastPoll;
-            internal bool Approved;
+            internal DateTime Expires, LastPoll, Created;
+            internal bool Approved, Redeemed;
         }
 
         private sealed class Grant

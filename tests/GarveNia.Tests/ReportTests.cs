@@ -16,10 +16,10 @@ namespace GarveNia.Tests
     public class ReportTests
     {
         [Fact]
-        public void ProblemSentFromTheWindowArrivesScrubbedWithTheQueuedCrashReportAndShowsReceived()
+        public void ProblemSentFromTheWindowArrivesScrubbedWithTheQueuedCrashReportShowsReceivedAndThePublisherReadsItBack()
         {
             string home = Launcher.NewHome();
-            using (var website = new Website())
+            using (var website = new Website(Website.OneAccount.Replace("\"publisher\":false", "\"publisher\":true")))
             {
                 website.PointAt(home);
                 using (Process window = Launcher.Start(home))
@@ -60,9 +60,17 @@ namespace GarveNia.Tests
                     Assert.Equal("Operation.startup.javascript", (string)fault["error"]["type"]);
                     Assert.Equal("", (string)fault["summary"]);
 
+                    // The publisher finds the report by the reference the player was given.
+                    SignInTests.Post(window, "6", "reportReference", new JObject { ["reference"] = id.Substring(0, 8) });
+                    JObject found = (JObject)Reply(messages, "6")["result"];
+                    Assert.Equal("found", (string)found["state"]);
+                    Assert.Equal(bug.ToString(), found["report"].ToString());
+                    SignInTests.Post(window, "7", "sharedReports");
+                    Assert.Equal("Operation.startup.javascript", (string)Reply(messages, "7")["result"]["issues"][0]["type"]);
+
                     // Signed in, a close hides the window to the tray unless the player turned that off.
-                    SignInTests.Post(window, "6", "preferences", new JObject { ["name"] = "closeToTray", ["value"] = false });
-                    SignInTests.Post(window, "7", "window", new JObject { ["action"] = "close" });
+                    SignInTests.Post(window, "8", "preferences", new JObject { ["name"] = "closeToTray", ["value"] = false });
+                    SignInTests.Post(window, "9", "window", new JObject { ["action"] = "close" });
                     Assert.True(window.WaitForExit(60000));
                 }
             }
@@ -114,7 +122,7 @@ namespace GarveNia.Tests
                 // The website already holds another report under this id: 409, and the report is
                 // dropped rather than left to block the queue.
                 id = reports.Manual("Freeze", "It froze.", "vanilla", null, "", connection);
-                HubReport other = Queued(folder, id);
+                HubReport other = Queued(folder).Single(r => r.Id == id);
                 other.Description = "Something else.";
                 other.HistoryWire = other.InstallWire = other.DetailsWire = other.TimelineWire = false;
                 accounts.SendReportAsync(other, CancellationToken.None, connection).Wait();
@@ -174,6 +182,33 @@ namespace GarveNia.Tests
             Directory.Delete(folder, true);
         }
 
+        [Fact]
+        public void AGameCrashLogIsQueuedOnceItHasSettledAndOnlyOnceWithoutItsPrivateLines()
+        {
+            string folder = Launcher.NewHome();
+            var reports = new HubReports(folder, true);
+            string client = Path.Combine(folder, "client");
+            Directory.CreateDirectory(Path.Combine(client, "Errors"));
+            string log = Path.Combine(client, "Errors", "2026-12-15_crash.txt");
+            File.WriteAllText(log, "World of WarCraft (build 5875)\r\nExe: C:\\Games\\WoW\\WoW.exe\r\nUser: PLAYER\r\n"
+                + "ERROR #132 (0x85100084) Fatal Exception\r\nException: 0xc0000005 (ACCESS_VIOLATION) at 001B:0064a1b2\r\n");
+            File.SetLastWriteTimeUtc(log, DateTime.UtcNow.AddSeconds(5));
+            // The first look only notes the log; it is read once unchanged at the next.
+            for (int pass = 0; pass < 3; pass++)
+            {
+                reports.WowScanner.CollectAsync(reports, client, "vanilla", null, "", CancellationToken.None).Wait();
+                Assert.Equal(pass == 0 ? 0 : 1, reports.Pending);
+            }
+            HubReport crash = Queued(folder).Single();
+            Assert.Equal("wow-crash", crash.Kind);
+            Assert.Equal("Game.error-132", crash.Error.Type);
+            Assert.Equal("0xC0000005", crash.Error.Code);
+            Assert.Equal("5875", crash.Error.Build);
+            Assert.Equal(new[] { "WoW.exe:001B:0064A1B2" }, crash.Error.Frames);
+            Assert.DoesNotContain("PLAYER", File.ReadAllText(Path.Combine(folder, "Reports", "queue.json")));
+            Directory.Delete(folder, true);
+        }
+
         /// <summary>Signs a launcher account in to the stand-in through the device code, as the window does.</summary>
         private static HubAccounts SignIn(Website website, string folder)
         {
@@ -190,12 +225,11 @@ namespace GarveNia.Tests
             catch (AggregateException error) { throw error.InnerException; }
         }
 
-        /// <summary>The report as it waits in the queue file.</summary>
-        private static HubReport Queued(string folder, string id)
+        /// <summary>The reports as they wait in the queue file.</summary>
+        private static List<HubReport> Queued(string folder)
         {
-            var saved = JsonConvert.DeserializeAnonymousType(File.ReadAllText(Path.Combine(folder, "Reports", "queue.json")),
-                new { Queue = new List<HubReport>() });
-            return saved.Queue.Single(r => r.Id == id);
+            return JsonConvert.DeserializeAnonymousType(File.ReadAllText(Path.Combine(folder, "Reports", "queue.json")),
+                new { Queue = new List<HubReport>() }).Queue;
         }
 
         private static JObject Submitted(Website website, Func<JObject, bool> match)
