@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Norrimex;
 using Xunit;
 
 namespace GarveNia.Tests
@@ -206,6 +207,26 @@ namespace GarveNia.Tests
             Assert.Equal("5875", crash.Error.Build);
             Assert.Equal(new[] { "WoW.exe:001B:0064A1B2" }, crash.Error.Frames);
             Assert.DoesNotContain("PLAYER", File.ReadAllText(Path.Combine(folder, "Reports", "queue.json")));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void AnApprovedStartupReportGoesOutWithoutSignInAndGivesItsReference()
+        {
+            string folder = Launcher.NewHome();
+            using (var website = new Website())
+            {
+                website.PointAt(folder);
+                string settings = Path.Combine(folder, ".config", "Norrimex", "Launcher", "settings");
+                var support = new StartupSupport(settings, Path.Combine(folder, "legacy"));
+                string raw = StartupSupport.Freeze("runtime-failed");
+                Assert.True(support.Queue(raw, true, false));
+                string reference = support.Flush(CancellationToken.None).Result;
+                Assert.Equal(((string)JObject.Parse(raw)["id"]).Substring(0, 8), reference);
+                JObject submitted = (JObject)website.WaitFor(line => (string)line["body"]?["action"] == "submit")["body"];
+                Assert.Equal(raw, (string)submitted["payload"]);
+                Assert.Equal(reference, support.LastReference);
+            }
             Directory.Delete(folder, true);
         }
 
