@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -40,6 +42,33 @@ namespace GarveNia.Tests
                     Assert.True(window.WaitForExit(60000));
                 }
             }
+            Directory.Delete(home, true);
+        }
+
+        [Fact]
+        public async Task BrowserSignInRedeemsTheCodeTheWebsiteSendsBack()
+        {
+            string data = Launcher.NewHome();
+            using (var website = new Website(Website.OneAccount, "--browser"))
+            using (var accounts = new HubAccounts(data, HubWebsiteEnvironment.Development(website.Address)))
+            {
+                HubBrowserAuthorization started = await accounts.StartBrowserAsync(CancellationToken.None);
+                website.Send("approve-browser " + started.State);
+                HubAuthorizationCallback callback;
+                Assert.True(HubWebsiteProtocol.TryParseAuthorizationCallback(
+                    (string)website.WaitFor(line => line["callback"] != null)["callback"], out callback));
+                await accounts.CompleteBrowserAsync(callback.State, callback.Code, CancellationToken.None);
+                Assert.True(accounts.CanManageWebsite);
+            }
+            Directory.Delete(data, true);
+        }
+
+        [Fact]
+        public void AGarveniaLinkThatIsNeitherConnectNorACallbackEndsWithOne()
+        {
+            string home = Launcher.NewHome();
+            string output;
+            Assert.Equal(1, Launcher.Run(home, out output, "garvenia://account/?view=login"));
             Directory.Delete(home, true);
         }
 
