@@ -526,8 +526,8 @@ namespace GarveNia
                 throw new ArgumentException("Choose an absolute folder path on a local drive.");
             string text = requested.Trim();
             // IsPathRooted also accepts "\dir" and "C:dir". Only a drive letter, a colon and a
-            // separator pass.
-            if (text.Length < 3 || !char.IsLetter(text[0]) || text[1] != ':' || (text[2] != '\\' && text[2] != '/'))
+            // separator pass. Off Windows a rooted path has no drive letter.
+            if (Path.DirectorySeparatorChar == '\\' && (text.Length < 3 || !char.IsLetter(text[0]) || text[1] != ':' || (text[2] != '\\' && text[2] != '/')))
                 throw new ArgumentException("Choose an absolute folder path on a local drive.");
             string destination = Path.GetFullPath(requested.Trim());
             string parent = Path.GetDirectoryName(destination.TrimEnd(Path.DirectorySeparatorChar));

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -32,6 +33,8 @@ namespace WebsiteStandIn
         private readonly Dictionary<string, string> sessions = new Dictionary<string, string>();
         private readonly Dictionary<string, string> reports = new Dictionary<string, string>();
         private readonly Dictionary<string, string> startupGrants = new Dictionary<string, string>();
+        private readonly Dictionary<string, Package> packages = new Dictionary<string, Package>();
+        private long cutAt = -1;
 
         internal Uri Root { get; private set; }
 
@@ -74,6 +77,10 @@ namespace WebsiteStandIn
                     // The website sends the browser to this link, which hands the code to the launcher.
                     Event("approved", "callback", "garvenia://authorize/?state=" + words[1] + "&code=" + attempt.Code);
                 }
+                else if (words[0] == "cut" && words.Length == 2 && long.TryParse(words[1], out cutAt))
+                {
+                    Event("cut", "offset", words[1]);
+                }
                 else if (words[0] == "revoke" && words.Length == 1)
                 {
                     tokens.Clear();
@@ -107,11 +114,13 @@ namespace WebsiteStandIn
                 HttpListenerResponse response = context.Response;
                 response.StatusCode = answer.Status;
                 foreach (KeyValuePair<string, string> header in answer.Headers) response.AddHeader(header.Key, header.Value);
-                byte[] bytes = Encoding.UTF8.GetBytes(answer.Body ?? "");
+                byte[] bytes = answer.Bytes ?? Encoding.UTF8.GetBytes(answer.Body ?? "");
                 response.ContentType = answer.ContentType;
                 response.ContentLength64 = bytes.Length;
-                response.OutputStream.Write(bytes, 0, bytes.Length);
-                response.Close();
+                response.OutputStream.Write(bytes, 0, answer.Cut >= 0 ? answer.Cut : bytes.Length);
+                // A cut answer ends with its connection dropped before the declared length.
+                if (answer.Cut >= 0) response.Abort();
+                else response.Close();
             }
             catch (HttpListenerException) { }
             catch (IOException) { }
@@ -146,6 +155,7 @@ namespace WebsiteStandIn
             if (post && path == "/account/launcher-session/") return Session(request, Form(body));
             if (get && path == "/account/launcher/") return Page(request);
             if (get && path == "/") return Html(200, "Website", "<p>The accounts website stand-in. Approve a launcher code with <code>approve CODE</code> on its input.</p>");
+            if (get && path == "/api/launcher-client/") return Client(request, record);
             if (path == "/api/launcher-reports/") return Reports(request, post ? JObject.Parse(body) : null, record);
             if (post && path == "/api/launcher-startup/")
             {
@@ -352,6 +362,77 @@ namespace WebsiteStandIn
             }
         }
 
+        /// <summary>
+        /// Offers ZIP as the client of an expansion: the package document the launcher checks, made
+        /// from the zip as it is now and signed with key (SHA-256, PKCS#1 v1.5).
+        /// </summary>
+        internal void Publish(string expansion, string zip, RSACryptoServiceProvider key)
+        {
+            byte[] bytes = File.ReadAllBytes(zip);
+            var document = new JObject
+            {
+                ["schema"] = 1, ["kind"] = "norrimex-" + expansion + "-client",
+                ["version"] = expansion == "tbc" ? "2.4.3" : "1.12.1", ["format"] = "zip", ["expansion"] = expansion
+            };
+            using (var archive = new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read))
+            {
+                // A TBC client names its locale by its folder under Data.
+                Match locale = archive.Entries.Select(e => Regex.Match(e.FullName, @"\AData/([a-z]{2}[A-Z]{2})/"))
+                    .FirstOrDefault(m => m.Success);
+                if (locale != null) document["locale"] = locale.Groups[1].Value;
+                document["installed_size"] = archive.Entries.Sum(e => e.Length);
+                document["file_count"] = archive.Entries.Count;
+            }
+            using (SHA256 sha = SHA256.Create())
+                document["sha256"] = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+            document["size"] = bytes.LongLength;
+            byte[] manifest = Encoding.UTF8.GetBytes(document.ToString(Formatting.None));
+            packages[expansion] = new Package
+            {
+                Zip = zip, Sha256 = (string)document["sha256"], Manifest = Convert.ToBase64String(manifest),
+                Signature = Convert.ToBase64String(key.SignData(manifest, "SHA256"))
+            };
+            Event("client", "expansion", expansion, "sha256", packages[expansion].Sha256);
+        }
+
+        /// <summary>
+        /// The package document, or with ?package= the archive in the asked range. The archive is
+        /// read at each request while its document was made at start, so a changed file is served
+        /// under the published hash.
+        /// </summary>
+        private Answer Client(HttpListenerRequest request, JObject record)
+        {
+            if (Bearer(request) == null) return Unauthorized();
+            Package package;
+            if (!packages.TryGetValue(request.QueryString["expansion"] ?? "vanilla", out package))
+                return Fail(404, "This client is not offered.");
+            string hash = request.QueryString["package"];
+            if (hash == null) return Json(new JObject { ["manifest"] = package.Manifest, ["signature"] = package.Signature });
+            string tag = "\"" + package.Sha256 + "\"";
+            if (hash != package.Sha256) return Fail(404, "No such client package.");
+            if (request.Headers["If-Match"] != null && request.Headers["If-Match"] != tag) return Fail(412, "The client package changed.");
+            byte[] bytes = File.ReadAllBytes(package.Zip);
+            if (request.Headers["Range"] != null) record["range"] = request.Headers["Range"];
+            Match range = Regex.Match(request.Headers["Range"] ?? "", @"\Abytes=(\d+)-(\d+)\z");
+            long from = range.Success ? long.Parse(range.Groups[1].Value) : 0;
+            long to = range.Success ? Math.Min(long.Parse(range.Groups[2].Value), bytes.Length - 1) : bytes.Length - 1;
+            if (from > to) return Fail(416, "The range is outside the client archive.");
+            var answer = new Answer
+            {
+                Status = range.Success ? 206 : 200, ContentType = "application/zip",
+                Bytes = bytes.Skip((int)from).Take((int)(to - from + 1)).ToArray()
+            };
+            answer.Headers["ETag"] = tag;
+            if (range.Success) answer.Headers["Content-Range"] = "bytes " + from + "-" + to + "/" + bytes.Length;
+            if (cutAt >= from && cutAt <= to)
+            {
+                answer.Cut = (int)(cutAt - from);
+                record["cut"] = cutAt;
+                cutAt = -1;
+            }
+            return answer;
+        }
+
         /// <summary>A bucket's revision is the sum of its counters, as the launcher counts it.</summary>
         private static long Revision(JObject bucket)
         {
@@ -494,7 +575,14 @@ namespace WebsiteStandIn
             internal int Status;
             internal string ContentType;
             internal string Body;
+            internal byte[] Bytes;
+            internal int Cut = -1;
             internal readonly Dictionary<string, string> Headers = new Dictionary<string, string>();
+        }
+
+        private sealed class Package
+        {
+            internal string Zip, Sha256, Manifest, Signature;
         }
 
         private sealed class Device
