@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -25,6 +27,46 @@ namespace GarveNia.Tests
         {
             key.Dispose();
             Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public async Task WindowRefusesTheStandInsSignatureAndReportsAStoppedWebsite()
+        {
+            Website website = Offer(Zip(0));
+            website.PointAt(root);
+            Process window = Launcher.Start(root);
+            try
+            {
+                var messages = new BlockingCollection<JObject>();
+                window.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("{")) messages.Add(JObject.Parse(e.Data)); };
+                window.ErrorDataReceived += (s, e) => { };
+                window.BeginOutputReadLine();
+                window.BeginErrorReadLine();
+                SignInTests.Post(window, "1", "ready");
+                SignInTests.Post(window, "2", "connect");
+                JObject state = SignInTests.Next(messages, m => m["state"]?["device"]?.Type == JTokenType.Object);
+                website.Send("approve " + (string)state["state"]["device"]["userCode"]);
+                SignInTests.Next(messages, m => (bool?)m["state"]?["signedIn"] == true);
+                var form = new JObject { ["expansion"] = "vanilla", ["form"] = Guid.NewGuid().ToString("D"), ["intent"] = "open" };
+                SignInTests.Post(window, "3", "clientPackage", form);
+                Assert.Equal("The client package signature could not be verified.",
+                    (string)SignInTests.Next(messages, m => (string)m["id"] == "3")["error"]);
+
+                Uri address = website.Address;
+                website.Dispose();
+                website = null;
+                // The reply carries the transport's own message for a website that does not answer.
+                var refused = await Assert.ThrowsAsync<HttpRequestException>(() => new HttpClient().GetAsync(address));
+                SignInTests.Post(window, "4", "clientPackage", form);
+                Assert.Equal(refused.Message, (string)SignInTests.Next(messages, m => (string)m["id"] == "4")["error"]);
+            }
+            finally
+            {
+                // Signed in, the window closes to the tray and keeps running, so the test ends it.
+                window.Kill();
+                window.Dispose();
+                website?.Dispose();
+            }
         }
 
         [Fact]
