@@ -156,6 +156,20 @@ namespace GarveNia.Tests
             }
         }
 
+        [Fact]
+        public async Task DownloadNeedsRoomForTheArchiveAndTheInstall()
+        {
+            using (var website = Offer(Zip(0)))
+            using (HubAccounts accounts = await SignIn(website))
+            {
+                HubClientPackage package = await accounts.GetClientPackageAsync(CancellationToken.None, key.ToXmlString(false));
+                var error = await Assert.ThrowsAsync<IOException>(() => accounts.DownloadClientAsync(
+                    package, Path.Combine(root, "cache"), p => { }, CancellationToken.None, 1L << 50));
+                Assert.StartsWith("There is not enough free space on /. Free another ", error.Message);
+                Assert.DoesNotContain(website.Received, line => line["range"] != null);
+            }
+        }
+
         /// <summary>A vanilla client zip, with a stored filler archive of the given size.</summary>
         private string Zip(int filler)
         {
