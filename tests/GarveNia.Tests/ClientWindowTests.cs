@@ -62,11 +62,7 @@ namespace GarveNia.Tests
 
         private static JObject Next(BlockingCollection<JObject> messages, Func<JObject, bool> match)
         {
-            DateTime until = DateTime.UtcNow.AddSeconds(90);
-            JObject message;
-            while (messages.TryTake(out message, Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds)))
-                if (match(message)) return message;
-            throw new TimeoutException("The window sent no such message.");
+            return SignInTests.Next(messages, match);
         }
     }
 }
