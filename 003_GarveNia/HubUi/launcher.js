@@ -562,8 +562,6 @@
         $('[data-publisher-retry]').disabled = !!S.checkingPublisherAccess;
         $('[data-publisher-inspect]').disabled = !can || working;
         $('[data-publisher-source]').disabled = !can || working;
-        var setup = $('[data-publisher-setup]');
-        if (p && p.settings && document.activeElement !== field(setup, 'publisherFolder') && !field(setup, 'publisherFolder').value) field(setup, 'publisherFolder').value = p.settings.workspace || '';
         fill($('[data-publisher-sections]'), [can, working, local.confirm], function () {
             return h('table', { class: 'ml-table' }, SECTIONS.map(function (part) {
                 var confirm = local.confirm[part];

@@ -142,7 +142,8 @@ namespace GarveNia
                     {
                         throw new FileNotFoundException("This publishing log is no longer available.");
                     }
-                    Process.Start(new ProcessStartInfo(logPath) { UseShellExecute = true });
+                    // Mono's shell cannot open a document, so off Windows the desktop's opener does.
+                    Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(logPath) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + logPath + "\""));
                     return null;
                 case "copyDiagnostics":
                     // The snapshot is refreshed first so the export reflects current state.

@@ -278,7 +278,7 @@ namespace GarveNia
                 await AuthorizePublisher("inspect");
                 string folder = Publisher.Settings.Folder(kind, currentExpansion);
                 if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) throw new InvalidOperationException("Choose an existing publishing folder first.");
-                HubPublisher.GuardDirectory(folder); Process.Start(new ProcessStartInfo("explorer.exe", HubRuntime.Quote(folder)) { UseShellExecute = true });
+                HubPublisher.GuardDirectory(folder); Process.Start(new ProcessStartInfo(Environment.OSVersion.Platform == PlatformID.Win32NT ? "explorer.exe" : "xdg-open", HubRuntime.Quote(folder)) { UseShellExecute = true });
             }
             finally { publisherWorking = false; PushState(); }
         }

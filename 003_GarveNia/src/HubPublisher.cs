@@ -783,8 +783,9 @@ namespace GarveNia
                     ? "Publishing the update…"
                     : "Preparing and checking the update…");
             // PowerShell is started from its absolute Windows path rather than through a PATH
-            // lookup.
-            string powershell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "WindowsPowerShell", "v1.0", "powershell.exe");
+            // lookup. Off Windows there is none: the workspace's tool is started itself, with the
+            // same arguments, and its own first line names what runs it.
+            string powershell = Environment.OSVersion.Platform == PlatformID.Win32NT ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "WindowsPowerShell", "v1.0", "powershell.exe") : Path.Combine(Settings.Workspace, "tools", "publisher-console.ps1");
             string script = Path.Combine(Settings.Workspace, "tools", "publisher-console.ps1");
             // This advances from start failure to receipt failure to comparison failure as the
             // worker gets further. The catch block records whichever stage was reached for a

@@ -22,7 +22,9 @@ namespace GarveNia.Tests
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
-                RedirectStandardError = true
+                RedirectStandardError = true,
+                // The home is also the folder it runs in, where the Publisher looks for a workspace.
+                WorkingDirectory = home
             };
             start.EnvironmentVariables["HOME"] = home;
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
