@@ -363,9 +363,20 @@ namespace Norrimex.Updater
             {
                 using (Process process = Process.GetProcessById(pid))
                     return !process.HasExited && process.StartTime.ToUniversalTime().Ticks == startTicks
-                        && (expectedPath == null || string.Equals(process.MainModule.FileName, expectedPath, StringComparison.OrdinalIgnoreCase));
+                        && (expectedPath == null || string.Equals(ImagePath(process), expectedPath, StringComparison.OrdinalIgnoreCase));
             }
             catch { return false; }
+        }
+
+        // Under Mono a managed program runs as "mono PROGRAM.exe": the process image is the runtime,
+        // and the program's path is the first argument of its command line. A child Mono has just
+        // started shows an empty command line, or its parent's, until its program runs.
+        private static string ImagePath(Process process)
+        {
+            if (Type.GetType("Mono.Runtime") == null) return process.MainModule.FileName;
+            string parent = File.ReadAllText("/proc/self/cmdline"), line;
+            for (int tries = 0; ((line = File.ReadAllText("/proc/" + process.Id + "/cmdline")) == "" || line == parent) && tries < 50; tries++) Thread.Sleep(20);
+            return line.Split('\0')[1];
         }
 
         public static void Acknowledge(string handoffPath, string token, string executable, string key, ReleaseOrigin.Set origins)

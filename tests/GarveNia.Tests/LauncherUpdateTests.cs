@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Norrimex;
 using Norrimex.Updater;
@@ -11,33 +15,55 @@ using Xunit;
 
 namespace GarveNia.Tests
 {
+    // Its new launcher is the game stand-in, whose window title the game window tests look for.
+    [Collection("Game window")]
     public class LauncherUpdateTests
     {
         [Fact]
-        public void SignedReleaseIsOfferedAndDueAtOnceButTheRestartHelperIsMissing()
+        public void PreparedUpdateIsCommittedOnceTheNewLauncherAcknowledges()
         {
-            // The stable entry is the game stand-in under the launcher's name: its file version
-            // 1.12.1.5875 is at least the channel's minimum entry version.
             string root = Launcher.NewHome();
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "game", "vanilla", "WoW.exe"), Path.Combine(root, "GarveNia.exe"));
             using (var rsa = new RSACryptoServiceProvider(2048))
             {
                 string key = rsa.ToXmlString(false);
-                byte[] raw = Channel("1.13.0.0", "https://release-host.example/files/launcher/h2.zip");
-                var update = new HubRuntimeUpdate(Path.Combine(root, "GarveNia.exe"), key, ReleaseChannel.Origins,
-                    new SignedChannel(raw, rsa.SignData(raw, "SHA256"), key), ReleaseChannel.CreateFetcher());
-
-                update.Check(CancellationToken.None);
-                Assert.Equal("available", update.View.State);
-                Assert.Equal("Launcher 1.13.0 is ready to install.", update.View.Summary);
-                Assert.Equal("1.13.0.0", update.View.AvailableVersion);
-                Assert.Equal(HubAutoUpdate.Decision.Install, HubAutoUpdate.Decide(update.View, true, false, true, false, false, false));
-                // This build embeds no restart helper, so preparing says so and leaves no handoff.
-                IOException missing = Assert.Throws<IOException>(() => update.Prepare(SingleFile.Read("NorrimexBootstrap.exe"), CancellationToken.None));
-                Assert.Equal("The launcher restart helper is missing.", missing.Message);
-                Assert.Null(HubRuntimeUpdate.ReadHandoff(root));
+                string handoffPath = Prepare(root, rsa);
+                HubRuntimeHandoff handoff = HubRuntimeUpdate.ReadHandoff(root);
+                HubPackageRelease release = HubRuntime.ReadProof(handoff.Release, key, ReleaseChannel.Origins);
+                string target = Path.Combine(HubRuntime.AppDirectory(root, release), "GarveNia.exe");
+                string token = handoff.Token, own = Helper(root, handoff);
+                Task<int> helper = Task.Run(() => HubRuntimeBootstrap.Run(handoffPath, token, own, key, ReleaseChannel.Origins));
+                while (!helper.IsCompleted && ((handoff = HubRuntimeUpdate.ReadHandoff(root)).Phase != "Starting" || handoff.ChildStartTicks == 0)) Thread.Sleep(100);
+                if (helper.IsCompleted) Assert.Fail(helper.Result + File.ReadAllText(Path.Combine(HubRuntime.StateDirectory(root), "update.log")));
+                Assert.Contains(HubRuntime.AckArgument + "\0" + handoffPath, File.ReadAllText("/proc/" + handoff.ChildPid + "/cmdline"));
+                // What the new launcher writes once its window is ready (HubRuntimeBootstrap.Acknowledge,
+                // which it reaches only with the release key).
+                HubRuntime.WriteJson(root, HubRuntimeBootstrap.AckPath(root, handoff), new HubRuntimeAck
+                {
+                    Schema = 1, Token = handoff.Token, Pid = handoff.ChildPid, StartTicks = handoff.ChildStartTicks,
+                    Executable = target, Version = release.Version.ToString(4)
+                });
+                Assert.Equal(0, helper.Result);
+                Assert.Equal("Accepted", HubRuntimeUpdate.ReadHandoff(root).Phase);
+                Assert.True(File.Exists(Path.Combine(HubRuntime.StateDirectory(root), HubRuntime.ActiveName)));
+                Process.GetProcessById(handoff.ChildPid).Kill();
             }
-            Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void PreparedUpdateIsRolledBackWhenTheNewLauncherNeverAcknowledges()
+        {
+            string root = Launcher.NewHome();
+            using (var rsa = new RSACryptoServiceProvider(2048))
+            {
+                string handoffPath = Prepare(root, rsa);
+                HubRuntimeHandoff handoff = HubRuntimeUpdate.ReadHandoff(root);
+                Assert.Equal(1, HubRuntimeBootstrap.Run(handoffPath, handoff.Token, Helper(root, handoff), rsa.ToXmlString(false),
+                    ReleaseChannel.Origins, healthTimeoutMs: 3000, restartPrevious: false));
+                handoff = HubRuntimeUpdate.ReadHandoff(root);
+                Assert.Equal("RolledBack", handoff.Phase);
+                Assert.False(HubRuntimeBootstrap.IsRunning(handoff.ChildPid, handoff.ChildStartTicks, null));
+                Assert.False(File.Exists(Path.Combine(HubRuntime.StateDirectory(root), HubRuntime.ActiveName)));
+            }
         }
 
         [Fact]
@@ -113,17 +139,73 @@ namespace GarveNia.Tests
             return new HubUpdateView { Version = "1.9.0.0", AvailableVersion = offered, State = "available", CanUpdate = true };
         }
 
+        // A launcher folder whose entry is the game stand-in (1.12.1.5875), and an update to a complete package that
+        // the test signs, prepared with the helper GarveNia.exe carries. The old launcher (this
+        // process) is then marked as closed, which the helper waits for.
+        private static string Prepare(string root, RSACryptoServiceProvider rsa)
+        {
+            string game = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "game", "{0}", "WoW.exe");
+            File.Copy(string.Format(game, "vanilla"), Path.Combine(root, "GarveNia.exe"));
+            // The package's entry is the newer game stand-in: it stays open as a launcher window does,
+            // and its file version 2.4.3.8606 is the release's.
+            string zip = root + ".zip";
+            var files = new List<HubPackageFile>();
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                foreach (string path in HubPackageRelease.RequiredFiles)
+                {
+                    byte[] content = path == "GarveNia.exe" ? File.ReadAllBytes(string.Format(game, "tbc")) : Encoding.UTF8.GetBytes(path);
+                    using (Stream entry = archive.CreateEntry("GarveNia/" + path).Open()) entry.Write(content, 0, content.Length);
+                    files.Add(new HubPackageFile { Path = path, Size = content.Length, Sha256 = Hashing.Sha256Bytes(content) });
+                }
+            }
+            string key = rsa.ToXmlString(false);
+            byte[] raw = Channel("2.4.3.8606", "https://release-host.example/files/launcher/h2.zip", files, zip);
+            var update = new HubRuntimeUpdate(Path.Combine(root, "GarveNia.exe"), key, ReleaseChannel.Origins,
+                new SignedChannel(raw, rsa.SignData(raw, "SHA256"), key), new LocalFetcher(zip));
+            update.Check(CancellationToken.None);
+            Assert.Equal("Launcher 2.4.3 is ready to install.", update.View.Summary);
+            string handoffPath = update.Prepare(SingleFile.Read("NorrimexBootstrap.exe"), CancellationToken.None);
+            HubRuntimeHandoff handoff = HubRuntimeUpdate.ReadHandoff(root);
+            Assert.Equal(SingleFile.Read("NorrimexBootstrap.exe"), File.ReadAllBytes(Helper(root, handoff)));
+            handoff.ParentStartTicks = 1;
+            HubRuntime.WriteJson(root, handoffPath, handoff);
+            return handoffPath;
+        }
+
+        // The helper's own copy in the session folder, which it must run from.
+        private static string Helper(string root, HubRuntimeHandoff handoff)
+        {
+            return Path.Combine(HubRuntime.StateDirectory(root), "sessions", handoff.Token, "NorrimexBootstrap.exe");
+        }
+
         // A channel document with every file a complete launcher needs.
-        private static byte[] Channel(string version, string url)
+        private static byte[] Channel(string version, string url, List<HubPackageFile> files = null, string zip = null)
         {
             var document = new HubPackageDocument
             {
                 Schema = 1, Kind = HubPackageRelease.Kind, Architecture = "win-x64", Generation = 2, Version = version,
-                MinimumEntryVersion = HubPackageRelease.BaseEntryVersion, Notes = "Faster start.", Url = url, Size = 4096,
-                Sha256 = new string('b', 64),
-                Files = HubPackageRelease.RequiredFiles.Select(path => new HubPackageFile { Path = path, Size = 10, Sha256 = new string('c', 64) }).ToList()
+                MinimumEntryVersion = HubPackageRelease.BaseEntryVersion, Notes = "Faster start.", Url = url,
+                Size = zip == null ? 4096 : new FileInfo(zip).Length, Sha256 = zip == null ? new string('b', 64) : Hashing.Sha256File(zip),
+                Files = files ?? HubPackageRelease.RequiredFiles.Select(path => new HubPackageFile { Path = path, Size = 10, Sha256 = new string('c', 64) }).ToList()
             };
             return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(document));
+        }
+
+        // Serves the package from the test's folder in place of the release host.
+        private sealed class LocalFetcher : IFileFetcher
+        {
+            private readonly string zip;
+
+            internal LocalFetcher(string zip)
+            {
+                this.zip = zip;
+            }
+
+            public void Fetch(string url, string destinationPath, long expectedSize, IProgress<long> bytesWritten, CancellationToken cancel)
+            {
+                File.Copy(zip, destinationPath);
+            }
         }
 
         // What HubPackageClient does once it has the channel's bytes: verify them with the key given.
