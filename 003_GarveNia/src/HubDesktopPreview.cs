@@ -127,7 +127,8 @@ namespace GarveNia
                 if (!(caught is IOException || caught is UnauthorizedAccessException ||
                     caught is ArgumentException || caught is InvalidCastException ||
                     caught is FormatException || caught is OverflowException ||
-                    caught is JsonException || caught is InvalidOperationException)) throw;
+                    caught is JsonException || caught is InvalidOperationException ||
+                    caught is InvalidDataException)) throw;
                 // Identity is still null only when reading the selector failed.
                 preview.Identity = preview.Identity ?? "unreadable";
                 preview.Error = "The desktop preview is unavailable: " + caught.Message;

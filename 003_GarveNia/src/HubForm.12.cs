@@ -324,11 +324,14 @@ namespace GarveNia
                         HubClient copiedClient = null;
                         await Task.Run(() =>
                         {
-                            string copiedFolder = HubClientDuplicator.Copy(copySource, (string)args["destination"], registered, cancel: copyAttempt.Token, recoveryDirectory: Path.Combine(dataDirectory, "ClientCopies"), name: copyName, progress: progress =>
+                            // Progress arrives on the copying thread, so the state is set and pushed
+                            // on the UI thread.
+                            string copiedFolder = HubClientDuplicator.Copy(copySource, (string)args["destination"], registered, cancel: copyAttempt.Token, recoveryDirectory: Path.Combine(dataDirectory, "ClientCopies"), name: copyName, progress: progress => BeginInvoke((Action)(() =>
                             {
                                 duplicatePercent = progress.Percent;
                                 duplicatePhase = progress.Phase;
-                            });
+                                PushState();
+                            })));
                             // The copy is registered only after CreateCopy returns a folder, so a
                             // failed or cancelled copy is never added.
                             copiedClient = library.AddExistingFolder(copiedFolder, copyName, copySource.Expansion);
@@ -649,7 +652,7 @@ namespace GarveNia
                     }
                     HubCheckResult contentResult = await RunSingleClient(ClientAction.Update, optionClient, delegate(HubClient selected)
                     {
-                        HubContentOptions.Choose(library, selected, (string)args["kind"], (string)args["option"], (bool)args["install"]);
+                        library.SetContentOption(selected.Id, (string)args["kind"], (string)args["option"], (bool)args["install"]);
                     }, (string)args["kind"] == "graphics" || (string)args["kind"] == "restoreGraphics"
                         ? new[] { (bool)args["install"] ? "visual-install" : "visual-remove" }
                         : Array.Empty<string>());

@@ -357,6 +357,9 @@ namespace GarveNia
         {
             RequireIdle(false); HubClient client = FindClient(args); string oldFolder = (string)args["oldFolder"]; string folder = (string)args["folder"];
             InspectReconnectArguments(client, oldFolder);
+            // Sign-in, account generation, expansion, a running game and a registered folder still
+            // on disk are checked before the chosen folder is inspected or applied.
+            new ReconnectFolderState { form = this, args = args, client = client, oldFolder = oldFolder, folder = folder }.VerifyReconnectTarget();
             // Relative paths and UNC paths starting with \\ are rejected.
             if (string.IsNullOrWhiteSpace(folder) || !Path.IsPathRooted(folder) || folder.StartsWith(@"\\", StringComparison.Ordinal)) throw new InvalidOperationException("Choose a local client folder.");
             busy = true; PushState();

@@ -243,8 +243,8 @@ namespace GarveNia
             // client still in the list; a download needs its expansion.
             if (journal != null && !journal.Kept && place?.Destination != null)
             {
-                if (copy && source != null) item.Resume = new JObject { ["command"] = "duplicate", ["id"] = source.Id, ["expansion"] = source.Expansion, ["folder"] = place.Destination, ["name"] = string.IsNullOrWhiteSpace(place.Name) ? Path.GetFileName(place.Destination) : place.Name };
-                else if (!copy && place.Expansion != null) item.Resume = new JObject { ["command"] = "download", ["expansion"] = place.Expansion, ["folder"] = place.Destination, ["name"] = place.Name };
+                if (copy && source != null) item.Resume = new JObject { ["command"] = "duplicate", ["id"] = source.Id, ["expansion"] = source.Expansion, ["destination"] = place.Destination, ["name"] = string.IsNullOrWhiteSpace(place.Name) ? Path.GetFileName(place.Destination) : place.Name };
+                else if (!copy && place.Expansion != null) item.Resume = new JObject { ["command"] = "downloadClient", ["expansion"] = place.Expansion, ["folder"] = place.Destination, ["name"] = place.Name };
                 item.CanResume = item.Resume != null;
             }
             items.Add(item);

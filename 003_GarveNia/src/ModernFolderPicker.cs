@@ -144,10 +144,10 @@ namespace GarveNia
                 string root = Path.GetPathRoot(value);
                 if (allowParent)
                 {
-                    // A root of "\" or "/" has no drive, and a root ending in ":" is
+                    // On Windows a root of "\" or "/" has no drive, and a root ending in ":" is
                     // drive-relative, as in "C:Games". Parent mode rejects both. Folder mode
-                    // leaves them to Directory.Exists.
-                    if (root == "\\" || root == "/" || root.EndsWith(":"))
+                    // leaves them to Directory.Exists. Off Windows "/" is every absolute path's root.
+                    if (root == "\\" || (root == "/" && Path.DirectorySeparatorChar == '\\') || root.EndsWith(":"))
                     {
                         return null;
                     }

@@ -79,7 +79,7 @@ namespace GarveNia.Tests
                 found => found.Kind == "copy");
             Assert.Equal("Unfinished copy of Main", item.Label);
             Assert.True(item.CanRemove);
-            Assert.Equal(destination, (string)item.Resume["folder"]);
+            Assert.Equal(destination, (string)item.Resume["destination"]);
 
             // A file the launcher did not write keeps the whole folder.
             Write(stage, "Interface/AddOns/Other/Other.toc", "## Title: Other\n");

@@ -45,6 +45,11 @@ namespace GarveNia.Tests
                     JObject again = Send(window, messages, "5", "add", new JObject { ["expansion"] = "vanilla", ["folder"] = vanilla, ["name"] = "Again" });
                     Assert.Equal("This folder overlaps Main, which is already registered. Choose a separate client folder.", (string)again["error"]);
 
+                    // A client whose folder is still on disk is checked again, not moved to another folder.
+                    JObject moved = Send(window, messages, "6", "prepareReconnect", new JObject { ["expansion"] = "vanilla", ["id"] = added["result"],
+                        ["oldFolder"] = vanilla, ["folder"] = FakeClient.Create(Path.Combine(home, "other"), "vanilla"), ["accountGeneration"] = state["accountGeneration"] });
+                    Assert.Equal("This client's folder is available. Choose Check again instead.", (string)moved["error"]);
+
                     // Signed in, closing keeps the launcher running, so the run is ended here.
                     window.Kill();
                     var library = new HubLibrary(Path.Combine(home, ".config", "Norrimex", "Launcher", "settings"));

@@ -21,12 +21,18 @@ namespace GarveNia.Tests
             // Enough bytes that a cancel arrives while they are copied.
             using (var large = File.Create(Path.Combine(main.Folder, "Data", "large.bin"))) large.SetLength(256L << 20);
             string copy = Path.Combine(games, "Main Copy");
+            // An unfinished copy as a launcher stopped mid-copy leaves it: its stage and journal.
+            string resumed = Path.Combine(home, "copies", "Resumed");
+            Directory.CreateDirectory(Path.GetDirectoryName(resumed));
+            using (var attempt = new HubCopyRecovery(Path.Combine(settings, "ClientCopies"), main, main.Folder, resumed) { PlaceName = "Resumed" }) attempt.Start();
             using (var website = new Website())
             {
                 website.PointAt(home);
                 using (Process window = Launcher.Start(home))
                 {
                     BlockingCollection<JObject> states = SignInTests.States(window);
+                    var replies = new BlockingCollection<JObject>();
+                    window.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("\"type\":\"reply\"")) replies.Add(JObject.Parse(e.Data)); };
                     SignInTests.Post(window, "1", "ready");
                     SignInTests.Post(window, "2", "connect");
                     JObject state = SignInTests.Next(states, s => s["device"]?.Type == JTokenType.Object);
@@ -56,7 +62,15 @@ namespace GarveNia.Tests
                     Assert.All(files, file => Assert.Equal(File.ReadAllBytes(main.Folder + file), File.ReadAllBytes(copy + file)));
 
                     SignInTests.Next(states, s => !(bool)s["busy"]);
-                    SignInTests.Post(window, "7", "copySetup", new JObject
+                    // The storage list offers the unfinished copy; its resume payload, posted as the
+                    // command it names, finishes it as a registered client.
+                    SignInTests.Post(window, "7", "storageList");
+                    JObject resume = (JObject)SignInTests.Next(replies, r => (string)r["id"] == "7")["result"].Single(item => (string)item["kind"] == "copy")["resume"];
+                    SignInTests.Post(window, "8", (string)resume["command"], resume);
+                    state = SignInTests.Next(states, s => ((string)s["status"]).StartsWith("Copied Main as Resumed."));
+                    Assert.Contains(state["clients"], client => (string)client["folder"] == resumed);
+                    SignInTests.Next(states, s => !(bool)s["busy"]);
+                    SignInTests.Post(window, "9", "copySetup", new JObject
                     {
                         ["id"] = main.Id, ["targets"] = new JArray(alt.Id), ["executable"] = false, ["patch"] = false,
                         ["addons"] = true, ["savedPreferences"] = true, ["preferences"] = "PLAYER",

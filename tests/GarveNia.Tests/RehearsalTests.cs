@@ -146,13 +146,13 @@ namespace GarveNia.Tests
 
             JObject manifest = rehearsal.Manifest();
             rehearsal.Write(manifest, ReleaseChannel.PublicKeyXml);
-            var refused = Assert.Throws<InvalidDataException>(() => rehearsal.Service());
-            Assert.Equal("Desktop previews need a pinned rehearsal signature and a separate test key.", refused.Message);
+            HubCheckResult refused = await rehearsal.Service().CheckAsync(rehearsal.NewClient(), CancellationToken.None);
+            Assert.Equal("The desktop preview is unavailable: Desktop previews need a pinned rehearsal signature and a separate test key.", refused.Detail);
 
             // Signed with another key than the one the preview names.
             using (var other = new RSACryptoServiceProvider(2048))
                 rehearsal.Write(manifest, rehearsal.PublicKey, other);
-            Assert.Contains("not correctly signed", Assert.Throws<InvalidDataException>(() => rehearsal.Service()).Message);
+            Assert.Contains("not correctly signed", (await rehearsal.Service().CheckAsync(rehearsal.NewClient(), CancellationToken.None)).Detail);
 
             // Changed after signing and pinning.
             rehearsal.Write(manifest, rehearsal.PublicKey);
