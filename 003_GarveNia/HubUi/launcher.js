@@ -6,6 +6,8 @@
 
     var PAGES = ['play', 'clients', 'notes', 'accounts', 'content', 'publisher', 'settings'];
     var SECTIONS = ['client', 'exe', 'patch', 'controlpanel', 'graphics', 'launcher', 'addons', 'renderer'];
+    // The block reason the host records for a client state that cannot launch.
+    var BLOCKS = { unchecked: 'verify', checking: 'verify', running: 'running', missing: 'missing', blocked: 'unavailable', update: 'update', updating: 'update', error: 'status' };
     var OVERVIEWS = { reliabilityReports: 'Reliability', actionStatsReports: 'Usage', sharedReports: 'Shared', deliveryReports: 'Delivery', signInReports: 'Sign-ins', journeyReports: 'Journey', releaseReports: 'Releases' };
     var bridge = window.chrome && window.chrome.webview;
     var S = null;                 // the last state the host sent
@@ -373,6 +375,8 @@
                 return h('div', { class: 'ml-card' }, h('strong', { text: item.label }), ' ' + (item.kind || '') + ' · ' + Math.round((item.bytes || 0) / 1048576) + ' MB ' + (item.when || ''),
                     h('div', { class: 'ml-small', text: [item.folder, item.note].filter(Boolean).join(' — ') }),
                     item.canAdd ? btn('Add to clients', 'storageAdd', { id: item.id }, { disabled: busy(), then: storageResult }) : null,
+                    // Resuming posts the command the item names, with the rest of its resume as the args.
+                    item.canResume ? btn('Resume', item.resume.command, function () { var a = Object.assign({}, item.resume); delete a.command; return a; }, { disabled: busy(), out: 'clients' }) : null,
                     item.canRemove ? btn('Remove', 'storageRemove', { id: item.id }, { disabled: busy(), then: storageResult }) : null);
             });
         });
@@ -485,10 +489,11 @@
 
     // --- content --------------------------------------------------------------------------------
     function contentId() { return $('[data-content-client]').value; }
-    function loadContent(skinsOnly) {
+    // Quiet, after a command ends: the command's own answer stays in the output area.
+    function loadContent(skinsOnly, quiet) {
         var id = contentId();
         if (!id) return;
-        act('clientContent', skinsOnly ? { id: id, skinsOnly: true } : { id: id }, 'content').then(function (r) {
+        act('clientContent', skinsOnly ? { id: id, skinsOnly: true } : { id: id }, quiet ? null : 'content').then(function (r) {
             if (r.error || !r.result) return;
             local.content = skinsOnly && local.content && local.content.id === r.result.id ? Object.assign({}, local.content, { skin: r.result.skin }) : r.result;
             var g = local.content.graphics;
@@ -507,14 +512,17 @@
                 r ? meter(r.bytesTotal ? Math.round(100 * r.bytesDone / r.bytesTotal) : null, (r.phase || '') + (r.currentFile ? ' ' + r.currentFile : '')) : null];
         });
         var content = local.content && local.content.id === contentId() ? local.content : null;
-        fill($('[data-content]'), [content, busy()], function () {
+        var withdrawn = content && (client(content.id) || {}).withdrawnGraphicsProfile;
+        fill($('[data-content]'), [content, busy(), withdrawn], function () {
             if (!content) return h('p', { class: 'ml-small', text: 'Choose a client and show its content.' });
             var id = content.id, out = [];
+            // Each command here reads the content again when it ends, so what is shown follows it.
+            function opts(disabled) { return { disabled: busy() || !!disabled, out: 'content', then: function () { loadContent(false, true); } }; }
             out.push(h('h3', { text: 'Add-ons' }));
             (content.addons || []).forEach(function (row) {
                 out.push(h('div', { class: 'ml-card' }, h('strong', { text: row.name || row.folder }), ' ' + (row.detail || '') + ' ',
-                    row.action === 'Install' || row.action === 'Update' ? btn(row.action, 'addonInstall', { id: id, folder: row.folder }, { disabled: busy(), out: 'content' }) : null,
-                    row.action === 'Remove' ? btn('Remove', 'addonRemove', { id: id, folder: row.folder }, { disabled: busy(), out: 'content' }) : null));
+                    row.action === 'Install' || row.action === 'Update' ? btn(row.action, 'addonInstall', { id: id, folder: row.folder }, opts()) : null,
+                    row.action === 'Remove' ? btn('Remove', 'addonRemove', { id: id, folder: row.folder }, opts()) : null));
             });
             if (!(content.addons || []).length) out.push(h('p', { class: 'ml-small', text: 'No add-ons offered for this client.' }));
             var g = content.graphics;
@@ -522,33 +530,37 @@
                 var option = h('select', {}, (g.options || []).map(function (o) { return h('option', { value: o.id, text: o.label + ((g.chosen || []).indexOf(o.id) >= 0 ? ' (chosen)' : '') }); }));
                 out.push(h('h3', { text: 'Visual options' }),
                     h('div', { data: { 'graphics-options': 'content' } }, h('span', { class: 'ml-label', text: 'Profile ' + g.profile + (g.applied ? ', applied ' + g.applied : '') + (g.pending ? ', pending update' : '') + ' ' }), option,
-                        btn('Add option', 'contentOption', function () { return { id: id, kind: 'graphics', option: option.value, install: true }; }, { disabled: busy(), out: 'content' }),
-                        btn('Remove option', 'contentOption', function () { return { id: id, kind: 'graphics', option: option.value, install: false }; }, { disabled: busy(), out: 'content' }),
-                        btn('Restore original graphics', 'contentOption', { id: id, kind: 'restoreGraphics', option: 'original', install: false }, { disabled: busy(), out: 'content' })),
+                        btn('Add option', 'contentOption', function () { return { id: id, kind: 'graphics', option: option.value, install: true }; }, opts()),
+                        btn('Remove option', 'contentOption', function () { return { id: id, kind: 'graphics', option: option.value, install: false }; }, opts())),
                     g.modelsDetail ? h('p', { class: 'ml-small', text: g.modelsDetail }) : null);
             }
+            // Restoring names the profile the client's release withdrew.
+            if (withdrawn) out.push(btn('Restore original graphics', 'contentOption', { id: id, kind: 'restoreGraphics', option: withdrawn, install: false }, opts()));
             if (content.skin) out.push(h('h3', { text: 'Character textures' }), json(content.skin),
-                h('div', { class: 'ml-row' }, btn('Standard resolution', 'skinSetting', { id: id, factor: 1 }, { disabled: busy(), out: 'content' }),
-                    btn('Higher resolution', 'skinSetting', { id: id, factor: 4 }, { disabled: busy(), out: 'content' }),
-                    btn('Recover', 'skinRecovery', { id: id }, { disabled: busy(), out: 'content' }),
-                    btn('Roll back', 'skinRollback', { id: id }, { disabled: busy(), out: 'content' })));
+                h('div', { class: 'ml-row' }, btn('Standard resolution', 'skinSetting', { id: id, factor: 1 }, opts(!content.skin.canApply)),
+                    btn('Higher resolution', 'skinSetting', { id: id, factor: 4 }, opts(!content.skin.canApply)),
+                    btn('Recover', 'skinRecovery', { id: id }, opts(!content.skin.canRecover)),
+                    btn('Roll back', 'skinRollback', { id: id }, opts(!content.skin.canRollback))));
             if (content.renderer) out.push(h('h3', { text: 'Optional renderer' }), json(content.renderer),
-                h('div', { class: 'ml-row' }, ['rendererInstall', 'rendererUpdate', 'rendererRemove', 'rendererRecovery'].map(function (command) {
-                    return btn(command.slice(8), command, { id: id }, { disabled: busy(), out: 'content' });
+                h('div', { class: 'ml-row' }, [['rendererInstall', 'canInstall'], ['rendererUpdate', 'canUpdate'], ['rendererRemove', 'canRemove'], ['rendererRecovery', 'recoveryPending']].map(function (c) {
+                    return btn(c[0].slice(8), c[0], { id: id }, opts(!content.renderer[c[1]]));
                 })));
             var review = content.graphicsReview;
             if (review) out.push(h('h3', { text: 'Older water archive' }), h('p', { text: review.message }),
-                review.canRetire ? btn('Retire it', 'externalGraphicsRetire', { id: id }, { disabled: busy(), out: 'content' }) : null,
-                review.canRecover ? btn('Recover it', 'externalGraphicsRecover', { id: id }, { disabled: busy(), out: 'content' }) : null);
+                review.canRetire ? btn('Retire it', 'externalGraphicsRetire', { id: id }, opts()) : null,
+                review.canRecover ? btn('Recover it', 'externalGraphicsRecover', { id: id }, opts()) : null);
             return out;
         });
     }
-    function graphicsArgs(command) {
-        var form = $('[data-graphics-form]'), id = contentId(), profile = value(form, 'graphicsProfile');
+    function graphicsArgs(command, selection) {
+        var form = $('[data-graphics-form]'), id = contentId(), profile = value(form, 'graphicsProfile'), target = value(form, 'visualTarget');
+        // The reviewed selection is the client's state as the host compares it.
+        var c = client(id) || {};
+        var review = { release: c.graphicsReleaseHash, startingProfile: c.graphicsEditProfile || 'original', baseline: c.pendingGraphicsBaseline, applied: c.graphicsVerified ? c.appliedGraphicsProfile || 'original' : null };
         switch (command) {
-            case 'graphicsEstimate': local.ticket++; return { id: id, profile: profile, ticket: local.ticket, inline: false };
+            case 'graphicsEstimate': local.ticket++; return selection ? { id: id, profile: target, ticket: local.ticket, inline: false, selection: review } : { id: id, profile: profile, ticket: local.ticket, inline: false };
             case 'cancelGraphicsEstimate': return { ticket: local.ticket, inline: false };
-            case 'applyVisualSelection': return { id: id, release: value(form, 'visualRelease'), startingProfile: value(form, 'visualStartingProfile'), target: value(form, 'visualTarget') };
+            case 'applyVisualSelection': return { id: id, release: review.release, startingProfile: review.startingProfile, target: target };
             case 'cancelPendingVisual': return { id: id, option: value(form, 'visualOption') };
             default: return { id: id, profile: profile };
         }
@@ -562,6 +574,8 @@
         $('[data-publisher-retry]').disabled = !!S.checkingPublisherAccess;
         $('[data-publisher-inspect]').disabled = !can || working;
         $('[data-publisher-source]').disabled = !can || working;
+        $('[data-publisher-log=last]').disabled = !(p && p.hasLog);
+        $('[data-publisher-log=failed-comparison]').disabled = !(p && p.hasFailedComparisonLog);
         fill($('[data-publisher-sections]'), [can, working, local.confirm], function () {
             return h('table', { class: 'ml-table' }, SECTIONS.map(function (part) {
                 var confirm = local.confirm[part];
@@ -575,7 +589,7 @@
             if (!p) return null;
             var progress = p.progress;
             return [h('p', { text: (p.configured ? 'Workspace ready' : 'Workspace not set up') + (p.active ? ' · working on ' + (p.activeSection || '') + ' for ' + p.elapsedSeconds + ' s' : '') }),
-                progress && progress.percent != null ? meter(progress.percent, progress.phase || progress.message) : null, json(p)];
+                progress && progress.total ? meter(Math.round(100 * progress.completed / progress.total), progress.phase || progress.message) : null, json(p)];
         });
         fill($('[data-overviews]'), can, function () {
             return Object.keys(OVERVIEWS).map(function (command) { return btn(OVERVIEWS[command], command, {}, { disabled: !can, out: 'publisher' }); });
@@ -650,10 +664,12 @@
         click('[data-launch-wrap]', function () {
             if (!S || !S.signedIn) return;
             if (canLaunch()) { act('launch', {}, 'play'); return; }
-            // A launch that could not start is reported with the selection it was blocked on.
+            // A launch that could not start is reported with the selection it was blocked on and
+            // the reason its first client that cannot launch gives (a client no longer listed: the profile).
             var selected = S.selectedProfiles ? S.selectedProfiles[S.screenExpansion] : S.selectedProfileId;
             var ids = selected ? ((expansionProfiles().filter(function (p) { return p.id === selected; })[0] || {}).slots || []).map(function (s) { return s.clientId; }) : selectedIds();
-            act('observeLaunchBlock', { profile: selected || '', clients: ids, reason: busy() ? 'busy' : ids.length ? 'unverified' : 'none-selected' });
+            var blocked = ids.map(client).filter(function (c) { return !c || !c.canLaunch; })[0];
+            act('observeLaunchBlock', { profile: selected || '', clients: ids, reason: blocked === undefined ? 'status' : blocked ? BLOCKS[blocked.state] || 'status' : 'profile' });
         });
         click('[data-close-config]', function () { local.configId = null; $('.ml-config-dialog').close(); });
         $('.ml-config-dialog').addEventListener('close', function () { local.configId = null; });
@@ -742,7 +758,15 @@
         $('[data-content-client]').addEventListener('change', function () { loadContent(false); });
         click('[data-content-load]', function () { loadContent(false); });
         click('[data-content-skins]', function () { loadContent(true); });
-        click('[data-graphics]', function (b) { var c = b.getAttribute('data-graphics'); act(c, graphicsArgs(c), 'content'); });
+        click('[data-graphics]', function (b) {
+            var c = b.getAttribute('data-graphics');
+            act(c, graphicsArgs(c, b.hasAttribute('data-selection')), c === 'graphicsPreview' ? null : 'content').then(function (r) {
+                // A preview answers with its before and after images; a command that changes the
+                // client reads its content again.
+                if (c === 'graphicsPreview') fill($('[data-graphics-preview]'), r.result, function (p) { return p ? [h('img', { src: p.before, alt: 'Before', title: 'Before' }), h('img', { src: p.after, alt: 'After', title: 'After' })] : null; });
+                else if (c.indexOf('Estimate') < 0) loadContent(false, true);
+            });
+        });
         click('[data-publisher-retry]', function () { act('publisherRetryAccess', {}, 'publisher'); });
         click('[data-publisher-inspect]', function () { act('publisherInspect', {}, 'publisher'); });
         click('[data-publisher-source]', function () { act('publisherOpenSource', {}, 'publisher'); });
