@@ -343,7 +343,13 @@ namespace PublisherStandIn
 
         private static void Write(JObject result)
         {
-            File.WriteAllText(resultPath, result.ToString(Formatting.Indented), new UTF8Encoding(false));
+            // The launcher reads the result as soon as it sees PUBLISHER_COMPARISON:, while the
+            // final result may be overwriting it, so it is written whole under another name and
+            // moved into place, as the launcher's AtomicFile does; it is never seen half written.
+            string temporary = resultPath + ".new";
+            File.WriteAllText(temporary, result.ToString(Formatting.Indented), new UTF8Encoding(false));
+            if (File.Exists(resultPath)) File.Replace(temporary, resultPath, null);
+            else File.Move(temporary, resultPath);
         }
 
         private static string Sha256(byte[] data)

@@ -39,6 +39,7 @@ namespace WebsiteStandIn
         private readonly List<Device> signIns = new List<Device>();
         private readonly Dictionary<string, string> startupGrants = new Dictionary<string, string>();
         private readonly Dictionary<string, Package> packages = new Dictionary<string, Package>();
+        private readonly List<JObject> served = new List<JObject>();
         private long cutAt = -1;
 
         internal Uri Root { get; private set; }
@@ -114,6 +115,16 @@ namespace WebsiteStandIn
             }
             record["status"] = answer.Status;
             Write(record);
+            // Each answer of the client route is counted for the publisher's delivery view; the
+            // package document is no delivery of the archive, so it counts as "other".
+            if (request.Url.AbsolutePath == "/api/launcher-client/")
+                lock (sync) served.Add(new JObject
+                {
+                    ["day"] = DateTime.UtcNow.ToString("yyyy-MM-dd"), ["expansion"] = request.QueryString["expansion"] ?? "vanilla",
+                    ["kind"] = request.HttpMethod == "HEAD" ? "head" : answer.Status >= 400 || answer.Cut >= 0 ? "errors"
+                        : answer.Status / 100 == 3 ? "redirects" : request.QueryString["package"] == null ? "other"
+                        : answer.Status == 206 ? "partial_responses" : answer.Status == 200 ? "full" : "other"
+                });
             try
             {
                 HttpListenerResponse response = context.Response;
@@ -386,8 +397,7 @@ namespace WebsiteStandIn
         }
 
         /// <summary>
-        /// The publisher's report views, each made from what the stand-in received. It serves no
-        /// client downloads or releases, so those views have no rows.
+        /// The publisher's report views, each made from what the stand-in received or served.
         /// </summary>
         private Answer View(System.Collections.Specialized.NameValueCollection query)
         {
@@ -421,9 +431,35 @@ namespace WebsiteStandIn
                     return Json(new JObject { ["issues"] = issues, ["partial"] = false, ["total"] = received.Count(r => (string)r["kind"] != "bug") });
                 }
                 case "delivery":
-                    return Json(new JObject { ["rows"] = new JArray(), ["partial"] = false, ["total"] = 0, ["days"] = 7, ["from"] = first, ["through"] = today, ["sources"] = 0, ["expected"] = 0, ["cache_coverage"] = "origin-only" });
+                {
+                    // Per day and client: the answers of the client route by kind. A client package
+                    // belongs to no release generation, and this one origin is the only source.
+                    var rows = new JArray(served.Where(d => string.CompareOrdinal((string)d["day"], first) >= 0)
+                        .GroupBy(d => (string)d["day"] + " " + (string)d["expansion"]).OrderByDescending(g => g.Key).Take(500).Select(g =>
+                    {
+                        var row = new JObject { ["day"] = g.First()["day"], ["expansion"] = g.First()["expansion"], ["generation"] = 0 };
+                        foreach (string kind in new[] { "full", "partial_responses", "redirects", "errors", "head", "other" })
+                            row[kind] = g.Count(d => (string)d["kind"] == kind);
+                        return row;
+                    }));
+                    return Json(new JObject { ["rows"] = rows, ["partial"] = false, ["total"] = rows.Count, ["days"] = 7, ["from"] = first, ["through"] = today, ["sources"] = 1, ["expected"] = 1, ["cache_coverage"] = "origin-only" });
+                }
                 case "releases":
-                    return Json(new JObject { ["rows"] = new JArray(), ["partial"] = false, ["total"] = 0, ["days"] = 7, ["from"] = first, ["through"] = today });
+                {
+                    // Per launcher version and build: how the operations it reported ended. This
+                    // stand-in publishes no signed launcher release to match a build against, so a
+                    // build is "test" when it says so and "unverified" otherwise.
+                    var rows = new JArray(actionEvents.Values.Where(e => string.CompareOrdinal((string)e["day"], first) >= 0)
+                        .GroupBy(e => (string)e["version"] + " " + (string)e["build"]?["sha256"] + " " + (bool?)e["build"]?["test"]).Take(500).Select(g => new JObject
+                    {
+                        ["version"] = g.First()["version"], ["build"] = g.First()["build"]?["sha256"],
+                        ["kind"] = (bool?)g.First()["build"]?["test"] == true ? "test" : "unverified", ["attempts"] = g.Count(),
+                        ["completed"] = g.Count(e => (string)e["outcome"] == "completed"), ["failed"] = g.Count(e => (string)e["outcome"] == "failed"),
+                        ["cancelled"] = g.Count(e => (string)e["outcome"] == "cancelled"),
+                        ["unfinished"] = g.Count(e => !new[] { "completed", "failed", "cancelled" }.Contains((string)e["outcome"]))
+                    }));
+                    return Json(new JObject { ["rows"] = rows, ["partial"] = false, ["total"] = rows.Count, ["days"] = 7, ["from"] = first, ["through"] = today });
+                }
                 case "signins":
                 {
                     DateTime now = DateTime.UtcNow;
