@@ -375,8 +375,8 @@
                 return h('div', { class: 'ml-card' }, h('strong', { text: item.label }), ' ' + (item.kind || '') + ' · ' + Math.round((item.bytes || 0) / 1048576) + ' MB ' + (item.when || ''),
                     h('div', { class: 'ml-small', text: [item.folder, item.note].filter(Boolean).join(' — ') }),
                     item.canAdd ? btn('Add to clients', 'storageAdd', { id: item.id }, { disabled: busy(), then: storageResult }) : null,
-                    // Resuming posts the command the item names, with the rest of its resume as the args.
-                    item.canResume ? btn('Resume', item.resume.command, function () { var a = Object.assign({}, item.resume); delete a.command; return a; }, { disabled: busy(), out: 'clients' }) : null,
+                    // Resuming posts the command the item names, with the rest of its resume as the args, then reads the list again.
+                    item.canResume ? btn('Resume', item.resume.command, function () { var a = Object.assign({}, item.resume); delete a.command; return a; }, { disabled: busy(), out: 'clients', then: function () { act('storageList', {}, null).then(storageResult); } }) : null,
                     item.canRemove ? btn('Remove', 'storageRemove', { id: item.id }, { disabled: busy(), then: storageResult }) : null);
             });
         });
@@ -521,8 +521,8 @@
             out.push(h('h3', { text: 'Add-ons' }));
             (content.addons || []).forEach(function (row) {
                 out.push(h('div', { class: 'ml-card' }, h('strong', { text: row.name || row.folder }), ' ' + (row.detail || '') + ' ',
-                    row.action === 'Install' || row.action === 'Update' ? btn(row.action, 'addonInstall', { id: id, folder: row.folder }, opts()) : null,
-                    row.action === 'Remove' ? btn('Remove', 'addonRemove', { id: id, folder: row.folder }, opts()) : null));
+                    row.action === 'Install' || row.action === 'Update' ? btn(row.action, 'addonInstall', { id: id, folder: row.folder }, opts(!row.canAct)) : null,
+                    row.action === 'Remove' ? btn('Remove', 'addonRemove', { id: id, folder: row.folder }, opts(!row.canRemove)) : null));
             });
             if (!(content.addons || []).length) out.push(h('p', { class: 'ml-small', text: 'No add-ons offered for this client.' }));
             var g = content.graphics;
@@ -668,7 +668,7 @@
             // the reason its first client that cannot launch gives (a client no longer listed: the profile).
             var selected = S.selectedProfiles ? S.selectedProfiles[S.screenExpansion] : S.selectedProfileId;
             var ids = selected ? ((expansionProfiles().filter(function (p) { return p.id === selected; })[0] || {}).slots || []).map(function (s) { return s.clientId; }) : selectedIds();
-            var blocked = ids.map(client).filter(function (c) { return !c || !c.canLaunch; })[0];
+            var blocked = ids.map(function (id) { return client(id) || null; }).filter(function (c) { return !c || !c.canLaunch; })[0];
             act('observeLaunchBlock', { profile: selected || '', clients: ids, reason: blocked === undefined ? 'status' : blocked ? BLOCKS[blocked.state] || 'status' : 'profile' });
         });
         click('[data-close-config]', function () { local.configId = null; $('.ml-config-dialog').close(); });
