@@ -88,8 +88,9 @@ namespace GarveNia {
                     Client = Math.Max(0, Math.Min(client, 5000)),
                     Attempt = previous != null && previous.Outcome != "completed" ?
                         Math.Min(999, previous.Attempt + 1) : 1,
+                    // Updated is read last, so it is never before ProgressAt as Validate requires.
                     Stage = "start", Outcome = "working", Code = "none", Started = now(),
-                    Updated = now(), ProgressAt = now()
+                    ProgressAt = now(), Updated = now()
                 };
                 records.Add(record);
                 // Drops the oldest entry so the list stays within the 32 the loader accepts.

@@ -85,7 +85,9 @@ namespace GarveNia.Tests
             HubLaunchService service = rehearsal.Service();
             HubClient client = rehearsal.NewClient();
             Assert.True((await Update(service, client, rehearsal.Settings)).CanLaunch);
-            var history = new HubOperationHistory(rehearsal.Settings);
+            // A clock that moves on every reading, as Mono's does between two close calls.
+            DateTimeOffset clock = DateTimeOffset.UtcNow;
+            var history = new HubOperationHistory(rehearsal.Settings, () => clock = clock.AddTicks(1));
             string diagnostic = history.Begin("launch", client.Expansion, 1);
 
             HubLaunchResult launch = await service.LaunchAsync(client, CancellationToken.None);
