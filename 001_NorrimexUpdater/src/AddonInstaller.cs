@@ -751,10 +751,9 @@ namespace Norrimex.Updater
                     if (!SafeFolder(installRoot, directory, out reason)
                         || !FileSystemGuard.WalkIsClean(installRoot, home, out reason)) { continue; }
 
-                    // If the put-back move failed the original is already
-                    // there, and the aside copy is what stands in the way.
-                    if (Directory.Exists(home) || !MoveWithRetries(directory, home))
-                    { Discard(directory); }
+                    // The player asked for this add-on to go, so the aside
+                    // copy is deleted and never moved back into place.
+                    Discard(directory);
                 }
             }
             catch (Exception) { /* best effort */ }

@@ -52,6 +52,10 @@ namespace GarveNia.Tests
             Assert.Equal("Remove", (string)row["action"]);
             Assert.Null(Error("addonRemove", new JObject { ["id"] = id, ["folder"] = "QuietBags" }));
             Assert.False(Directory.Exists(AddonLibrary.FolderFor(client, "QuietBags")));
+            // A removal whose delete stopped partway leaves its folder aside under a marked name.
+            string aside = AddonLibrary.FolderFor(client, "QuietBags") + ".removing-0123abcd";
+            Directory.CreateDirectory(aside);
+            File.WriteAllText(Path.Combine(aside, "QuietBags.toc"), "## Interface: 11200");
 
             Assert.Null(Error("graphicsConfiguration", new JObject { ["id"] = id, ["profile"] = "scenery" }));
             Assert.Null(Error("clientAutoLogin", new JObject { ["id"] = id, ["enabled"] = false }));
@@ -59,6 +63,10 @@ namespace GarveNia.Tests
             Close();
 
             Open(false);
+            // The next look at the content clears it away, and the add-on stays removed.
+            Send("clientContent", new JObject { ["id"] = id });
+            Assert.False(Directory.Exists(aside));
+            Assert.False(Directory.Exists(AddonLibrary.FolderFor(client, "QuietBags")));
             JToken saved = state["clients"].Single();
             Assert.Equal("scenery", (string)saved["graphicsProfile"]);
             Assert.False((bool)saved["autoLogin"]);
