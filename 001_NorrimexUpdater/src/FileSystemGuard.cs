@@ -98,7 +98,7 @@ namespace Norrimex.Updater {
 
     /// <summary>
     /// Returns the fully resolved folder with links followed, the \\?\ prefix removed and no
-    /// trailing separator. It returns null and a reason when the folder is missing, unresolvable or
+    /// trailing separator except on a drive root. It returns null and a reason when the folder is missing, unresolvable or
     /// on a network.
     /// </summary>
     public static string CanonicalRoot(string folder, out string reason) {
@@ -127,7 +127,7 @@ namespace Norrimex.Updater {
       } catch (Exception) {
       }
 
-      return full.TrimEnd(Path.DirectorySeparatorChar);
+      return full == Path.GetPathRoot(full) ? full : full.TrimEnd(Path.DirectorySeparatorChar);
     }
 
     /// <summary>

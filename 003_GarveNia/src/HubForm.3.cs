@@ -115,7 +115,7 @@ namespace GarveNia
             }
             // ValidateFolder may return a different path. A mismatch beyond letter case or a
             // trailing separator means the stored folder no longer points where it was validated.
-            if (!string.Equals(folder, client.Folder.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(folder.TrimEnd(Path.DirectorySeparatorChar), client.Folder.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                 throw new IOException("The folder for " + client.Name + " changed. Reconnect it before copying.");
             if (GameProcess.IsRunningFrom(folder, out _))
                 throw new IOException("Close " + client.Name + " before copying its setup.");

@@ -1922,7 +1922,7 @@ namespace GarveNia
                     HubExecutableTweaks.ValidateSelection(client.OptionalTweaks);
                 string root = HubLibrary.ValidateFolder(client.Folder, client.Expansion);
                 // The registered folder must resolve to itself, ignoring a trailing separator.
-                if (!String.Equals(root, client.Folder.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                if (!String.Equals(root.TrimEnd(Path.DirectorySeparatorChar), client.Folder.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                     throw new IOException("This client folder no longer identifies the directory that was registered.");
                 string message;
                 if (GameProcess.IsRunningFrom(root, out message))

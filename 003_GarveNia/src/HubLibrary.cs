@@ -293,7 +293,8 @@ namespace GarveNia
             expansion = GameExpansion.Require(expansion);
             if (string.IsNullOrWhiteSpace(folder) || !Path.IsPathRooted(folder))
                 throw new InvalidOperationException("Choose a local client folder.");
-            folder = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
+            folder = Path.GetFullPath(folder);
+            folder = folder == Path.GetPathRoot(folder) ? folder : folder.TrimEnd(Path.DirectorySeparatorChar);
             if (!ValidName(name)) throw new ArgumentException("Enter a client name of at most 100 characters.");
             if (_clients.Count >= MaxClients) throw new InvalidOperationException("The client library is full.");
             RequireIndependent(folder);
