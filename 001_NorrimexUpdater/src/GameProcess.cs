@@ -295,7 +295,7 @@ namespace Norrimex.Updater
                 var executable = files.Single(file => file.Name.Equals(executablePath, StringComparison.OrdinalIgnoreCase));
                 string executableHash = Hashing.Sha256Stream(executable, cancel);
                 var writable = files.Where(file => ReferenceEquals(file, executable) ||
-                    !FileSystemGuard.IsSingleFile(file) &&
+                    FileSystemGuard.IsSingleFile(file) &&
                     ClientFiles.Any(relative => FileSystemGuard.IsSameFile(file, Path.Combine(root, relative)))).ToArray();
                 // Names are captured before the read handles close. Those handles must close, or
                 // the FileShare.None reopen would fail on them.
