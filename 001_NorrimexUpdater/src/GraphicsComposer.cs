@@ -31,20 +31,30 @@ namespace Norrimex.Updater
             {
                 // The generated file is checked for size and hash before copying. CreateNew fails
                 // if destination exists, so nothing is overwritten.
-                using (var source = OpenVerified(file.GeneratedPath, file.Sha256, file.Size, cancel))
-                using (var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                bool started = false, completed = false;
+                try
                 {
-                    byte[] buffer = new byte[64 * 1024];
-                    int read;
-                    long copied = 0;
-                    while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                    using (var source = OpenVerified(file.GeneratedPath, file.Sha256, file.Size, cancel))
+                    using (var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
-                        cancel.ThrowIfCancellationRequested();
-                        output.Write(buffer, 0, read);
-                        copied += read;
-                        if (progress != null) progress.Report(copied);
+                        started = true;
+                        byte[] buffer = new byte[64 * 1024];
+                        int read;
+                        long copied = 0;
+                        while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            cancel.ThrowIfCancellationRequested();
+                            output.Write(buffer, 0, read);
+                            copied += read;
+                            if (progress != null) progress.Report(copied);
+                        }
+                        output.Flush(true);
+                        completed = true;
                     }
-                    output.Flush(true);
+                }
+                finally
+                {
+                    if (started && !completed) DeleteOwned(destination);
                 }
                 return;
             }
