@@ -86,7 +86,7 @@ namespace Norrimex.Updater
                 bool Known(Func<ValidatedGraphicsPayload, int, bool> current, Func<ValidatedGraphicsCopy, int, bool> old)
                 {
                     return world.Archives.Select((a, i) => current(a.File, i) || a.PreviousCopies.Any(copy => old(copy, i))
-                        || history.Value.Values.Any(v => v != null && current(v.Archives[i].File, i))).All(known => known);
+                        || history.Value.Values.Any(v => v != null && i < v.Archives.Count && current(v.Archives[i].File, i))).All(known => known);
                 }
                 // Nothing is hashed unless some whole set matches by size or every slot matches
                 // some known size.
