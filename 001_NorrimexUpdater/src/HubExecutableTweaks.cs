@@ -329,7 +329,7 @@ namespace Norrimex.Updater
             Site(2257813,"E846F1FFFF","E8369DF000"),
             Site(2261676,"E82FE2FFFF","E81F8EF000"),
             Site(2261762,"E8D9E1FFFF","E8C98DF000"),
-            Site(2268781,"E86EC6FFFF","E82E75F000"),
+            Site(2268781,"E86EC6FFFF","E85E72F000"),
             Site(2268848,"E82BC6FFFF","E81B72F000"),
             Site(2279564,"E84F9CFFFF","E83F48F000"),
             Site(2279635,"E8089CFFFF","E8F847F000"),
