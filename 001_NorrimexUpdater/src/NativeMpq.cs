@@ -28,7 +28,7 @@ namespace Norrimex.Updater
         /// </summary>
         internal const int MaximumMember = 128 * 1024 * 1024;
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         private struct FindData
         {
             /// <summary>
