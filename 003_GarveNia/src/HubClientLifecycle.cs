@@ -59,7 +59,7 @@ internal static class HubClientLifecycle {
         // Clears every check result so the client must be checked again before it can launch.
         client.State="unchecked";
         client.CanLaunch=false;
-        client.UpdateAvailable=true;
+        client.UpdateAvailable=false;
         client.RepairAvailable=false;
         client.ProfileLogin=null;
         client.Requirements=HubRequirement.Unknown();

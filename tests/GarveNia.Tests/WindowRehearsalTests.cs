@@ -64,7 +64,7 @@ namespace GarveNia.Tests
                         Assert.True(GameWindow.Close("World of Warcraft", TimeSpan.FromSeconds(60)), "the game window did not open");
                         // Once the game is gone its exit is recorded and the client's integrity pass
                         // asks for a check before the next launch, which finds it ready.
-                        Client(states, c => (string)c["state"] == "unchecked", "Clients checked.");
+                        Assert.False((bool)Client(states, c => (string)c["state"] == "unchecked", "Clients checked.")["updateAvailable"]);
                         SignInTests.Post(window, "6", "check", new JObject { ["id"] = id });
                         Client(states, c => (bool)c["canLaunch"] && (string)c["state"] == "ready");
                         string operations = Directory.GetFiles(settings, "operations.json", SearchOption.AllDirectories).Single();
