@@ -196,7 +196,8 @@ namespace GarveNia
                     // and out of link cycles. A root that names a file is skipped too. The flag
                     // tells SkipDirectory whether this was a starting folder.
                     if (IgnoredNames.Contains(Path.GetFileName(cursor.Path.TrimEnd(Path.DirectorySeparatorChar))) ||
-                        (attributes & (FileAttributes.System | FileAttributes.ReparsePoint)) != 0 ||
+                        (attributes & (Path.GetDirectoryName(cursor.Path) == null ? FileAttributes.ReparsePoint
+                            : FileAttributes.System | FileAttributes.ReparsePoint)) != 0 ||
                         (attributes & FileAttributes.Directory) == 0) { result.SkipDirectory(cursor.Depth == 0); continue; }
                     // A folder only counts if WoW.exe and the main data archives are real entries
                     // rather than reparse points.
