@@ -816,8 +816,20 @@ namespace GarveNia
                         // The worker writes a partial result and then prints this marker. The view
                         // is updated for display, but it is not saved until the final result.
                         if (line == "PUBLISHER_COMPARISON:" + part && File.Exists(resultPath)) {
-                            JObject fragment = ParseView(Read(resultPath));
-                            ValidateView(fragment);
+                            JObject fragment;
+                            try {
+                                fragment = ParseView(Read(resultPath));
+                                ValidateView(fragment);
+                            } catch (Exception ex) when (
+                                ex is IOException || ex is UnauthorizedAccessException
+                                || ex is JsonException || ex is ArgumentException
+                                || ex is InvalidOperationException
+                                || ex is FormatException
+                                || ex is InvalidCastException || ex is OverflowException) {
+                                // An unreadable partial result is not shown; reading continues
+                                // and the final result is checked after the worker exits.
+                                return;
+                            }
                             lock (progressSync) {
                                 if (fragment["online"] is JObject) View["online"] = fragment["online"].DeepClone();
                                 if (fragment[part] is JObject) View[part] = fragment[part].DeepClone();
