@@ -43,7 +43,7 @@ internal sealed class HubReports {
  /// The consent revision is captured here, so a report created before a consent change is refused
  /// later. The Utc format matches the pattern Validate requires.
  /// </summary>
- internal HubReport Create(string kind,string expansion,long? generation,string action,string diagnostics){lock(sync){var version=Environment.OSVersion.Version;return new HubReport{ConsentRevision=consentRevision,Installation=saved.Installation,Owner=saved.Owner,Kind=kind,Utc=now().UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),Version=typeof(HubReports).Assembly.GetName().Version.ToString(),Os="Windows "+version.Major+"."+version.Minor+"."+version.Build,Expansion=new[]{"vanilla","tbc","wrath"}.Contains(expansion)?expansion:"none",Generation=generation>0&&generation<=int.MaxValue?generation:(long?)null,Action=Category(action),Diagnostics=diagnostics??""};}}
+ internal HubReport Create(string kind,string expansion,long? generation,string action,string diagnostics){lock(sync){var version=Environment.OSVersion.Version;return new HubReport{ConsentRevision=consentRevision,Installation=saved.Installation,Owner=saved.Owner,Kind=kind,Utc=now().UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'",CultureInfo.InvariantCulture),Version=typeof(HubReports).Assembly.GetName().Version.ToString(),Os="Windows "+version.Major+"."+version.Minor+"."+version.Build,Expansion=new[]{"vanilla","tbc","wrath"}.Contains(expansion)?expansion:"none",Generation=generation>0&&generation<=int.MaxValue?generation:(long?)null,Action=Category(action),Diagnostics=diagnostics??""};}}
  /// <summary>
  /// The HResult is shown as 8 hex digits, so -2147024864 becomes 0x80070020. At most 24 frames are
  /// kept, which is Validate's limit.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -145,7 +146,11 @@ namespace GarveNia.Tests
             reports.SetEnabled(true);
             HubReport before = reports.Create("launcher-error", "vanilla", null, "launch", "");
             Assert.True(reports.Capture(new IOException("disk"), false, "vanilla", null, "launch", ""));
-            reports.Manual("Crash", "It crashed.", "vanilla", null, "");
+            // A locale whose time separator is a dot still gives the report its fixed time form.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+            try { reports.Manual("Crash", "It crashed.", "vanilla", null, ""); }
+            finally { CultureInfo.CurrentCulture = culture; }
             Assert.Equal(2, reports.Pending);
             // Turning reporting off drops the automatic report and keeps the player's own.
             reports.SetEnabled(false);
