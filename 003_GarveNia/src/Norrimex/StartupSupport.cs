@@ -172,7 +172,7 @@ namespace Norrimex
                 // Without library.json, any legacy, backup, lock or profile file rules out the
                 // fresh-install proof.
                 foreach (string path in new[] { Path.Combine(legacy, "library.json"), Path.Combine(settings, "library.json.bak"), Path.Combine(settings, "library.json.lock"), Path.Combine(settings, "launch-profiles.json"), Path.Combine(settings, "tbc-launch-profiles.json"), Path.Combine(settings, "launch-profiles.json.bak"), Path.Combine(settings, "tbc-launch-profiles.json.bak") })
-                    if (Read(path, 1) != null) return null;
+                    { StartupTrail.Safe(path); if (File.Exists(path)) return null; }
                 byte[] queue = Read(Path.Combine(environment.GetAccountDataDirectory(settings), "Reports", "queue.json"), 1 << 20);
                 // With no report queue either, "fresh" holds only if no other hash was recorded
                 // before.
