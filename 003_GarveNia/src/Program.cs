@@ -660,11 +660,20 @@ namespace GarveNia
             {
                 foreach (string candidate in InstallLocator.Candidates())
                 {
-                    if (InstallScan.Scan(candidate).LooksLikeVanilla)
+                    try
                     {
-                        resolved = candidate;
-                        break;
+                        if (!InstallScan.Scan(candidate).LooksLikeVanilla)
+                        {
+                            continue;
+                        }
                     }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
+
+                    resolved = candidate;
+                    break;
                 }
             }
 
