@@ -110,7 +110,7 @@ namespace Norrimex.Updater
             {
                 Phase = phase,
                 Token = token,
-                RecordedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                RecordedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                 Sha256 = sha256,
                 // Clamped rather than rejected: a first attempt is 1 and every later one is at
                 // least 2, so anything below 1 is a caller bug.

@@ -91,7 +91,7 @@ namespace Norrimex.Updater
             {
                 Generation = generation,
                 ManifestSha256 = manifestSha256,
-                AcceptedUtc = utcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")
+                AcceptedUtc = utcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)
             };
             string dir = Path.GetDirectoryName(_path);
             if (!string.IsNullOrEmpty(dir)) ClientPreparationWrites.EnsureDirectory(dir);

@@ -64,7 +64,7 @@ namespace Norrimex.Updater
             {
                 Generation = generation,
                 ManifestSha256 = manifestSha256,
-                InstalledUtc = utcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")
+                InstalledUtc = utcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)
             };
             string dir = Path.GetDirectoryName(_path);
             if (!string.IsNullOrEmpty(dir)) Norrimex.Updater.ClientPreparationWrites.EnsureDirectory(dir);

@@ -197,7 +197,7 @@ namespace Norrimex.Updater
                 TransactionId = Path.GetFileName(directory),
                 Generation = plan.Generation,
                 ManifestSha256 = _manifestSha256,
-                CreatedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                CreatedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                 Directory = directory,
                 Actions = new List<IntentAction>()
             };
