@@ -34,7 +34,7 @@ namespace GarveNia.Tests
 
         private string Patch { get { return Path.Combine(rehearsal.Client, "Data", "patch-3.MPQ"); } }
 
-        // The form opens a batch per expansion and updates through HubClientUpdate (HubForm.4.cs).
+        // The form opens a batch per expansion and updates through HubClientUpdate (HubForm.ClientRuns.cs).
         private static async Task<HubCheckResult> Update(HubLaunchService service, HubClient client, string settings)
         {
             using (service.ForExpansion(client.Expansion).BeginUpdateBatch())
@@ -119,7 +119,7 @@ namespace GarveNia.Tests
             File.AppendAllText(config, "SET accountName \"OLDNAME\"\r\n");
             byte[] before = File.ReadAllBytes(config);
 
-            // As LaunchProfile prepares and applies each slot before the group starts (HubForm.4.cs).
+            // As LaunchProfile prepares and applies each slot before the group starts (HubForm.ClientRuns.cs).
             HubSavedLogin.Plan plan;
             string detail;
             Assert.True(HubSavedLogin.TryPrepare(client.Folder, "PLAYER", "Hero", "secret", client.ProfileLogin,
