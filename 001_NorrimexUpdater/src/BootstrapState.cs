@@ -246,9 +246,9 @@ namespace Norrimex.Updater
             if (handoff.Size <= 0 || handoff.Size > 256L * 1024L * 1024L) { reason = "the handoff has an impossible size"; return null; }
             // Every path must be rooted so none of them resolves against the bootstrapper's
             // working directory.
-            foreach (string path2 in new[] { handoff.TargetPath, handoff.StagedPath, handoff.BackupPath, handoff.AckPath, handoff.InstallRoot, handoff.PhasePath })
+            foreach (string handoffPath in new[] { handoff.TargetPath, handoff.StagedPath, handoff.BackupPath, handoff.AckPath, handoff.InstallRoot, handoff.PhasePath })
             {
-                if (string.IsNullOrEmpty(path2) || !Path.IsPathRooted(path2)) { reason = "the handoff has an unusable path"; return null; }
+                if (string.IsNullOrEmpty(handoffPath) || !Path.IsPathRooted(handoffPath)) { reason = "the handoff has an unusable path"; return null; }
             }
             return handoff;
         }

@@ -87,12 +87,12 @@ namespace Norrimex.Updater {
                 // Asking for the DLL that is already in place returns without touching anything.
                 if(state.RecoveryPending) throw new IOException(state.Message); if(state.Installed&&Matches(Path.Combine(root,FileName),release.DllSha256,release.DllSize)) return state; if(updating?!state.CanUpdate:!state.CanInstall) throw new IOException(state.Message);
                 RendererRelease original=updating?ReadOwnership(root,release,key)??RendererRelease.BuiltIn():null;
-                string state2=State(root); Clean(root,state2); Directory.CreateDirectory(state2); string download=Path.Combine(state2,"download.tar.gz"); string next=Path.Combine(state2,"next.dll"); Clean(root,download); Clean(root,next);
+                string stateFolder=State(root); Clean(root,stateFolder); Directory.CreateDirectory(stateFolder); string download=Path.Combine(stateFolder,"download.tar.gz"); string next=Path.Combine(stateFolder,"next.dll"); Clean(root,download); Clean(root,next);
                 if(File.Exists(download)||File.Exists(next)) throw new IOException("Renderer preparation files remain. Recover this renderer first.");
                 // The intent is written as "prepare" before any download. An interrupted run then
                 // shows as recovery pending. For updates, the identity being replaced is recorded
                 // as Previous.
-                string intent=Path.Combine(state2,"intent.json"); Clean(root,intent); RendererIntent record=Identity(release,"prepare"); record.Previous=original==null?null:Identity(original,"installed");
+                string intent=Path.Combine(stateFolder,"intent.json"); Clean(root,intent); RendererIntent record=Identity(release,"prepare"); record.Previous=original==null?null:Identity(original,"installed");
                 AtomicFile.Write(intent,Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(record)));
                 // The finally block deletes only files that match their approved identity.
                 // Mismatching ones stay for recovery.
@@ -113,7 +113,7 @@ namespace Norrimex.Updater {
                     string target=Path.Combine(root,FileName); Clean(root,target); if(original==null?File.Exists(target):!Matches(target,original.DllSha256,original.DllSize)) throw new IOException("The d3d9.dll changed during preparation. It was kept.");
                     // Backups are named by the original DLL's hash. An existing file with that
                     // name must hold exactly that DLL.
-                    string backup=original==null?null:Path.Combine(state2,original.DllSha256+".disabled"); if(backup!=null) { Clean(root,backup); if(File.Exists(backup)&&!Matches(backup,original.DllSha256,original.DllSize)) throw new IOException("An edited renderer backup was preserved."); }
+                    string backup=original==null?null:Path.Combine(stateFolder,original.DllSha256+".disabled"); if(backup!=null) { Clean(root,backup); if(File.Exists(backup)&&!Matches(backup,original.DllSha256,original.DllSize)) throw new IOException("An edited renderer backup was preserved."); }
                     // The action switches from "prepare" only now, just before the target changes.
                     // Recovery relies on this to tell untouched from swapped states.
                     record.Action=original==null?"install":"update"; AtomicFile.Write(intent,Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(record)));
@@ -123,7 +123,7 @@ namespace Norrimex.Updater {
                     if(original==null) File.Move(next,target); else { if(!Matches(target,original.DllSha256,original.DllSize)) throw new IOException("The original renderer changed. It was kept."); File.Replace(next,target,File.Exists(backup)?null:backup); if(!Matches(backup,original.DllSha256,original.DllSize)) throw new IOException("The previous renderer backup could not be verified."); }
                     // The intent is deleted last, after ownership is recorded and preparation
                     // files are removed. Its absence marks a finished change.
-                    if(!Matches(target,release.DllSha256,release.DllSize)) throw new IOException("Installed DXVK DLL could not be verified."); WriteOwnership(root,release); CleanPreparation(root,state2,release,true); File.Delete(intent); return Inspect(root,release,key);
+                    if(!Matches(target,release.DllSha256,release.DllSize)) throw new IOException("Installed DXVK DLL could not be verified."); WriteOwnership(root,release); CleanPreparation(root,stateFolder,release,true); File.Delete(intent); return Inspect(root,release,key);
                 } finally { if(File.Exists(download)&&Matches(download,release.ArchiveSha256,release.ArchiveSize)) File.Delete(download); if(File.Exists(next)&&Matches(next,release.DllSha256,release.DllSize)) File.Delete(next); }
             }
         }
@@ -137,10 +137,10 @@ namespace Norrimex.Updater {
                 // Pin order: the supplied release if it is the DLL in place, else the signed
                 // ownership record, else the built-in release.
                 RendererRelease pin=release!=null&&Matches(Path.Combine(root,FileName),release.DllSha256,release.DllSize)?release:ReadOwnership(root,release,key)??RendererRelease.BuiltIn();
-                string state2=State(root); Clean(root,state2); Directory.CreateDirectory(state2); string backup=Path.Combine(state2,pin.DllSha256+".disabled"); Clean(root,backup); string target=Path.Combine(root,FileName); Clean(root,target); if(File.Exists(backup)&&!Matches(backup,pin.DllSha256,pin.DllSize)) throw new IOException("An edited renderer backup was preserved.");
+                string stateFolder=State(root); Clean(root,stateFolder); Directory.CreateDirectory(stateFolder); string backup=Path.Combine(stateFolder,pin.DllSha256+".disabled"); Clean(root,backup); string target=Path.Combine(root,FileName); Clean(root,target); if(File.Exists(backup)&&!Matches(backup,pin.DllSha256,pin.DllSize)) throw new IOException("An edited renderer backup was preserved.");
                 // The remove intent is written before the DLL moves, and the DLL is rechecked
                 // after the final game check.
-                string intent=Path.Combine(state2,"intent.json"); Clean(root,intent); AtomicFile.Write(intent,Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new RendererIntent { Schema=1,Action="remove",Sha256=pin.DllSha256,Size=pin.DllSize,Version=pin.Version,Trust=Trust(pin) }))); Closed(root); Clean(root,target); if(!Matches(target,pin.DllSha256,pin.DllSize)) throw new IOException("The renderer changed. Your files were kept.");
+                string intent=Path.Combine(stateFolder,"intent.json"); Clean(root,intent); AtomicFile.Write(intent,Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new RendererIntent { Schema=1,Action="remove",Sha256=pin.DllSha256,Size=pin.DllSize,Version=pin.Version,Trust=Trust(pin) }))); Closed(root); Clean(root,target); if(!Matches(target,pin.DllSha256,pin.DllSize)) throw new IOException("The renderer changed. Your files were kept.");
                 // If an identical backup already exists, the live copy is simply deleted. Either
                 // way, the target must be gone and the backup verified.
                 if(File.Exists(backup)) File.Delete(target); else File.Move(target,backup); if(File.Exists(target)||!Matches(backup,pin.DllSha256,pin.DllSize)) throw new IOException("Renderer removal needs recovery."); File.Delete(intent); return Inspect(root,release,key);

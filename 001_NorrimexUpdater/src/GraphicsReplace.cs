@@ -255,8 +255,8 @@ namespace Norrimex.Updater
                     problem = CheckPreserved(file, stage, destination);
                     if (problem != null) return problem;
                 }
-                string fault2 = gate == null ? null : gate();
-                if (fault2 != null) return fault2;
+                string finalFault = gate == null ? null : gate();
+                if (finalFault != null) return finalFault;
                 File.Move(stage, destination);
                 return null;
             }

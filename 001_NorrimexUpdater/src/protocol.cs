@@ -33,16 +33,16 @@ namespace Norrimex.Updater {
                 problems.Add("profile login metadata must identify the signed repair patch and executable");
                 return null;
             }
-            bool cameraPilePitch = ExecutableSha256 == "b13e1783d22ad79b88460570793af0275605151b47fdd6ab477206c9d1eea869";
+            bool clientExtensions = ExecutableSha256 == "b13e1783d22ad79b88460570793af0275605151b47fdd6ab477206c9d1eea869";
             // Each known executable hash needs its own launcher floor and a WoW.exe entry with
             // that hash at the reviewed size. An executable hash that is not listed skips these
             // checks and relies on the repair check above.
-            if (cameraPilePitch && (minimum < new Version("1.1.54.0") || !files.Any(f => f.Path.Equals("WoW.exe", StringComparison.OrdinalIgnoreCase) && f.Sha256 == ExecutableSha256 && f.Size == 4812800L))) {
+            if (clientExtensions && (minimum < new Version("1.1.54.0") || !files.Any(f => f.Path.Equals("WoW.exe", StringComparison.OrdinalIgnoreCase) && f.Sha256 == ExecutableSha256 && f.Size == 4812800L))) {
                 problems.Add("client extensions require the reviewed executable size and launcher 1.1.54.0");
                 return null;
             }
-            bool correctedCameraPilePitch = ExecutableSha256 == "a531ceea2b1cc152e8c5a8cd36105c5f889b3b2a04cb297a5c69ba63a48be45d";
-            if (correctedCameraPilePitch && (minimum < new Version("1.1.59.0") || !files.Any(f => f.Path.Equals("WoW.exe", StringComparison.OrdinalIgnoreCase) && f.Sha256 == ExecutableSha256 && f.Size == 4812800L))) {
+            bool correctedClientExtensions = ExecutableSha256 == "a531ceea2b1cc152e8c5a8cd36105c5f889b3b2a04cb297a5c69ba63a48be45d";
+            if (correctedClientExtensions && (minimum < new Version("1.1.59.0") || !files.Any(f => f.Path.Equals("WoW.exe", StringComparison.OrdinalIgnoreCase) && f.Sha256 == ExecutableSha256 && f.Size == 4812800L))) {
                 problems.Add("corrected client extensions require the reviewed executable size and launcher 1.1.59.0");
                 return null;
             }

@@ -67,10 +67,10 @@ internal sealed class HubClientPackage {
             if(tbc && package.FileCount!=TbcPaths(locale).Count)
                 throw new InvalidDataException("The TBC client package is incomplete.");
             return package;
-        } catch(Exception error2) when(error2 is JsonException || error2 is ArgumentException ||
-            error2 is InvalidCastException || error2 is OverflowException || error2 is FormatException)
+        } catch(Exception parseError) when(parseError is JsonException || parseError is ArgumentException ||
+            parseError is InvalidCastException || parseError is OverflowException || parseError is FormatException)
         {
-            throw new InvalidDataException("The signed client package information is invalid.", error2);
+            throw new InvalidDataException("The signed client package information is invalid.", parseError);
         }
     }
     internal static bool ValidLocale(string locale) {

@@ -169,12 +169,12 @@ namespace GarveNia
                 try
                 {
                     if (string.IsNullOrWhiteSpace(start)) continue;
-                    string start0 = Path.GetFullPath(start);
-                    if (!IsLocal(start0) || !CleanAncestors(start0)) { result.SkipDirectory(true); continue; }
+                    string fullStart = Path.GetFullPath(start);
+                    if (!IsLocal(fullStart) || !CleanAncestors(fullStart)) { result.SkipDirectory(true); continue; }
                     // The key drops a trailing separator, so "D:\Games" and "D:\Games\" are queued
                     // once. The queued path keeps the separator, because "C:" without it means the
                     // drive's current directory.
-                    if (seen.Add(start0.TrimEnd(Path.DirectorySeparatorChar))) pending.Enqueue(new PendingFolder(start0, 0));
+                    if (seen.Add(fullStart.TrimEnd(Path.DirectorySeparatorChar))) pending.Enqueue(new PendingFolder(fullStart, 0));
                 }
                 catch (Exception e) when (IsFilesystemFailure(e)) { result.SkipDirectory(true); }
             }

@@ -259,9 +259,9 @@ namespace GarveNia
             try { buckets = Directory.GetDirectories(archives); } catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException) { return; }
             foreach (string bucket in buckets.Where(Plain))
             {
-                string[] archives2;
-                try { archives2 = Directory.GetFiles(bucket); } catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException) { continue; }
-                foreach (string file in archives2)
+                string[] bucketFiles;
+                try { bucketFiles = Directory.GetFiles(bucket); } catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException) { continue; }
+                foreach (string file in bucketFiles)
                 {
                     string name = Path.GetFileName(file);
                     string extension = Path.GetExtension(name);

@@ -305,12 +305,12 @@ namespace Norrimex
                         if (old.FullName != (reuse == null ? null : reuse.FullName)) File.Delete(old.FullName);
                     }
                     run = reuse == null ? Guid.NewGuid().ToString("N") : parent;
-                    var file20 = Path.Combine(folder, run + ".log");
+                    var logPath = Path.Combine(folder, run + ".log");
                     if (reuse == null)
                     {
                         // CreateNew throws if the name already exists. The catch below then leaves
                         // run null.
-                        new FileStream(file20, FileMode.CreateNew, FileAccess.Write, FileShare.Read).Dispose();
+                        new FileStream(logPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read).Dispose();
                     }
                     origin = reuse != null ? reuse.CreationTimeUtc : now;
                     // Milliseconds since the log was created, clamped to 0..86,400,000 (one day).
@@ -318,7 +318,7 @@ namespace Norrimex
                     offset = Math.Max(0, Math.Min(86400000, (long)(now - origin).TotalMilliseconds));
                     if (reuse != null)
                     {
-                        var rows = ReadFile(file20);
+                        var rows = ReadFile(logPath);
                         // Never starts below the last recorded stamp, so stamps stay
                         // non-decreasing across processes.
                         if (rows.Length > 0) offset = Math.Max(offset, long.Parse(rows[rows.Length - 1].Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture));
