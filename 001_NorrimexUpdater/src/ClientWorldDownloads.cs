@@ -240,10 +240,10 @@ namespace Norrimex.Updater
 
         private static void RequireClean(string root, string path)
         {
-            if (!FileSystemGuard.WalkIsClean(root, path, out string unsafePath))
+            if (!FileSystemGuard.WalkIsClean(root, path, out string reason))
             {
-                // The exception message is the path that failed the walk.
-                throw new IOException(unsafePath);
+                // The exception message is the reason the walk failed.
+                throw new IOException(reason);
             }
         }
     }

@@ -589,7 +589,7 @@ namespace Norrimex.Updater
                 !StrictJson.TryParse(raw, 4, out single, out reason))
                 throw new IOException("The single-file launcher signature could not be verified.");
             Version parsed;
-            var bits = new Regex("^[a-f0-9]{64}$", RegexOptions.CultureInvariant);
+            var sha256Pattern = new Regex("^[a-f0-9]{64}$", RegexOptions.CultureInvariant);
             // Binds the single-file document to the runtime release: same generation, exact same
             // version, and a channel hash equal to the runtime document hash. The size must be 1
             // to 268435456 bytes, and the URL must be the runtime URL with its last segment
@@ -598,7 +598,7 @@ namespace Norrimex.Updater
                 single.Generation != runtime.Generation || !HubPackageRelease.ExactVersion(single.Version, out parsed) ||
                 parsed != runtime.Version || single.ChannelSha256 != runtime.DocumentSha256 ||
                 single.Size <= 0 || single.Size > 268435456L ||
-                single.Sha256 == null || !bits.IsMatch(single.Sha256) || origins == null ||
+                single.Sha256 == null || !sha256Pattern.IsMatch(single.Sha256) || origins == null ||
                 !origins.AllowsPayload(single.Url) || single.Url !=
                 new Uri(new Uri(runtime.Url), "GarveNia.exe").AbsoluteUri)
                 throw new IOException("The single-file launcher does not match the signed current release.");

@@ -295,14 +295,14 @@ namespace Norrimex.Updater
                 // declared size beyond the file means truncation.
                 ulong archiveSize = version == 0 ? archiveSize32 : (ulong)stream.Length;
                 if (archiveSize < headerSize || archiveSize > (ulong)stream.Length) return false;
-                ulong hashBytes = 0;
+                ulong hiBlockTableOffset = 0;
                 if (version == 1)
                 {
-                    // The extended header adds a 64-bit offset, read into hashBytes, and then the
-                    // high words of both table offsets. A zero hashBytes is accepted as absent.
+                    // The extended header adds a 64-bit offset, read into hiBlockTableOffset, and
+                    // then the high words of both table offsets. A zero offset is accepted as absent.
                     // Otherwise it must differ from both table offsets and leave room for two
                     // bytes per block.
-                    hashBytes = reader.ReadUInt64();
+                    hiBlockTableOffset = reader.ReadUInt64();
                     hashOffset |= (ulong)reader.ReadUInt16() << 32;
                     blockOffset |= (ulong)reader.ReadUInt16() << 32;
                     // In version 1 only the start of each table is checked, using length 1, along
@@ -310,8 +310,8 @@ namespace Norrimex.Updater
                     if (!ArchiveRange(hashOffset, 1, headerSize, archiveSize) ||
                         !ArchiveRange(blockOffset, 1, headerSize, archiveSize) ||
                         hashOffset == blockOffset) return false;
-                    return hashBytes == 0 || (hashBytes != hashOffset && hashBytes != blockOffset
-                        && ArchiveRange(hashBytes, blockCount * 2UL, headerSize, archiveSize));
+                    return hiBlockTableOffset == 0 || (hiBlockTableOffset != hashOffset && hiBlockTableOffset != blockOffset
+                        && ArchiveRange(hiBlockTableOffset, blockCount * 2UL, headerSize, archiveSize));
                 }
                 // Both tables hold 16-byte entries. For example, 4096 hash entries need 65536
                 // bytes. The ulong multiply cannot overflow at the capped counts.

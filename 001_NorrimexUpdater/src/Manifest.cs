@@ -209,11 +209,11 @@ namespace Norrimex.Updater {
                 // The catalogue URL path must end in /g<generation>/Graphics/catalogue.json.gz.
                 // For a generation 42 manifest, /g43/ is refused, and /g40/ is a retained
                 // catalogue that needs launcher 1.1.56.0.
-                var catalogGeneration = Regex.Match(new Uri(validGraphics.Modular.Catalogue.Url).AbsolutePath,
+                var catalogueMatch = Regex.Match(new Uri(validGraphics.Modular.Catalogue.Url).AbsolutePath,
                     @"/g([1-9][0-9]*)/Graphics/catalogue\.json\.gz$");
                 long catalogueGeneration;
-                if (!catalogGeneration.Success
-                    || !long.TryParse(catalogGeneration.Groups[1].Value, out catalogueGeneration)
+                if (!catalogueMatch.Success
+                    || !long.TryParse(catalogueMatch.Groups[1].Value, out catalogueGeneration)
                     || catalogueGeneration > Generation)
                     problems.Add("modular catalogue must use this or an earlier release generation");
                 else if (catalogueGeneration < Generation

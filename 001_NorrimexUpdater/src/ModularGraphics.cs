@@ -159,8 +159,8 @@ namespace Norrimex.Updater
                         {
                             // When a composed file already exists, the space check asks for no
                             // more than that file's size.
-                            long freeSpace = File.Exists(composedOutput) ? Math.Min(requiredFree, new FileInfo(composedOutput).Length) : requiredFree;
-                            try { VisualInstallSpace.BeforeComposition(cache, manifest, selection, installedPatch, 0, requiredSources.Where(p => p == baselinePayload), fetcher, cancel, freeSpace); }
+                            long clientPatchBytes = File.Exists(composedOutput) ? Math.Min(requiredFree, new FileInfo(composedOutput).Length) : requiredFree;
+                            try { VisualInstallSpace.BeforeComposition(cache, manifest, selection, installedPatch, 0, requiredSources.Where(p => p == baselinePayload), fetcher, cancel, clientPatchBytes); }
                             catch (VisualSpaceException)
                             {
                                 // Retries with zero required space only when the baseline still
@@ -175,7 +175,7 @@ namespace Norrimex.Updater
                         using (var baselineLease = verifiedBaseline == null ? cache.Lease(baselinePayload, fetcher, download, cancel, progress, "Required patch") : null)
                         {
                             var baselineSource = verifiedBaseline ?? baselineLease;
-                            var originals = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+                            var editedTables = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
                             using (var required = new NativeMpq(baselineSource.Path, false))
                                 foreach (var option in options)
                                 {
@@ -187,7 +187,7 @@ namespace Norrimex.Updater
                                     foreach (var table in (JArray)option["tables"])
                                     {
                                         string member = (string)table["member"]; byte[] original;
-                                        if (!originals.TryGetValue(member, out original))
+                                        if (!editedTables.TryGetValue(member, out original))
                                         {
                                             // Edits read the member from the baseline when it
                                             // exists there and use the catalogue fallback
@@ -196,10 +196,10 @@ namespace Norrimex.Updater
                                             if (expected.ContainsKey(member)) original = required.Read(member);
                                             else original = Convert.FromBase64String((string)table["fallbackBase64"]);
                                         }
-                                        originals[member] = ApplyTable(original, (JObject)table);
+                                        editedTables[member] = ApplyTable(original, (JObject)table);
                                     }
                                 }
-                            foreach (var identity in originals) expected[identity.Key] = Tuple.Create(Hashing.Sha256Bytes(identity.Value), (long)identity.Value.Length);
+                            foreach (var identity in editedTables) expected[identity.Key] = Tuple.Create(Hashing.Sha256Bytes(identity.Value), (long)identity.Value.Length);
                             if (unresolvedContainers)
                             {
                                 // With real table identities now known, the installed patch is
@@ -241,7 +241,7 @@ namespace Norrimex.Updater
                                     leases[src] = cache.Lease(graphics.Sources[src], fetcher, download, cancel, progress, "Source " + (i + 1) + " of " + sources.Length);
                                     views[src] = new NativeMpq(leases[src].Path, false);
                                 }
-                                int totalWork = assets.Count + originals.Count;
+                                int totalWork = assets.Count + editedTables.Count;
                                 ReportMembers(progress, "Assembling visuals", 0, totalWork);
                                 var limit = new VisualInstallSpace.AssemblyBudget(cache, archiveOverhead);
                                 // The baseline copy is charged against the budget before it is
@@ -269,7 +269,7 @@ namespace Norrimex.Updater
                                         archive.Put(asset.Key, data);
                                         ReportMembers(progress, "Assembling visuals", ++complete, totalWork);
                                     }
-                                    foreach (var table in originals)
+                                    foreach (var table in editedTables)
                                     {
                                         cancel.ThrowIfCancellationRequested();
                                         limit.BeforeWrite(table.Value.Length, () => NativeMpq.StoredBytes(table.Value, sectorSize, cancel));
@@ -461,8 +461,8 @@ namespace Norrimex.Updater
         }
         private static bool ProofStoreIsClean(string path)
         {
-            string unsafePath;
-            return FileSystemGuard.WalkIsClean(Path.GetPathRoot(path), path, out unsafePath);
+            string reason;
+            return FileSystemGuard.WalkIsClean(Path.GetPathRoot(path), path, out reason);
         }
 
         /// <summary>
@@ -831,8 +831,8 @@ namespace Norrimex.Updater
         internal static string DownloadRoot { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Norrimex", "Launcher", "Downloads"); } }
         private static void EnsureClean(string path)
         {
-            string unsafePath;
-            if (!FileSystemGuard.WalkIsClean(Path.GetPathRoot(path), path, out unsafePath)) throw new IOException("Visual preparation uses a linked or inaccessible folder.");
+            string reason;
+            if (!FileSystemGuard.WalkIsClean(Path.GetPathRoot(path), path, out reason)) throw new IOException("Visual preparation uses a linked or inaccessible folder.");
         }
         private static Dictionary<string, Tuple<string, long>> Identities(JArray members)
         {
@@ -1085,10 +1085,10 @@ namespace Norrimex.Updater
                 }
                 // Must stay the same formula as PreparedPatchKey, because it predicts the composed
                 // file name that Resolve writes.
-                string composedPath = Hashing.Sha256Bytes(Encoding.UTF8.GetBytes("members-v1:" + baseline.Sha256 + ":" + graphics.Catalogue.Sha256 + ":" + string.Join(",", ids)));
+                string composedKey = Hashing.Sha256Bytes(Encoding.UTF8.GetBytes("members-v1:" + baseline.Sha256 + ":" + graphics.Catalogue.Sha256 + ":" + string.Join(",", ids)));
                 // An existing patch or composed file might avoid fetching these sources, so the
                 // total is only an upper bound.
-                if (File.Exists(patch) || (cacheDirectory != null && File.Exists(Path.Combine(cacheDirectory, "Composed", composedPath + ".MPQ")))) estimate.UpperBound = true;
+                if (File.Exists(patch) || (cacheDirectory != null && File.Exists(Path.Combine(cacheDirectory, "Composed", composedKey + ".MPQ")))) estimate.UpperBound = true;
             }
             var originalMembers = Identities((JArray)document["baseMembers"]);
             // The baseline patch is needed when the patch is not reused or when an edited table
@@ -1110,8 +1110,8 @@ namespace Norrimex.Updater
                 if (resume && archive != null) retained = ClientWorldDownloads.Retained(root, archive.Path, payload.Sha256, payload.Size);
                 if (retained == 0 && resume && cachedPath != null)
                 {
-                    string partPath = cachedPath + ".resume", unsafePath;
-                    if (FileSystemGuard.WalkIsClean(cacheDirectory, partPath, out unsafePath) && File.Exists(partPath))
+                    string partPath = cachedPath + ".resume", reason;
+                    if (FileSystemGuard.WalkIsClean(cacheDirectory, partPath, out reason) && File.Exists(partPath))
                     {
                         try {
                             // The partial file is opened with FileShare.None so a file still being
@@ -1176,8 +1176,8 @@ namespace Norrimex.Updater
         }
         private static bool ReusableForEstimate(string path, ValidatedGraphicsPayload payload, ref long budget, VisualDownloadEstimate estimate, CancellationToken cancel)
         {
-            string unsafePath;
-            if (path == null || !File.Exists(path) || !FileSystemGuard.WalkIsClean(Path.GetPathRoot(path), path, out unsafePath)) return false;
+            string reason;
+            if (path == null || !File.Exists(path) || !FileSystemGuard.WalkIsClean(Path.GetPathRoot(path), path, out reason)) return false;
             try {
                 using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {

@@ -346,9 +346,9 @@ namespace Norrimex.Updater
             // Backslashes before a quote are doubled and the quote escaped, and trailing
             // backslashes are doubled because the closing quote follows. a\"b becomes "a\\\"b";
             // C:\dir\ becomes "C:\dir\\".
-            return "\"" + RegexQuote(value) + "\"";
+            return "\"" + EscapeQuotes(value) + "\"";
         }
-        private static string RegexQuote(string value)
+        private static string EscapeQuotes(string value)
         { return Regex.Replace(Regex.Replace(value, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1"); }
     }
 

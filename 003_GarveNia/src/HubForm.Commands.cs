@@ -413,7 +413,7 @@ namespace GarveNia
                     });
                 case "copySetup":
                     RequireIdle();
-                    return await Target(args);
+                    return await CopySetup(args);
                 case "removalImpact":
                     RequireIdle();
                     HubClient removalClient = FindClient(args);
@@ -787,8 +787,8 @@ namespace GarveNia
                     List<HubClient> requiredClients = targetClient != null
                         ? new List<HubClient> { targetClient }
                         : ExpansionClients().Where(c => c.Selected && (c.UpdateAvailable || c.ConfigurationPending)).ToList();
-                    bool chosenOnly = (bool?)args["requiredOnly"] == true;
-                    await RunClients(ClientAction.Update, chosenOnly ? HubClientLifecycle.RequiredUpdates(requiredClients) : requiredClients, null, null, null, null, targetClient);
+                    bool requiredOnly = (bool?)args["requiredOnly"] == true;
+                    await RunClients(ClientAction.Update, requiredOnly ? HubClientLifecycle.RequiredUpdates(requiredClients) : requiredClients, null, null, null, null, targetClient);
                     return null;
                 case "updateAllRequired":
                     RequireIdle();

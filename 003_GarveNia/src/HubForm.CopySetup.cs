@@ -36,7 +36,7 @@ internal sealed partial class HubForm : Form
     /// Copies the source client's chosen setup to each target. It returns a result for every target
     /// reached, plus whether the run was cancelled.
     /// </summary>
-    async Task<object> Target(JObject args)
+    async Task<object> CopySetup(JObject args)
     {
         var source = FindClient(args);
         // Destinations must be a JSON array of strings. An array with any other element type is

@@ -194,13 +194,13 @@ namespace GarveNia
             }
 
             showActionOffer = false;
-            var emailCleared = true;
+            var incidentsCleared = true;
             // Stored incidents and incident reports are cleared on any change of choice and on
             // every disable, even a repeated one.
             if (enabled != actionStats.Enabled || !enabled)
             {
                 // A missing incident store counts as cleared.
-                emailCleared = incidents?.Clear() ?? true;
+                incidentsCleared = incidents?.Clear() ?? true;
                 reports?.ForgetIncidentReports();
             }
 
@@ -215,7 +215,7 @@ namespace GarveNia
                     actionStats.BindConnection(accounts.ReportConnectionKey);
                 }
 
-                if (!emailCleared)
+                if (!incidentsCleared)
                 {
                     // A failed clear is routed through the catch below, so it surfaces with the
                     // same message as a failed save.

@@ -475,12 +475,12 @@ namespace GarveNia
         }
         FileStream AcquireWriter()
         {
-            var writer = _file + ".lock"; CheckPath(writer);
-            Directory.CreateDirectory(Path.GetDirectoryName(writer));
+            var lockPath = _file + ".lock"; CheckPath(lockPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(lockPath));
             // FileShare.None makes this lock file exclusive, so only one writer at a time can
             // change the primary or the backup.
-            var stream = new FileStream(writer, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-            try { HubLibrary.RefuseSharedWritableFile(stream, writer); return stream; }
+            var stream = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            try { HubLibrary.RefuseSharedWritableFile(stream, lockPath); return stream; }
             catch { stream.Dispose(); throw; }
         }
         static void RequireSnapshot(string path, byte[] expected)

@@ -699,8 +699,8 @@ namespace GarveNia
             {
                 result.AutoLoginAvailable = ProfileLoginReview.SupportsLoginMode(
                     result.ProfileLogin, typeof(HubLaunchService).Assembly.GetName().Version);
-                bool manual;
-                if (!HubClientLoginMode.TryRead(folder, out manual))
+                bool autoLoginEnabled;
+                if (!HubClientLoginMode.TryRead(folder, out autoLoginEnabled))
                 {
                     result.AutoLoginAvailable = false;
                     result.AutoLoginReason = "The client's login preference could not be read. Its saved settings were left alone.";
@@ -709,13 +709,13 @@ namespace GarveNia
                 }
                 else
                 {
-                    result.AutoLoginEnabled = manual;
-                    result.AutoLoginPending = desiredAutoLogin.HasValue && desiredAutoLogin.Value != manual;
+                    result.AutoLoginEnabled = autoLoginEnabled;
+                    result.AutoLoginPending = desiredAutoLogin.HasValue && desiredAutoLogin.Value != autoLoginEnabled;
                     result.ConfigurationPending |= result.AutoLoginPending;
                     // If the value read is false and this release cannot support the login mode,
                     // launch and update are both switched off. A launch must not silently change
                     // the saved login behaviour.
-                    if (!manual && !result.AutoLoginAvailable)
+                    if (!autoLoginEnabled && !result.AutoLoginAvailable)
                     {
                         result.CanLaunch = false;
                         result.UpdateAvailable = false;
@@ -1264,23 +1264,23 @@ namespace GarveNia
                             Summary = "A managed control panel file could not be checked.",
                             Detail = reason
                         };
-                    // size records whether the length alone matched a removal entry. match records
-                    // a full match, which means the obsolete file is still present and must be
-                    // retired.
-                    bool size = false;
+                    // current records a match of the entry's own signed identity, and match also
+                    // accepts one of its removal copies. A match means the obsolete file is still
+                    // present and must be retired.
+                    bool current = false;
                     bool match = false;
                     if (File.Exists(path) && entry.CanMatchRemovalSize(new FileInfo(path).Length))
                         using (FileStream stream = new FileStream(
                             path, FileMode.Open, FileAccess.Read, FileShare.Read))
                             match = WorldGraphics.IsPath(entry.Path) ?
-                                entry.MatchesRemoval(worldHashes.Read(path), stream.Length, out size) :
-                                entry.MatchesRemoval(stream, cancel, out size);
-                    // A world removal slot counts as current when its size does not match the
-                    // obsolete file.
+                                entry.MatchesRemoval(worldHashes.Read(path), stream.Length, out current) :
+                                entry.MatchesRemoval(stream, cancel, out current);
+                    // A world removal slot counts as current when it holds the current world
+                    // archive, as a world file does in the loop above.
                     if (WorldGraphics.IsPath(entry.Path))
                     {
                         ++checkedWorldSlots;
-                        allWorldSlotsCurrent &= size;
+                        allWorldSlotsCurrent &= current;
                     }
                     // A file that does not match the obsolete bytes is left alone and is not
                     // listed for update.

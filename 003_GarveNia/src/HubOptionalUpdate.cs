@@ -125,11 +125,11 @@ namespace GarveNia
 			}
 			finally
 			{
-				string unsafePath;
+				string reason;
 				// After a successful move the staged file no longer exists. Otherwise it is
 				// deleted only through a clean path, and delete errors are swallowed so they don't
 				// hide the original exception.
-				if (File.Exists(staged) && FileSystemGuard.WalkIsClean(root, staged, out unsafePath))
+				if (File.Exists(staged) && FileSystemGuard.WalkIsClean(root, staged, out reason))
 				{
 					try { File.Delete(staged); }
 					catch (IOException) { }
@@ -140,8 +140,8 @@ namespace GarveNia
 
 		private static void RequireSafe(string root, string path)
 		{
-			string unsafePath;
-			if (!FileSystemGuard.WalkIsClean(root, path, out unsafePath)) throw new IOException(unsafePath ?? "A client path is a link.");
+			string reason;
+			if (!FileSystemGuard.WalkIsClean(root, path, out reason)) throw new IOException(reason ?? "A client path is a link.");
 		}
 
 		private static void RequireStopped(string root)

@@ -200,13 +200,13 @@ namespace GarveNia
 
         private static List<string> WorldDownloadFiles(string root)
         {
-            string lockings = InstallLock.DirectoryFor(root);
+            string stateFolder = InstallLock.DirectoryFor(root);
             List<string> files = new List<string>();
-            if (!Plain(lockings)) return files;
+            if (!Plain(stateFolder)) return files;
             try
             {
-                files.AddRange(Directory.GetFiles(lockings).Where(delegate (string path) { return IsWorldKey(Path.GetFileName(path)); }));
-                string downloads = Path.Combine(lockings, "WorldDownloads");
+                files.AddRange(Directory.GetFiles(stateFolder).Where(delegate (string path) { return IsWorldKey(Path.GetFileName(path)); }));
+                string downloads = Path.Combine(stateFolder, "WorldDownloads");
                 if (Plain(downloads)) files.AddRange(Walk(downloads).Where(delegate (string path) { return !path.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal); }));
             }
             catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException) { files.Clear(); }

@@ -442,12 +442,12 @@ namespace Norrimex
                     if (!ValidId(Path.GetFileNameWithoutExtension(other.Name)) || other.Name == run + ".log") continue;
                     var rows = ReadFile(other.FullName);
                     if (rows.Length == 0) continue;
-                    var late = rows.Any(row => row.EndsWith("-failed", StringComparison.Ordinal));
+                    var startupFailed = rows.Any(row => row.EndsWith("-failed", StringComparison.Ordinal));
                     // A launch that forwarded to a running instance counts as ready.
                     var ready = rows.Any(row => row.EndsWith(" interface-ready", StringComparison.Ordinal) || row.EndsWith(" instance-forwarded", StringComparison.Ordinal));
-                    if (late || !ready)
+                    if (startupFailed || !ready)
                     {
-                        return result + Environment.NewLine + (late ? "Previous failed startup" : "Previous startup stopped recording before readiness") + Environment.NewLine + string.Join(Environment.NewLine, rows);
+                        return result + Environment.NewLine + (startupFailed ? "Previous failed startup" : "Previous startup stopped recording before readiness") + Environment.NewLine + string.Join(Environment.NewLine, rows);
                     }
                 }
             }

@@ -46,9 +46,9 @@ namespace Norrimex
         }
         internal static StartupSupport Open(Func<byte[], bool> verify = null)
         {
-            string local = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string localappdata = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            return new StartupSupport(Path.Combine(local, "Norrimex", "Launcher", "settings"), Path.Combine(localappdata, "Norrimex", "Launcher"), verify);
+            string roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            return new StartupSupport(Path.Combine(roamingAppData, "Norrimex", "Launcher", "settings"), Path.Combine(localAppData, "Norrimex", "Launcher"), verify);
         }
         private static bool Id(string s)
         {

@@ -46,7 +46,7 @@ namespace Norrimex.Entry
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static int Run(string[] args)
         {
-            string mode = args.Length == 2 && args[0] == "--hub-smoke"
+            string smokeDirectory = args.Length == 2 && args[0] == "--hub-smoke"
                 ? Path.GetFullPath(args[1])
                 : null;
             // failStage moves forward before each step, so the catch records the step that
@@ -76,10 +76,10 @@ namespace Norrimex.Entry
                 StartupTrail.Mark("bundle-checking-cache");
                 // Test mode keeps its runtime under the chosen folder and never touches the
                 // per-user cache.
-                string cacheDir = mode == null
+                string cacheDir = smokeDirectory == null
                     ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                         "Norrimex", "Launcher", "Runtime")
-                    : Path.Combine(mode, "portable-runtime");
+                    : Path.Combine(smokeDirectory, "portable-runtime");
                 bool extracted = false;
                 // Open the entry lazily: the cached runtime path (the healthy
                 // steady state) never reads the payload, so a damaged bundle
@@ -114,7 +114,7 @@ namespace Norrimex.Entry
                     }
                     // Outside test mode the launcher does not wait; it exits 0 while the tool
                     // keeps running.
-                    if (mode != null)
+                    if (smokeDirectory != null)
                     {
                         process.WaitForExit();
                         return process.ExitCode;
@@ -125,12 +125,12 @@ namespace Norrimex.Entry
             catch (Exception exception)
             {
                 StartupTrail.Mark(failStage);
-                if (mode != null)
+                if (smokeDirectory != null)
                 {
                     // The test folder may not exist yet if the failure came before anything
                     // created it.
-                    Directory.CreateDirectory(mode);
-                    File.WriteAllText(Path.Combine(mode, "error.txt"), exception.ToString());
+                    Directory.CreateDirectory(smokeDirectory);
+                    File.WriteAllText(Path.Combine(smokeDirectory, "error.txt"), exception.ToString());
                 }
                 else
                 {
