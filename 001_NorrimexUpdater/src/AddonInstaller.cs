@@ -495,7 +495,7 @@ namespace Norrimex.Updater
                 // Tagged at random, so a name left behind by an earlier attempt
                 // cannot block this one. The new folder's record names the
                 // folder it replaces, so recovery can tell the two apart.
-                replaced = destination + BeingReplaced + Guid.NewGuid().ToString("N").Substring(0, 8);
+                replaced = destination + BeingReplaced + Guid.NewGuid().ToString("N").Substring(0, TagLength);
                 // Written before the move, because RecoverReplacement accepts the new folder only
                 // when exactly one replaces= line names this aside folder.
                 File.AppendAllText(Path.Combine(staged, "installed-by-norrimex.txt"),
@@ -607,7 +607,7 @@ namespace Norrimex.Updater
 
             // Rename first, then delete: if something is holding the folder
             // the player's add-on simply stays where it is.
-            string aside = destination + BeingRemoved + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string aside = destination + BeingRemoved + Guid.NewGuid().ToString("N").Substring(0, TagLength);
             // The aside tag has the same eight-hex form IsInTransit requires. If the rename fails,
             // the add-on is untouched.
             try { Directory.Move(destination, aside); }

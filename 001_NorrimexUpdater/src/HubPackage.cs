@@ -53,9 +53,9 @@ namespace Norrimex.Updater
                     !HttpFileFetcher.IsAllowedHop(signatureUrl, origins, out reason))
                     return new HubPackageFetch(null, "The launcher update address was refused.");
                 // This limit matches MaxDocumentBytes. The signature text is capped at 4096 bytes.
-                byte[] raw = HttpGet.Bytes(manifestUrl, 256 * 1024, null, cancel, false);
+                byte[] raw = HttpGet.Bytes(manifestUrl, HubPackageRelease.MaxDocumentBytes, null, cancel, false);
                 byte[] signature = ManifestVerifier.DecodeSignature
-                    (System.Text.Encoding.ASCII.GetString(HttpGet.Bytes(signatureUrl, 4096, null, cancel, false)), out reason);
+                    (System.Text.Encoding.ASCII.GetString(HttpGet.Bytes(signatureUrl, ManifestClient.MaxSignatureBytes, null, cancel, false)), out reason);
                 HubPackageRelease release;
                 return HubPackageRelease.TryVerify(raw, signature, key, origins, out release, out reason)
                     ? new HubPackageFetch(release, null)

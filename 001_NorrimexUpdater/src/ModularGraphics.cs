@@ -842,7 +842,7 @@ namespace Norrimex.Updater
                 string name = (string)item["name"]; MemberName(name);
                 if (result.ContainsKey(name)) throw new InvalidDataException("Duplicate archive member.");
                 // Sizes must be integers from 0 to 134217728 bytes.
-                if (!Hashing.IsWellFormedSha256((string)item["sha256"]) || item["size"] == null || item["size"].Type != JTokenType.Integer || (long)item["size"] < 0 || (long)item["size"] > 134217728L) throw new InvalidDataException("Invalid archive member identity.");
+                if (!Hashing.IsWellFormedSha256((string)item["sha256"]) || item["size"] == null || item["size"].Type != JTokenType.Integer || (long)item["size"] < 0 || (long)item["size"] > NativeMpq.MaximumMember) throw new InvalidDataException("Invalid archive member identity.");
                 result.Add(name, Tuple.Create((string)item["sha256"], (long)item["size"]));
             }
             return result;
@@ -1027,7 +1027,7 @@ namespace Norrimex.Updater
                     }
                 }
                 // Matches the 134217728-byte cap on member sizes.
-                if (result.Length > 134217728L) throw new InvalidDataException("The composed appearance table is too large.");
+                if (result.Length > NativeMpq.MaximumMember) throw new InvalidDataException("The composed appearance table is too large.");
                 // Rewrites the header's string-block size to cover the appended strings.
                 result.Position = 16; var stringBytes = BitConverter.GetBytes((uint)(result.Length - stringBase)); result.Write(stringBytes, 0, 4);
                 return result.ToArray();

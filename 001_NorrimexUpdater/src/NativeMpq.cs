@@ -151,7 +151,7 @@ namespace Norrimex.Updater
                 if (names.ContainsKey(raw)) throw new InvalidDataException("The archive has ambiguous member names.");
                 names.Add(raw, raw);
             }
-            if (names.Count > 50000) throw new InvalidDataException("The archive has too many members.");
+            if (names.Count > ModularGraphics.MaximumMembers) throw new InvalidDataException("The archive has too many members.");
 
             // The listfile is metadata, not the archive. Trusting it alone
             // would allow an omitted or an extra member, so enumerate the
@@ -160,7 +160,7 @@ namespace Norrimex.Updater
             Require(SFileGetFileInfo(archive, 36, out count, 4, out countSize), "measure archive inventory");
             // 50008 allows the 50000 listed members plus up to 8 "(" metadata entries, the same
             // headroom Reserve adds.
-            if (count < 1 || count > 50008 || countSize != 4)
+            if (count < 1 || count > ModularGraphics.MaximumMembers + 8 || countSize != 4)
                 throw new InvalidDataException("The archive inventory is outside its bounds.");
             FindData found;
             IntPtr find = SFileFindFirstFile(archive, "*", out found, null);

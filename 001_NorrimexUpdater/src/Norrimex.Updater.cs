@@ -383,7 +383,7 @@ public sealed class TransactionIntent
             return false;
         }
         // At most 4096 actions are accepted.
-        if (Actions.Count > 4096)
+        if (Actions.Count > Manifest.MaxFiles)
         {
             problem = "the update record lists more files than a manifest may contain";
             return false;
@@ -412,7 +412,7 @@ public sealed class TransactionIntent
             }
             // Each size must be between 1 byte and 4 GiB (4,294,967,296) inclusive; zero is
             // refused.
-            if (action.Size <= 0 || action.Size > 4294967296L)
+            if (action.Size <= 0 || action.Size > Manifest.MaxFileBytes)
             {
                 problem = "the update record has an impossible size for " + action.Path;
                 return false;
@@ -424,7 +424,7 @@ public sealed class TransactionIntent
                 return false;
             }
             // The running total is capped at 16 GiB, 17,179,869,184 bytes.
-            if (declaredBytes > 17179869184L)
+            if (declaredBytes > Manifest.MaxTotalBytes)
             {
                 problem = "the update record totals more than a manifest may contain";
                 return false;

@@ -198,7 +198,7 @@ namespace Norrimex.Updater
             }
 
             // After three counted hand-backs the attempt is not resumed again.
-            if (record.Attempt >= 3)
+            if (record.Attempt >= LauncherSelfUpdate.MaxAttempts)
             {
                 string onDisk = HashOrNull(TargetPath());
                 // If the new build is on disk, it is left in place rather than undone without

@@ -275,8 +275,8 @@ namespace GarveNia
         {
             // Blocks maximizing by double-clicking the caption (hit test 2) and by the system menu
             // (SC_MAXIMIZE, with the low four bits masked), which keeps the fixed size.
-            if (message.Msg == WmNcLButtonDoubleClick && message.WParam.ToInt64() == 2 ||
-                message.Msg == WmSysCommand && (message.WParam.ToInt64() & 0xFFF0) == 0xF030) return;
+            if (message.Msg == WmNcLButtonDoubleClick && message.WParam.ToInt64() == HtCaption ||
+                message.Msg == WmSysCommand && (message.WParam.ToInt64() & 0xFFF0) == ScMaximize) return;
             base.WndProc(ref message);
         }
 

@@ -37,8 +37,8 @@ namespace GarveNia
         private readonly Timer updateTimer = new Timer { Interval = 60000 };
         private readonly Dictionary<string, HubReleaseMonitor> releaseMonitors = new Dictionary<string, HubReleaseMonitor>
         {
-            { "vanilla", new HubReleaseMonitor(12L, "vanilla") },
-            { "tbc", new HubReleaseMonitor(1L, "tbc") }
+            { "vanilla", new HubReleaseMonitor(ReleaseChannel.MinimumGeneration, "vanilla") },
+            { "tbc", new HubReleaseMonitor(ReleaseChannel.TbcMinimumGeneration, "tbc") }
         };
         private readonly Timer boundsTimer = new Timer { Interval = 600 };
         private readonly Dictionary<string, HubTrackedGame> processes = new Dictionary<string, HubTrackedGame>();

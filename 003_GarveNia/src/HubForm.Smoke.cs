@@ -49,7 +49,7 @@ namespace GarveNia {
                 // wParam 2 is the caption hit-test code, so this simulates a title-bar
                 // double-click. SendMessage is synchronous, so the size check below sees the
                 // result.
-                SendMessage(Handle, WmNcLButtonDoubleClick, new IntPtr(2), IntPtr.Zero);
+                SendMessage(Handle, WmNcLButtonDoubleClick, new IntPtr(HtCaption), IntPtr.Zero);
                 SendMessage(Handle, WmSysCommand, new IntPtr(ScMaximize), IntPtr.Zero);
                 if (WindowState != FormWindowState.Normal || Size != initial) {
                     throw new InvalidOperationException("A title-bar double-click or system command maximized the launcher.");

@@ -67,7 +67,7 @@ namespace GarveNia
                         _fetcher,
                         _origins,
                         _publicKey,
-                        expansion == "tbc" ? 1L : 12L,
+                        expansion == "tbc" ? ReleaseChannel.TbcMinimumGeneration : ReleaseChannel.MinimumGeneration,
                         _payloadCacheDirectory,
                         expansion);
                     // The handler reads StatusChanged when it fires, so subscribers added later to
@@ -228,7 +228,7 @@ namespace GarveNia
                 ReleaseChannel.CreateFetcher,
                 ReleaseChannel.Origins,
                 ReleasePublicKeyXml,
-                12L,
+                ReleaseChannel.MinimumGeneration,
                 payloadCacheDirectory ?? new HubStorage().PayloadCacheDirectory)
         {
         }
@@ -1997,7 +1997,7 @@ namespace GarveNia
                 {
                     ObservedFetcher observedFetcher = new ObservedFetcher(_fetcher());
                     var coordinator = new UpdateCoordinator(releaseSource, observedFetcher,
-                        _origins, _publicKey, _minimumGeneration, 3, batch == null ? cache : batch.Payloads,
+                        _origins, _publicKey, _minimumGeneration, ReleaseChannel.BackupsKept, batch == null ? cache : batch.Payloads,
                         _expansion);
                     var updateProgress = new InlineProgress(update =>
                     {
@@ -2195,7 +2195,7 @@ namespace GarveNia
         {
             // Vanilla defaults, minimum 12, no pin.
             return HoldVerifiedFiles(root, cancel, ReleaseChannel.Origins, ReleasePublicKeyXml,
-                12L, 0, null);
+                ReleaseChannel.MinimumGeneration, 0, null);
         }
 
         internal static IDisposable HoldVerifiedFiles(string root, CancellationToken cancel, ReleaseOrigin.Set origins,
