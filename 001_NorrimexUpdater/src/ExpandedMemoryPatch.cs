@@ -22,7 +22,7 @@ namespace Norrimex.Updater
             var sites = new List<ExecutableTweakSite>();
             Word(sites, 0x24505C, 0x1000000, 0x2000000);
             Word(sites, 0x245076, 0x1000000, 0x2000000);
-            Word(sites, 0x2450B6, unchecked((uint)0xFF000000), unchecked((uint)0xFE000000));
+            Word(sites, 0x2450B6, 0xFF000000, 0xFE000000);
             Word(sites, 0x2450CF, 0x1000000, 0x2000000);
 
             foreach (var site in new[] { 0x24591A, 0x245963, 0x245C45, 0x245F0C, 0x245F68, 0x245FAF, 0x2461E5, 0x24583A })

@@ -487,11 +487,9 @@ namespace Norrimex.Updater
             var deadline = DateTime.UtcNow.AddSeconds(30);
             while (true)
             {
-                FileStream stream;
                 try
                 {
-                    stream = new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                    return stream;
+                    return new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 }
                 catch (IOException)
                 {

@@ -15,7 +15,7 @@ namespace Norrimex.Updater
             Outcome = outcome;
             Summary = summary;
             // Details is never null.
-            Details = details ?? (IList<string>)new List<string>();
+            Details = details ?? new List<string>();
         }
 
         public SelfUpdateOutcome Outcome { get; private set; }

@@ -654,7 +654,7 @@ namespace GarveNia
                 // null during app shutdown.
                 reliability?.Finish(updateMeasurement,
                     lifetime.IsCancellationRequested
-                        ? (string)null
+                        ? null
                         : token.IsCancellationRequested ? "cancelled" : "failed");
                 statusGroup = new HubClientLifecycle.ManualGroupFeedback(
                     clients, clientFailures, checkFinished ? null : status);

@@ -233,7 +233,7 @@ namespace GarveNia
                 var fetched = await Task.Run(() => Changelog.Fetch(
                     ReleaseChannel.ChangelogUrl,
                     ReleaseChannel.Origins,
-                    (IWebProxy)null,
+                    null,
                     lifetime.Token,
                     out problem));
                 // A null result means the fetch failed. An empty list is a successful fetch with

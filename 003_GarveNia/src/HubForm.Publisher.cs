@@ -461,7 +461,7 @@ namespace GarveNia
             reportsTimer.Tick += async (sender, args) => await Task.WhenAll(PollReports(), PollReliability(), PollActionStats(), RetryStartupReports());
             // Before the launcher is ready or signed in, fatal errors go to the startup queue.
             // During a client install the report uses "client-install" and no release generation.
-            reportFatalHandler = (sender, args) => { if (smokeDirectory != null || !(args.ExceptionObject is Exception error)) return; if (!ready || !LauncherSignedIn) QueueFatalStartup(startupSupport); else reports.Capture(error, true, activeInstallExpansion ?? currentExpansion, activeInstallExpansion == null ? reportGeneration : (long?)null, activeInstallExpansion == null ? reportAction : "client-install", reportDiagnostics, null); };
+            reportFatalHandler = (sender, args) => { if (smokeDirectory != null || !(args.ExceptionObject is Exception error)) return; if (!ready || !LauncherSignedIn) QueueFatalStartup(startupSupport); else reports.Capture(error, true, activeInstallExpansion ?? currentExpansion, activeInstallExpansion == null ? reportGeneration : null, activeInstallExpansion == null ? reportAction : "client-install", reportDiagnostics, null); };
             AppDomain.CurrentDomain.UnhandledException += reportFatalHandler;
         }
         void RefreshReportSnapshot()

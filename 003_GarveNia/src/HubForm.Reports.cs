@@ -259,7 +259,7 @@ namespace GarveNia
             }
             catch (Exception e)
             {
-                int? denied = ((object)e as HubAccountsException)?.StatusCode;
+                int? denied = (e as HubAccountsException)?.StatusCode;
                 // Overview requests count as access failures only on 401 or 403. Client errors
                 // 400, 404, 409, 413 and 422 never do. For example, a 404 from an overview is
                 // rethrown without calling PublisherAccessFailed.

@@ -516,8 +516,7 @@ namespace GarveNia
             if (UsesLocalPreview) return null;
             // Only one batch may be open per service at a time.
             if (_batch != null) throw new InvalidOperationException("An update group is already active.");
-            IManifestSource root = _source();
-            CachedManifestSource manifest = new CachedManifestSource(root);
+            CachedManifestSource manifest = new CachedManifestSource(_source());
             // Only an update batch shares a payload cache. A read batch shares just the manifest.
             SharedPayloadCache cache = downloads ? CreatePayloadCache() : null;
             _batch = new UpdateBatch(this, manifest, cache);
@@ -1915,7 +1914,7 @@ namespace GarveNia
                 // Every inspection in one update shares one successful fetch: the batch's, or a
                 // per-call cache.
                 IManifestSource releaseSource = new RecordingManifestSource(
-                    batch == null ? (IManifestSource)new CachedManifestSource(_source()) : batch.Manifest,
+                    batch == null ? new CachedManifestSource(_source()) : batch.Manifest,
                     fetched => LastCheckedRelease = fetched);
                 cancel.ThrowIfCancellationRequested();
                 var desired = client.OptionalTweaks == null ? null :

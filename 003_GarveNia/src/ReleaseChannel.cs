@@ -96,13 +96,13 @@ namespace GarveNia
             // An unconfigured build gets a source that returns an explanatory message instead of
             // contacting any host.
             return IsConfigured
-                ? (IManifestSource)new ManifestClient(Origins, PublicKeyXml, (IWebProxy)null)
+                ? (IManifestSource)new ManifestClient(Origins, PublicKeyXml, null)
                 : new Unconfigured();
         }
 
         public static IFileFetcher CreateFetcher()
         {
-            return new HttpFileFetcher(Origins, (IWebProxy)null, "GarveNia");
+            return new HttpFileFetcher(Origins, null, "GarveNia");
         }
 
         sealed class Unconfigured : IManifestSource
