@@ -172,8 +172,8 @@ namespace Norrimex.Updater {
                 // Recovery finishes a removal rather than undoing it. The DLL ends up only in the
                 // hash-named backup.
                 if(intent.Action=="remove") { string backupPath=Path.Combine(state,pin.DllSha256+".disabled"); Clean(root,backupPath); if(!Matches(backupPath,pin.DllSha256,pin.DllSize)) { if(!Matches(target,pin.DllSha256,pin.DllSize)) throw new IOException("The original renderer could not be found for recovery."); if(File.Exists(backupPath)) throw new IOException("An edited renderer backup was kept."); Closed(root); File.Move(target,backupPath); } else if(File.Exists(target)) { Closed(root); File.Delete(target); } }
-                // Step 117 leaves the pinned DLL as the only possible target here, since install
-                // carries no Previous.
+                // An install records no Previous, so the pinned DLL is the only possible target
+                // here.
                 if(intent.Action=="install"&&File.Exists(target)) WriteOwnership(root,pin);
                 if(intent.Action=="update") {
                     if(!File.Exists(target)) throw new IOException("The renderer update target is missing. Your backups were kept.");

@@ -715,7 +715,7 @@ namespace Norrimex.Updater
         {
             failure = null;
 
-            // Replacement is the narrow unsafe window (Safety R4). Everything
+            // Replacement is the narrow unsafe window. Everything
             // that every retry makes must hold is RE-CHECKED immediately
             // before each attempt, not left to whatever else happens to run:
             // the game may have been started during a sleep, a directory
@@ -773,7 +773,7 @@ namespace Norrimex.Updater
                         // An earlier attempt can land and only then throw -
                         // say the file is locked even though replacing the
                         // contents worked. That exception must not become the
-                        // final cause (Safety R4).
+                        // final cause.
                         if (attempt > 0 && !System.IO.File.Exists(stage) &&
                             HashMatches(destination, expectedSha256))
                         {

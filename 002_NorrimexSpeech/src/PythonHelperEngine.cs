@@ -4,8 +4,7 @@ using System.Threading.Tasks;
 
 namespace Norrimex.Speech
 {
-    // The Python-helper implementation of ISpeechEngine. Stub: phase 3, implemented
-    // against the SR-159 addendum.
+    // The Python-helper implementation of ISpeechEngine. Stub: not implemented yet.
     public sealed class PythonHelperEngine : ISpeechEngine
     {
         private const string NotYet = "phase 3, implemented against the SR-159 addendum spec";
