@@ -271,7 +271,7 @@ namespace GarveNia
         }
         internal static void RequireFinishedFolder(string canonical)
         {
-            // Neither an ordinary copy nor a partial download is a kit the student
+            // Neither an ordinary copy nor a partial download is a client the player
             // "already has", whatever its name happens to be.
             if (!CleanAncestors(canonical))
                 throw new InvalidOperationException("Choose a finished client folder outside the launcher's temporary copy or download.");

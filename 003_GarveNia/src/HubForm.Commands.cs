@@ -332,7 +332,7 @@ namespace GarveNia
                                 duplicatePhase = progress.Phase;
                                 PushState();
                             })));
-                            // The copy is registered only after CreateCopy returns a folder, so a
+                            // The copy is registered only after Copy returns a folder, so a
                             // failed or cancelled copy is never added.
                             copiedClient = library.AddExistingFolder(copiedFolder, copyName, copySource.Expansion);
                             return copiedFolder;
