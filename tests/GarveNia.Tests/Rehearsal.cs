@@ -51,21 +51,21 @@ namespace GarveNia.Tests
         /// <summary>The signed release document, as a JSON object the test may change before signing.</summary>
         internal JObject Manifest(long generation = Generation)
         {
-            string host = "https://release-host.example/files/g" + generation + "/";
-            string exe = Hashing.Sha256File(Path.Combine(Client, "WoW.exe"));
-            string patch = Hashing.Sha256Bytes(Files["Data/patch-3.MPQ"]);
+            string generationUrl = "https://release-host.example/files/g" + generation + "/";
+            string exeSha256 = Hashing.Sha256File(Path.Combine(Client, "WoW.exe"));
+            string patchSha256 = Hashing.Sha256Bytes(Files["Data/patch-3.MPQ"]);
             byte[] sharp = Archive("sharp visuals");
             var files = new JArray(new JObject
             {
-                ["path"] = "WoW.exe", ["sha256"] = exe, ["size"] = new FileInfo(Path.Combine(Client, "WoW.exe")).Length,
-                ["url"] = host + "WoW.exe", ["policy"] = "repair"
+                ["path"] = "WoW.exe", ["sha256"] = exeSha256, ["size"] = new FileInfo(Path.Combine(Client, "WoW.exe")).Length,
+                ["url"] = generationUrl + "WoW.exe", ["policy"] = "repair"
             });
             Payload(generation, "WoW.exe", File.ReadAllBytes(Path.Combine(Client, "WoW.exe")));
             foreach (KeyValuePair<string, byte[]> file in Files)
                 files.Add(new JObject
                 {
                     ["path"] = file.Key, ["sha256"] = Hashing.Sha256Bytes(file.Value), ["size"] = file.Value.Length,
-                    ["url"] = host + file.Key, ["policy"] = "repair"
+                    ["url"] = generationUrl + file.Key, ["policy"] = "repair"
                 });
             foreach (KeyValuePair<string, byte[]> file in Files) Payload(generation, file.Key, file.Value);
             Payload(generation, "Graphics/sharp.MPQ", sharp);
@@ -75,17 +75,17 @@ namespace GarveNia.Tests
                 ["files"] = files,
                 ["profileLogin"] = new JObject
                 {
-                    ["recipe"] = ProfileLoginReview.Recipe, ["patchSha256"] = patch, ["executableSha256"] = exe,
+                    ["recipe"] = ProfileLoginReview.Recipe, ["patchSha256"] = patchSha256, ["executableSha256"] = exeSha256,
                     ["glueSha256"] = ProfileLoginReview.GlueSha256, ["minimumLauncherVersion"] = GraphicsRelease.MinimumVersion
                 },
                 ["graphics"] = new JObject
                 {
-                    ["basePatchSha256"] = patch, ["minimumLauncherVersion"] = GraphicsRelease.MinimumVersion,
+                    ["basePatchSha256"] = patchSha256, ["minimumLauncherVersion"] = GraphicsRelease.MinimumVersion,
                     ["variants"] = new JArray(new JObject
                     {
                         ["id"] = "sharp", ["label"] = "Sharp", ["description"] = "Rehearsal visuals.", ["author"] = "Tester",
                         ["sourceUrl"] = "https://example.org/sharp",
-                        ["file"] = new JObject { ["sha256"] = Hashing.Sha256Bytes(sharp), ["size"] = sharp.Length, ["url"] = host + "Graphics/sharp.MPQ" }
+                        ["file"] = new JObject { ["sha256"] = Hashing.Sha256Bytes(sharp), ["size"] = sharp.Length, ["url"] = generationUrl + "Graphics/sharp.MPQ" }
                     })
                 }
             };
