@@ -19,7 +19,7 @@ namespace GarveNia.Tests
     public class EntryTests : IDisposable
     {
         private static readonly string Host = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "..", "..", "..", "..", "..", "003_GarveNia", "Entry", "bin", "Debug", "net48", "Norrimex.Entry.exe"));
+            "..", "..", "..", "..", "..", "GarveNia", "Entry", "bin", "Debug", "net48", "Norrimex.Entry.exe"));
 
         private readonly string home = Launcher.NewHome();
 

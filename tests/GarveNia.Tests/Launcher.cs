@@ -13,7 +13,7 @@ namespace GarveNia.Tests
     internal static class Launcher
     {
         internal static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "..", "..", "..", "..", "..", "003_GarveNia", "bin", "Debug", "net48", "GarveNia.exe"));
+            "..", "..", "..", "..", "..", "GarveNia", "bin", "Debug", "net48", "GarveNia.exe"));
 
         internal static Process Start(string home, params string[] arguments)
         {
