@@ -41,7 +41,7 @@ namespace Norrimex.Updater
 
         public bool Launchable
         {
-            // NeedsDownload and Blocked are not launchable. Only Nothing and Completed are.
+            // NeedsDownload and Blocked are not launchable. Only NothingToDo and Completed are.
             get { return Outcome == RecoveryOutcome.NothingToDo || Outcome == RecoveryOutcome.Completed; }
         }
     }
